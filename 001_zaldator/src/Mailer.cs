@@ -1,0 +1,132 @@
+using MimeKit;
+using System.Collections.Generic;
+using Xamarin.Forms;
+
+namespace zaldator
+{
+    class Mailer
+    {
+        public Mailer()
+        {
+        }
+
+        /// <summary>
+        /// Builds the HTML incident mail; it needs a logged-in driver for the subject and body.
+        /// </summary>
+        public static void enviarMailIncidenciaBBDD(string explicacio)
+        {
+            MimeMessage missatge = new MimeMessage();
+            missatge.From.Add(new MailboxAddress("Servei Tècnic Zaldator", "info@support-service.example"));
+            missatge.To.Add(new MailboxAddress("Marc Serra", "marc.serra@developer-team.example"));
+            missatge.Cc.Add(new MailboxAddress("Pau Roca", "pau.roca@developer-team.example"));
+            missatge.Subject = "Problema Zaldator - " + System.DateTime.Now.ToLocalTime().ToString() + " - " + App.transportistaLoguejat.id;
+
+            TextPart text = new TextPart(MimeKit.Text.TextFormat.Html)
+            {
+                Text =  "<h2> Incidència del Transportista: " + App.transportistaLoguejat.id +
+                        " al día: " + System.DateTime.Now.ToLocalTime().ToString() +
+                        " Sistema Operatiu utilitzat: " + Device.RuntimePlatform +
+                        " Versió zaldator: v" + App.versioActual +
+                        "</h2><b>Explicació del Usuari: </b> <p>" + explicacio + "</p>"
+    };
+
+    DependencyService.Get<IMailer>().SendMail(missatge, text, true);
+        }
+        /// <summary>
+        /// One HTML table row per transport. Several loads or unloads in a cell are joined with
+        /// commas.
+        /// </summary>
+        internal static void enviarMailInformeTransports(System.Collections.Generic.List<Transport> transports, Transportista transportistaLoguejat, string assumpte)
+        {
+            MimeMessage missatge = new MimeMessage();
+            missatge.From.Add(new MailboxAddress(App.traduirPerClau("Informació_Zaldator"), "info@support-service.example"));
+           
+            missatge.To.Add(new MailboxAddress(transportistaLoguejat.nom, transportistaLoguejat.email));
+            
+            missatge.Subject = App.traduirPerClau("Informe_de_Transports_Fets_pe") + assumpte + ")";
+
+            TextPart text = new TextPart(MimeKit.Text.TextFormat.Html)
+            {
+                Text =  "<h2>" + App.traduirPerClau("Taula_de_Transports_realitzats") + "</h2>" +
+                        "<table border='2'>" +
+                        "<tr>" +
+                        "<th>" + App.traduirPerClau("Transport") + "</th>" +
+                        "<th>" + App.traduirPerClau("Data_Hora_Càrrega") + "</th>" +
+                        "<th>" + App.traduirPerClau("Lloc_Càrrega") + "</th>" +
+                        "<th>" + App.traduirPerClau("Data_Hora_Descàrrega") + "</th>" +
+                        "<th>" + App.traduirPerClau("Lloc_Descàrrega") + "</th>" +
+                        "<th>" + App.traduirPerClau("ID_SIGPAC") + "</th>" +
+                        "<th>" + App.traduirPerClau("Quantitat") + "</th>" +
+                        "<th>" + App.traduirPerClau("Duració") + "</th>"
+            };
+
+            foreach (Transport transport in transports)
+            {
+                    text.Text += "<tr>" +
+                                    "<td style='text-align:center;'>" + transport.id.ToString() + "</td>";
+                    List<string> cucar = new List<string>();
+                    List<string> cdcar = new List<string>();
+                    List<string> cudes = new List<string>();
+                    List<string> cddes = new List<string>();
+                    List<string> clloc = new List<string>();
+                    List<string> cqty = new List<string>();
+                    foreach (Carrega car in transport.carregues)
+                    {
+                        if (car.dataHora.HasValue)
+                        {
+                            // "hh" is the 12-hour clock with no AM/PM, so 08:00 and 20:00 print
+                            // the same.
+                            cucar.Add(car.dataHora.Value.ToString("dd/MM/yyyy hh:mm"));
+                        }
+                        cdcar.Add(car.llocCarrega.nom);
+                    }
+                    foreach (Descarrega des in transport.descarregues)
+                    {
+                        if (des.data.HasValue)
+                        {
+                            cudes.Add(des.data.Value.ToString("dd/MM/yyyy hh:mm"));
+                        }
+                        cddes.Add(des.llocDescarrega != null ? des.llocDescarrega.nom : des.nomLloc);
+                        // A free-text unload with no place record shows its name in the place-id
+                        // column too.
+                        clloc.Add(des.llocDescarrega != null ? des.llocDescarrega.idRecinte : des.nomLloc);
+                        // Cubic metres are used when positive, otherwise tonnes.
+                        cqty.Add(des.aplicacioM3.HasValue && des.aplicacioM3 > 0? des.aplicacioM3.ToString(): des.aplicacioTones.ToString());
+                    }
+                    if (transport.dataHoraInici.HasValue)
+                    {
+                        if (transport.dataHoraFi.HasValue)
+                        {
+                        // Duration is only rebuilt when both start and end exist; otherwise the
+                        // stored value is printed. Example: 1h 5m gives "1h 5m", and 40 s gives "<
+                        // 1m".
+                        transport.duracio = "";
+                        System.TimeSpan durcalc = transport.dataHoraFi.Value - transport.dataHoraInici.Value;
+                        // TimeSpan "hh" wraps at 24, so a 25-hour transport shows "01h".
+                        if (durcalc.TotalHours >=1)
+                            transport.duracio += durcalc.TotalHours >= 10 ? durcalc.ToString("hh'h'") : durcalc.ToString("h'h'");
+                        if(durcalc.Minutes >= 1)
+                            transport.duracio += durcalc.Minutes >= 10 ? " " + durcalc.ToString("mm'm'") : " " + durcalc.ToString("m'm'");
+                        if(transport.duracio == "" && durcalc.Seconds <= 59.99999)
+                                transport.duracio = "< 1m";
+                        }
+                    }
+
+
+                    text.Text += "<td style='text-align:center;'>" + string.Join(",",cucar) + "</td>" +
+                                    "<td style='text-align:center;'>" + string.Join(",",cdcar) + "</td>" +
+                                    "<td style='text-align:center;'>" + string.Join(",",cudes) + "</td>" +
+                                    "<td style='text-align:center;'>" + string.Join(",",cddes) + "</td>" +
+                                    "<td style='text-align:center;'>" + string.Join(",",clloc) + "</td>" +
+                                    "<td style='text-align:center;'>" + string.Join(",",cqty) + "</td>" +
+                                    "<td style='text-align:center;'>" + transport.duracio + "</td>" +
+                                    "</tr>";
+               
+            }
+            text.Text = text.Text + "</table>";
+            
+            DependencyService.Get<IMailer>().SendMail(missatge, text, false);
+        }
+
+    }
+}

@@ -1,0 +1,18 @@
+using zaldator.ViewModels;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace zaldator
+{
+    public partial class SeleccionarLlocCarregaPage : ContentPage
+    {
+        public SeleccionarLlocCarregaPage(SeleccionarLlocCarregaVM vm)
+        {
+            BindingContext = vm;
+            InitializeComponent();
+            // The view model is initialised after the XAML loads so it can build the page content
+            // bound to pagina.
+            vm.inicialitza(this);
+        }
+    }
+}

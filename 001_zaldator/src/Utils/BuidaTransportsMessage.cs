@@ -1,0 +1,15 @@
+using CommunityToolkit.Mvvm.Messaging.Messages;
+
+namespace zaldator.Utils
+{
+    /// <summary>
+    /// Message carrying only a string value, delivered to recipients registered for this type.
+    /// </summary>
+    public class BuidaTransportsMessage : ValueChangedMessage<string>
+    {
+        public BuidaTransportsMessage(string value) : base(value)
+        {
+
+        }
+    }
+}

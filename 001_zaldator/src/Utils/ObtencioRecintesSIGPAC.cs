@@ -1,0 +1,27 @@
+using Newtonsoft.Json;
+using System.Collections.Generic;
+
+namespace zaldator.Utils
+{
+    /// <summary>
+    /// Request body for parcels inside the box between the south-west and north-east corners.
+    /// </summary>
+    public class ObtencioRecintesSIGPAC
+    {
+
+
+        public string token { get; set; }
+        public Punt puntSW { get; set; }
+        public Punt puntNE { get; set; }
+        /// <summary>
+        /// Kept out of the serialized JSON; only the string form below is sent.
+        /// </summary>
+        [JsonIgnore]
+        public List<string> idsRecintesJaPintatsArr { get; set; } = new List<string>();
+
+        /// <summary>
+        /// Starts empty rather than null, so serialization always emits a string.
+        /// </summary>
+        public string idsRecintesJaPintats { get; set; } = "";
+    }
+}

@@ -1,0 +1,15 @@
+using CommunityToolkit.Mvvm.Messaging.Messages;
+
+namespace zaldator.Utils
+{
+    /// <summary>
+    /// Message carrying only a string value, delivered to recipients registered for this type.
+    /// </summary>
+    public class UpLvLLCMessage : ValueChangedMessage<string>
+    {
+        public UpLvLLCMessage(string value) : base(value)
+        {
+
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using CommunityToolkit.Mvvm.Messaging.Messages;
+using Xamarin.Forms.GoogleMaps;
+
+namespace zaldator.Utils
+{
+    /// <summary>
+    /// Carries the tapped map polygon alongside the string value so the receiver can act on that
+    /// exact shape.
+    /// </summary>
+    public class clicPoligonLLCMessage : ValueChangedMessage<string>
+    {
+        public Polygon poligon { get; set; }
+        public clicPoligonLLCMessage(string value, Polygon p) : base(value)
+        {
+            poligon = p;
+        }
+    }
+}

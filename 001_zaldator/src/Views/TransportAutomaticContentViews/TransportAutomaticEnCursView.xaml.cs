@@ -1,0 +1,40 @@
+using zaldator.Utils.dadesHorari.dadesLlocsHorari;
+using zaldator.ViewModels;
+using zaldator.ViewModels.FluxeriaFolder;
+using zaldator.Views.GestioTrams;
+using zaldator.Views.GestioTrams.FluxeriaViews;
+using zaldator.Views.GestioTrams.FluxionPopUps;
+using zaldator.Views.GestioTrams.FluxionPopUpsSIGUSA;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace zaldator.Views.TransportAutomaticContentViews
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class TransportAutomaticEnCursView : ContentView
+    {
+        public TransportAutomaticEnCursView()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// Runs on every keystroke; empty, non-integer or out-of-int-range text is ignored, so
+        /// kgNHa keeps its last valid value.
+        /// </summary>
+        private void kgNHaCanvi(object sender, TextChangedEventArgs e)
+        {
+            Entry entry = (Entry)sender;
+            int valorConvertit = 0;
+            if (!string.IsNullOrWhiteSpace(entry.Text) && int.TryParse(entry.Text, out valorConvertit))
+            {
+                // Throws InvalidCastException if the binding context is not a
+                // TransportAutomaticVM.
+                TransportAutomaticVM transpVM = (TransportAutomaticVM)this.BindingContext;
+                // Must be set before the command runs so the command applies the new value.
+                transpVM.tramaPLC.kgNHa = valorConvertit;
+                transpVM.modificaKgNHaCMD.Execute("x");
+            }
+        }
+    }
+}
