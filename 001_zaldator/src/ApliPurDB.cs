@@ -1277,5 +1277,19 @@ namespace zaldator
                             "seleccioAutomatica=" + (infoApp.seleccioAutomatica ? "true" : "false") ;
             bbdd.ExecuteAsync(sSQL, infoApp.versio, infoApp.modeFuncionamentApp);
         }
+
+        #region Sincronitza (baixades)
+        // Taules que es baixen senceres: es buiden abans
+        internal Task esborraTaulaAsync<T>() where T : new()
+        {
+            return bbdd.DeleteAllAsync<T>();
+        }
+
+        // Un vehicle fet sense connexió rep l'id del servidor: els seus transports també
+        internal Task canviaVehicleTransportsAsync(long idLocal, long idRemot)
+        {
+            return bbdd.ExecuteAsync("UPDATE Transport SET idVehicle = ? WHERE idVehicle = ?", idRemot, idLocal);
+        }
+        #endregion
     }
 }

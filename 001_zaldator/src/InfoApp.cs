@@ -14,6 +14,7 @@ namespace zaldator
         /// </summary>
         public bool enviaDARP { get; set; } = true;
         public bool seleccioAutomatica { get; set; } = true;
+        public string direccioMACBT { get; set; }
 
 
         /// <summary>

@@ -400,7 +400,7 @@ namespace zaldator
             {
                 loading.IsRunning = true;
 
-                await Navigation.PushAsync(new PaginaVehicles());
+                await Navigation.PushAsync(new LlistatVehiclesPage(this.GetType().ToString()));
                 loading.IsRunning = false;
             }
         }

@@ -30,6 +30,8 @@ namespace zaldator
         public double P205 { get; set; }
 
         public DateTime? dataHora { get; set; }
+        [Ignore]
+        public string dataHoraToString => dataHora?.ToString("dd/MM/yyyy HH:mm");
 
         public double? valorFosfor { get; set; }
 

@@ -96,7 +96,7 @@ namespace zaldator
         {
             get
             {
-                return (App.modeFuncionamentApp != TipusTransport.Normal && App.modeFuncionamentApp != TipusTransport.AutoConductimetre && !isBusy);
+                return (App.modeFuncionamentApp != TipusTransport.Manual && App.modeFuncionamentApp != TipusTransport.AutoConductimetre && !isBusy);
             }
 
         }
@@ -105,7 +105,7 @@ namespace zaldator
         {
             get
             {
-                return ((App.modeFuncionamentApp == TipusTransport.Normal || App.modeFuncionamentApp == TipusTransport.AutoConductimetre) && !isBusy);
+                return ((App.modeFuncionamentApp == TipusTransport.Manual || App.modeFuncionamentApp == TipusTransport.AutoConductimetre) && !isBusy);
             }
 
         }
@@ -114,7 +114,7 @@ namespace zaldator
         {
             get
             {
-                return (App.modeFuncionamentApp != TipusTransport.Normal && App.modeFuncionamentApp != TipusTransport.AutoConductimetre && (serveiPLC != null && serveiPLC.connexioJaEstablerta) && !isBusy);
+                return (App.modeFuncionamentApp != TipusTransport.Manual && App.modeFuncionamentApp != TipusTransport.AutoConductimetre && (serveiPLC != null && serveiPLC.connexioJaEstablerta) && !isBusy);
             }
 
         }
@@ -123,7 +123,7 @@ namespace zaldator
         {
             get
             {
-                return (App.modeFuncionamentApp != TipusTransport.Normal && App.modeFuncionamentApp != TipusTransport.AutoConductimetre && (serveiPLC != null && !serveiPLC.connexioJaEstablerta) && !isBusy);
+                return (App.modeFuncionamentApp != TipusTransport.Manual && App.modeFuncionamentApp != TipusTransport.AutoConductimetre && (serveiPLC != null && !serveiPLC.connexioJaEstablerta) && !isBusy);
             }
 
         }
@@ -375,7 +375,7 @@ namespace zaldator
 
             if (resultat)
             {
-                if (App.modeFuncionamentApp == TipusTransport.Normal)
+                if (App.modeFuncionamentApp == TipusTransport.Manual)
                 {
 
                     new cLogger("Inici Crear Transport", DateTime.Now, 1, App.transportistaLoguejat.id);
@@ -557,7 +557,7 @@ namespace zaldator
                 //assignem el transport actual i el transport a edició
                 App.transportActual = t;
                 App.transportActual.id = long.Parse(idTransportActual);
-                App.transportActual.tipusTransport = App.transportActual.vehicle.tipusCarretó == 0 ? TipusTransport.Normal : App.transportActual.vehicle.tipusCarretó == 2 ? TipusTransport.Autonom : TipusTransport.AutoConductimetre;
+                App.transportActual.tipusTransport = App.transportActual.vehicle.tipusCarretó == 0 ? TipusTransport.Manual : App.transportActual.vehicle.tipusCarretó == 2 ? TipusTransport.Autonom : TipusTransport.AutoConductimetre;
                 App.transportActual.finalitzatTransportManual = true;
 
                 try
@@ -611,8 +611,8 @@ namespace zaldator
                 Transport transport = (Transport)((ListView)sender).SelectedItem;
                 App.transportActual.finalitzatTransportManual = true;
                 //Busquem el transport i les seves carregues i descarregues
-                transport = await App.BBDD.GetTransportAsync(transport.id);
-                transport = await obteIOmpleTransportTancat(transport);
+                transport = App.BBDD.GetTransportMontatAsync(transport.id);
+                transport = await obteTransportAutomaticEnCursMontat(transport);
 
 
 
@@ -734,7 +734,7 @@ namespace zaldator
         {
             if (CrossConnectivity.Current.IsConnected)
             {
-                await Navigation.PushAsync(new editaPerfilPage());
+                await Navigation.PushAsync(new InfoUsuariPage());
             }
             else
             {
@@ -1079,7 +1079,7 @@ namespace zaldator
             {
                 layoutDatePicker.IsVisible = false;
             }
-            if (App.modeFuncionamentApp != TipusTransport.Normal)
+            if (App.modeFuncionamentApp != TipusTransport.Manual)
             {
                 MessagingCenter.Subscribe<App, string>(this, "dispositiuConnectat", async (sender, plc) =>
                 {
@@ -1102,7 +1102,7 @@ namespace zaldator
 
         protected override void OnDisappearing()
         {
-            if (App.modeFuncionamentApp != TipusTransport.Normal)
+            if (App.modeFuncionamentApp != TipusTransport.Manual)
             {
                 MessagingCenter.Unsubscribe<App, string>(this, "dispositiuConnectat");
             }

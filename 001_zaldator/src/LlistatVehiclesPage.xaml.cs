@@ -53,12 +53,12 @@ namespace zaldator
                     await Xamarin.Forms.Application.Current.SavePropertiesAsync();
 
                     // The message is sent before the App state below is updated, so a receiver
-                    // reading App.vehicleGPS at once still sees the previous vehicle.
+                    // reading App.vehicleEscollit at once still sees the previous vehicle.
                     WeakReferenceMessenger.Default.Send(
                         new VehicleSeleccionatMessage("vehicleSeleccionat")
                         );
 
-                    App.vehicleGPS = vehicle;
+                    App.vehicleEscollit = vehicle;
                     App.reiniciaVolum(vehicle);
 
                     await this.Navigation.PopAsync();

@@ -1,4 +1,3 @@
-using GeoCoordinatePortable;
 using Newtonsoft.Json;
 using Plugin.Geolocator.Abstractions;
 using SQLite;

@@ -1,8 +1,6 @@
-using zaldator.Models;
 using zaldator.Utils;
 using System;
 using Xamarin.Forms;
-using Europa.Requests;
 using System.Threading.Tasks;
 using System.Globalization;
 using Plugin.Connectivity;
@@ -98,8 +96,8 @@ namespace zaldator
                     // Obté els paràmetres de configuració de la Telecontrol
                     InfoApp infoApp = InfoApp.instancia;
                     // modeFuncionamentApp must be a TipusTransport member name; null falls back to
-                    // CONTENIDOR, any other unknown name throws.
-                    App.modeFuncionamentApp = infoApp.modeFuncionamentApp != null ? (TipusTransport)Enum.Parse(typeof(TipusTransport), infoApp.modeFuncionamentApp) : TipusTransport.CONTENIDOR;
+                    // Manual, any other unknown name throws.
+                    App.modeFuncionamentApp = infoApp.modeFuncionamentApp != null ? (TipusTransport)Enum.Parse(typeof(TipusTransport), infoApp.modeFuncionamentApp) : TipusTransport.Manual;
 
 
                     // Refresca la BBDD al iniciar sessió
@@ -120,9 +118,9 @@ namespace zaldator
                             
                     }).ConfigureAwait(continueOnCapturedContext: false);
 
-                    // Nearby-vehicle monitoring runs only in CONTENIDOR mode with DARP sending on,
+                    // Nearby-vehicle monitoring runs only in Manual mode with DARP sending on,
                     // and only once the Bluetooth "always" permission check passes.
-                    if (App.modeFuncionamentApp.Equals(TipusTransport.CONTENIDOR) && InfoApp.instancia.enviaDARP)
+                    if (App.modeFuncionamentApp.Equals(TipusTransport.Manual) && InfoApp.instancia.enviaDARP)
                     {
                         if (await (Application.Current as App).comprovaPermisBTAlways())
                         {

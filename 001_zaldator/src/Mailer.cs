@@ -128,5 +128,37 @@ namespace zaldator
             DependencyService.Get<IMailer>().SendMail(missatge, text, false);
         }
 
+            /// <summary>
+        /// A transport that was deleted to be continued goes to the haulier as a one-row report.
+        /// </summary>
+        internal static void enviarMailTransportEliminat(Transport transportEliminat, Transportista transportista, string assumpte)
+        {
+            enviarMailInformeTransports(new List<Transport> { transportEliminat }, transportista, assumpte);
+        }
+
+        /// <summary>
+        /// Mails the values of a new reading to the logged-in haulier.
+        /// </summary>
+        internal static void enviarCorreuLecturaNova(Lectura lectura, string tipusPuri)
+        {
+            MimeMessage missatge = new MimeMessage();
+            missatge.From.Add(new MailboxAddress(App.traduirPerClau("Informació_Zaldator"), "info@support-service.example"));
+            missatge.To.Add(new MailboxAddress(App.transportistaLoguejat.nom, App.transportistaLoguejat.email));
+            missatge.Subject = "Lectura nova - " + lectura.dataHora + " - " + tipusPuri;
+
+            TextPart text = new TextPart(MimeKit.Text.TextFormat.Html)
+            {
+                Text = "<h2>Lectura nova (" + tipusPuri + ")</h2>" +
+                        "<p>CE: " + lectura.lectura1 + "</p>" +
+                        "<p>N total: " + lectura.valorNitrogenTotal + "</p>" +
+                        "<p>N amoniacal: " + lectura.valorNitrogenAmoniacal + "</p>" +
+                        "<p>P2O5: " + lectura.valorFosfor + "</p>" +
+                        "<p>K2O: " + lectura.valorPotassi + "</p>" +
+                        "<p>Valor fertilitzant: " + lectura.valorEconomicFertilitzant + "</p>"
+            };
+
+            DependencyService.Get<IMailer>().SendMail(missatge, text, false);
+        }
+
     }
 }

@@ -67,7 +67,7 @@ namespace zaldator
             // Probe of the culture's decimal handling: the fixed string is parsed and reprinted in
             // the current culture, and the part after the decimal separator is kept. Where the
             // separator does not split it, indexing [1] throws outside the try.
-            var decimals = Double.Parse("11111.11", culturaInfo).ToString().Split(culturaInfo.NumberDecimalSeparator)[1];
+            var decimals = Double.Parse("11111.11", culturaInfo).ToString().Split(new[] { culturaInfo.NumberDecimalSeparator }, StringSplitOptions.None)[1];
             // Drops anything after a space in the printed decimal part, so only the fractional
             // digits are counted.
             decimals = decimals.Split(' ')[0];
@@ -157,7 +157,7 @@ namespace zaldator
                     VehicleSyncHelper vSyncHelper = new VehicleSyncHelper("ConnectivityChanged");
                     // Offline duplicate check of the unit; on a duplicate the button is shown
                     // again and the page stays open.
-                    if (await vSyncHelper.checkIfVehicleExists(false))
+                    if (await vSyncHelper.checkIfVehicleExists(this.vehicle, false))
                     {
                         await this.DisplayAlert("Error Vehicle", "La unitat indicada ja existeix", "D'acord");
                         this.isBusy = false;

@@ -64,7 +64,7 @@ namespace zaldator
             llistaTipusPuri.SelectedIndex = tipusLectura.IndexOf(ll.tipusPuri);
 
             // Si no té BT li posem la picker de tipus de purí per poder seleccionar manualment
-            if (App.modeFuncionamentApp != Enums.tipusModeAPP.POI)
+            if (App.modeFuncionamentApp != TipusTransport.Manual)
             {
                 llistaTipusPuri.IsEnabled = false;
             }
@@ -96,7 +96,7 @@ namespace zaldator
                 default: // Todo correcto enviamos
                     // The reading is stored locally before mailing, so the record is kept even if
                     // the mail step does not complete.
-                    App.BBDD.inserirNovaLectura(lectura);
+                    await App.BBDD.SaveLecturaAsync(lectura);
                     Mailer.enviarCorreuLecturaNova(lectura, llocCarrega.tipusPuri);
                     isBusy = true;
                     // Only the first page that is not the map is removed, then the loop stops,
@@ -230,9 +230,9 @@ namespace zaldator
 
         protected override void OnAppearing()
         {
-            // Live readings are only used when a meter is connected and the app is not in POI
+            // Live readings are only used when a meter is connected and the app is not in Manual
             // mode; otherwise the value is typed by hand.
-            if (serveiPLC != null && serveiPLC.connexioJaEstablerta && App.modeFuncionamentApp != Enums.tipusModeAPP.POI)
+            if (serveiPLC != null && serveiPLC.connexioJaEstablerta && App.modeFuncionamentApp != TipusTransport.Manual)
             {
                 MessagingCenter.Subscribe<App>(this, "novaTramaLlegida", async (sender) =>
                 {
@@ -255,7 +255,7 @@ namespace zaldator
         {
             // Must use the same condition as OnAppearing so only a subscription and read task that
             // were started get stopped.
-            if (serveiPLC != null && serveiPLC.connexioJaEstablerta && App.modeFuncionamentApp != Enums.tipusModeAPP.POI)
+            if (serveiPLC != null && serveiPLC.connexioJaEstablerta && App.modeFuncionamentApp != TipusTransport.Manual)
             {
                 MessagingCenter.Unsubscribe<App>(this, "novaTramaLlegida");
                 serveiPLC.aturaTascaDeLectura();

@@ -11,7 +11,7 @@ namespace zaldator
             BindingContext = vm;
             InitializeComponent();
             // The view model is initialised after the XAML loads so it can build the page content
-            // bound to pagina.
+            // bound to layout.
             vm.inicialitza(this);
         }
     }

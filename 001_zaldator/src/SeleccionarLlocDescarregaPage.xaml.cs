@@ -7,7 +7,7 @@ namespace zaldator
     {
         public SeleccionarLlocDescarregaPage(SeleccionarLlocDescarregaVM vm)
         {
-            // Set before InitializeComponent so the XAML's Content binding to pagina resolves on
+            // Set before InitializeComponent so the XAML's Content binding to layout resolves on
             // load.
             BindingContext = vm;
             InitializeComponent();

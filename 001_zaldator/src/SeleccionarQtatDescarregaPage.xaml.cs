@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 using System.Globalization;
 using zaldator.Utils;
 using Plugin.Connectivity;
@@ -27,6 +28,47 @@ namespace zaldator
         private bool accioBotoEnCurs { get; set; }
         private bool transportQuedaraTancat { get; set; }
 
+
+        public SeleccionarQtatDescarregaPage(Descarrega descarrega, List<Carrega> _carreguesFetes, List<Descarrega> _descarreguesFetes, Lloc llocDescarrega)
+        {
+            descarregaEnCurs = descarrega;
+            carreguesFetes = _carreguesFetes;
+            descarreguesFetes = _descarreguesFetes;
+            llocDescarregaEscollit = llocDescarrega;
+            lecturaEnCurs = App.lecturaEscollida ?? carreguesFetes[0].lectura;
+            serveiPLC = DependencyService.Get<IBluetoothPLC>();
+
+            // The entry starts with all that is on board, which would close the transport.
+            calcularQtat();
+            calcularQtatN(qtat);
+            transportQuedaraTancat = true;
+            BindingContext = this;
+            InitializeComponent();
+            ToolbarItems.Add(new ToolbarItem("OK", "", () => guardarDescarrega()));
+
+            lm3.IsVisible = App.vehicleEscollit.unitats == "0";
+            lTones.IsVisible = !lm3.IsVisible;
+            lblAvisAgrupacio.IsVisible = llocDescarrega.idAgrupacio != null;
+        }
+
+        /// <summary>
+        /// The kg N of the typed amount; unloading all that is on board closes the transport.
+        /// </summary>
+        private void canviQtat(object sender, TextChangedEventArgs e)
+        {
+            float qtatEscrita;
+            if (float.TryParse(e.NewTextValue?.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out qtatEscrita))
+            {
+                calcularQtatN(qtatEscrita);
+                transportQuedaraTancat = qtatEscrita >= qtat - 0.01;
+                OnPropertyChanged(nameof(qtatNString));
+            }
+        }
+
+        private void calcularQtatN(float? quantitat)
+        {
+            qtatNString = Math.Round((double)quantitat * (lecturaEnCurs.valorNitrogenTotal ?? 0), 2).ToString() + " KgN";
+        }
 
         public bool isBusy
         {

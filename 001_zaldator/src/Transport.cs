@@ -1,5 +1,4 @@
 using zaldator;
-using zaldator.Services.LoggerService;
 using Newtonsoft.Json;
 using SQLite;
 using System;
@@ -170,6 +169,50 @@ namespace zaldator
 
         public TipusTransport tipusTransport { get; set; }
 
+        [Ignore]
+        [JsonIgnore]
+        public bool finalitzatTransportManual { get; set; }
+        [Ignore]
+        public long idTransportExtern { get; set; }
+        [Ignore]
+        [JsonIgnore]
+        public Lectura lecturaTransport { get; set; }
+        [Ignore]
+        [JsonIgnore]
+        public string horaInici => dataHoraInici?.ToString("HH:mm");
+        [Ignore]
+        [JsonIgnore]
+        public string conductor => App.transportistaLoguejat?.nom;
+        [Ignore]
+        [JsonIgnore]
+        public string estatTransport => tancat ? "Tancat" : "En curs";
+        [Ignore]
+        [JsonIgnore]
+        public string codiReferencia => id.ToString();
+
+        public Transport()
+        {
+        }
+
+        /// <summary>
+        /// A copy of the transport with its vehicle, loads and unloads; the id is copied only when
+        /// ambId is true.
+        /// </summary>
+        public Transport(Transport origen, bool ambId)
+        {
+            id = ambId ? origen.id : 0;
+            dataHoraInici = origen.dataHoraInici;
+            dataHoraFi = origen.dataHoraFi;
+            idVehicle = origen.idVehicle;
+            idTransportista = origen.idTransportista;
+            tancat = origen.tancat;
+            esLocal = origen.esLocal;
+            tipusTransport = origen.tipusTransport;
+            vehicle = origen.vehicle;
+            carregues = new List<Carrega>(origen.carregues);
+            descarregues = new List<Descarrega>(origen.descarregues);
+        }
+
         /// <summary>
         /// Sends the transport to the server and returns "OK" or "ERROR"; exceptions are logged and
         /// never reach the caller.
@@ -198,11 +241,11 @@ namespace zaldator
                         }
                     }
                 }
-                var logger1 = new cLogger("Inici Crear Sincronització Transport", DateTime.Now, (int)EnumTipusMissatgeLog.Informatiu, App.transportistaLoguejat.id);
+                var logger1 = new cLogger("Inici Crear Sincronització Transport", DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
                 respostaSTR = await App.TransportManager.SaveTransportAsync(this);
                 if (respostaSTR == "OK")
                 {
-                    var logger2 = new cLogger("Fi Sincronització Transport", "El transport tancat ja està sincronitzat", this, DateTime.Now, (int)EnumTipusMissatgeLog.Informatiu, App.transportistaLoguejat.id);
+                    var logger2 = new cLogger("Fi Sincronització Transport", "El transport tancat ja està sincronitzat", this, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
                     resposta = respostaSTR; //El transport ja s'ha sincronitzat i no és necessari el posteriorment s'ha de fer Put amb la resposta del servidor per si hi ha hagut usuaris nous o es necessita omplir camp id de transport
                 }
                 else
@@ -216,13 +259,13 @@ namespace zaldator
                         motiuError = caractersSeparatsLlista[0];
                         stackTrace = caractersSeparatsLlista[1];
                     }
-                    var logger3 = new cLogger("Error a Fi Crear Sincronització Transport - APP", "El transport tancat, al tornar Internet s'ha de sincronitzar", this, DateTime.Now, (int)EnumTipusMissatgeLog.Informatiu, App.transportistaLoguejat.id, motiuError, stackTrace);
+                    var logger3 = new cLogger("Error a Fi Crear Sincronització Transport - APP", "El transport tancat, al tornar Internet s'ha de sincronitzar", this, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id, motiuError, stackTrace);
                     resposta = "ERROR";
                 }
             }
             catch (Exception e)
             {
-                var logger4 = new cLogger("Error a Fi Crear Sincronització Transport - APP", "El transport tancat, al tornar Internet s'ha de sincronitzar", this, DateTime.Now, (int)EnumTipusMissatgeLog.Informatiu, App.transportistaLoguejat.id, e.Message, e.StackTrace);
+                var logger4 = new cLogger("Error a Fi Crear Sincronització Transport - APP", "El transport tancat, al tornar Internet s'ha de sincronitzar", this, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id, e.Message, e.StackTrace);
                 resposta = "ERROR";
             }
             return resposta;

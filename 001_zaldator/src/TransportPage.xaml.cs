@@ -7,10 +7,8 @@ using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Xamarin.CommunityToolkit.Effects;
 using zaldator.Utils;
 using CommunityToolkit.Mvvm.Messaging;
-using GeoCoordinatePortable;
 using Plugin.Connectivity;
 using zaldator;
 
@@ -361,7 +359,6 @@ namespace zaldator {
         }
 
         private async Task<bool> comprovaApropLlocCarrega() {
-            GeoCoordinate posicioActual = new GeoCoordinate(App.localitzacio.Latitude, App.localitzacio.Longitude);
             // Every load site of the previous trip must be within the minimum distance. A single
             // site farther away returns false.
             for(int i = 0; i < ultimTransportDelDia.carregues.Count; i++) {

@@ -1,5 +1,4 @@
 using zaldator;
-using zaldator.Services.WebService;
 using SQLite;
 using System;
 using System.Threading.Tasks;
@@ -34,6 +33,14 @@ namespace zaldator
         public int? puntsRoda { get; set; }
         public int margeMinimCalibracio { get; set; }
         public int margeMaximCalibracio { get; set; }
+        public int tipusCarretó { get; set; }
+        public string alias { get; set; }
+        public bool actiu { get; set; }
+        public double volumAmbPunyo { get; set; }
+        public double volumAmbPunyoAux { get; set; }
+        public double? nivellGasoil { get; set; }
+        public bool girAutomatic { get; set; }
+        public string memoMatricula { get; set; }
 
         public string nomBoto
         {

@@ -15,6 +15,14 @@ namespace zaldator
     /// </summary>
     public class cLogger : ObjecteRAM
     {
+        /// <summary>
+        /// Log levels; an entry is kept when the haulier's nivellLog reaches its level.
+        /// </summary>
+        public enum TipusEntrada
+        {
+            Estandar = 1
+        }
+
         [PrimaryKey, AutoIncrement]
         public long id { get; set; }
         public string accio { get; set; }

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using zaldator.Areas;
 using Xamarin.Forms;
 
 namespace zaldator.Utils {

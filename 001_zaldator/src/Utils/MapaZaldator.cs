@@ -1,4 +1,3 @@
-using zaldator.Model;
 using CommunityToolkit.Mvvm.Messaging;
 using Newtonsoft.Json;
 using Plugin.Connectivity;
@@ -129,6 +128,26 @@ namespace zaldator.Utils
         public Xamarin.Forms.GoogleMaps.Map mapaLLD_General { get; set; }
 
 
+
+        /// <summary>
+        /// Content of a place-selection page: the shared map, taken out of any earlier page, above
+        /// the grouped list bound to the view model's llista.
+        /// </summary>
+        internal static StackLayout creaVistaMapaLlista(Map mapa, ListView lv, string llista, EventHandler mostraAmagaMapa)
+        {
+            lv.GroupHeaderTemplate = (DataTemplate)Application.Current.Resources["plantillaHeaderInfoLlocs"];
+            lv.SetBinding(ListView.ItemsSourceProperty, llista);
+            lv.SetBinding(ListView.IsGroupingEnabledProperty, "groupingEnabled");
+            lv.SetBinding(ListView.HasUnevenRowsProperty, "unevenRows");
+            lv.SetBinding(VisualElement.IsVisibleProperty, "lvVisible");
+            (mapa.Parent as Layout<View>)?.Children.Remove(mapa);
+            mapa.SetBinding(VisualElement.IsVisibleProperty, "mapaVisible");
+            if (mapa.Height == -1)
+            {
+                mapa.SizeChanged += mostraAmagaMapa;
+            }
+            return new StackLayout { Children = { mapa, lv } };
+        }
 
         internal void centraMapa()
         {
@@ -742,8 +761,7 @@ namespace zaldator.Utils
         private async Task<List<Lloc>> obteLlocsSIGPACPropers(Bounds limit)
         {
            
-            // `string.Format` has no placeholders here, so the empty argument is ignored.
-            string url = string.Format("https://agromap.example/api/AP_finques/obtenirRecintesSegonsCentre_AppMovil", "");
+            string url = Constants.urlServidor.TrimEnd('/') + "/AP_finques/obtenirRecintesSegonsCentre_AppMovil";
             Uri uri = new Uri(url);
             var llocsPropersSIGPAC = new List<Lloc>();
             try

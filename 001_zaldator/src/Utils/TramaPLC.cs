@@ -119,6 +119,18 @@ namespace zaldator.Utils
             get { return Int32.Parse(currentStringPLC.Substring(28, 2), NumberStyles.HexNumber); }
         }
         /// <summary>
+        /// In a calibration reply the conductivity zero (µS) and the REDOX zero (mV) stand where a
+        /// status frame has conductimetre and D8.
+        /// </summary>
+        public int zeroCON
+        {
+            get { return conductimetre; }
+        }
+        public int zeroREDOX
+        {
+            get { return D8; }
+        }
+        /// <summary>
         /// Bit 0 of the sensor byte; clear means "Tancat".
         /// </summary>
         public string estatDescarregaPosterior

@@ -7,7 +7,6 @@ using Plugin.Connectivity;
 using Xamarin.Forms;
 using Xamarin.Forms.GoogleMaps;
 using CommunityToolkit.Mvvm.Messaging; // per passar dades entre classes
-using GeoCoordinatePortable;
 namespace zaldator.ViewModels
 {
     /// <summary>
@@ -86,6 +85,15 @@ namespace zaldator.ViewModels
                 await seleccioLlocCarrega((Lloc)m.poligon.Tag);
             });
         }
+        public void inicialitza(SeleccionarLlocCarregaPage _pagina)
+        {
+            pagina = _pagina;
+            lv = new ListView { ItemTemplate = App.AppResources };
+            lv.ItemSelected += detallLlocCarrega;
+            layout = MapaZaldator.creaVistaMapaLlista(mapa, lv, nameof(llocsCarregaPareTitol), mostraAmagaMapa);
+            OnPropertyChanged(nameof(layout));
+            inicialitzarMapa();
+        }
         /// <summary>
         /// The toggles below run off and then on, notifying each time, so bindings always see a
         /// change. After that, the nearby loading places are filtered, drawn, sorted and centred,
@@ -107,7 +115,7 @@ namespace zaldator.ViewModels
             // carrego el mapa i busco ubicació usuari al mapa
             List<Lloc> llocsLlDProp = await MapaZaldator.instancia.filtraLlocsPropers(true);
             MapaZaldator.instancia.pintaLlocs(llocsLlDProp, true);
-            MapaZaldator.instancia.ordenaLlocs();
+            MapaZaldator.instancia.ordenaLlocs(true);
             MapaZaldator.instancia.centraMapa();
             lvVisible = true;
             OnPropertyChanged("lvVisible");
@@ -174,7 +182,6 @@ namespace zaldator.ViewModels
             if (ll.distanciaActual > App.distanciaMinimaLlocCarrega && !App.modeDebug)
             {
                 App.localitzacio = await App.locator.GetPositionAsync();
-                var posicioActual = new GeoCoordinate(App.localitzacio.Latitude, App.localitzacio.Longitude);
             }
 
             // The "No" button is passed as accept and "Sí" as cancel. DisplayAlert therefore
@@ -191,7 +198,7 @@ namespace zaldator.ViewModels
                 }
                 // Only in Client mode with DARP sending on does the driver have to be in the
                 // vehicle. Debug mode skips both this check and the distance check.
-                if (App.modeFuncionamentApp == App.ModeFuncionamentApp.Client && InfoApp.instancia.enviaDARP && !App.estaAlVehicle && !App.modeDebug)
+                if (App.modeFuncionamentApp == TipusTransport.Manual && InfoApp.instancia.enviaDARP && !App.estaAlVehicle && !App.modeDebug)
                 {   // si estarà solament online, comprovo que estigui al vehicle
                     await App.Current.MainPage.DisplayAlert("No pots carregar", "Has d'estar al vehicle per poder carregar", "OK");
                     return;
@@ -203,7 +210,7 @@ namespace zaldator.ViewModels
                 if (ll.tipusProducte == 1) // si el tipus de producte és líquid anire a la pàgina d'introduir lectura de dorada, la mostraré directament
                 {
 
-                    if (App.modeFuncionamentApp != App.ModeFuncionamentApp.Client)
+                    if (App.modeFuncionamentApp != TipusTransport.Manual)
                     {
                         await App.Current.MainPage.Navigation.PushAsync(new NovaLecturaPage(ll));
                     }

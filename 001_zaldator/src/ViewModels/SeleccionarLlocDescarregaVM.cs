@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Plugin.Connectivity;
 using CommunityToolkit.Mvvm.Messaging; // per passar dades entre classes
-using GeoCoordinatePortable;
 using System.Linq;
 
 namespace zaldator.ViewModels
@@ -99,6 +98,15 @@ namespace zaldator.ViewModels
             this.carreguesFetes = _carreguesFetes;
             this.descarreguesFetes = _descarreguesFetes;
         }
+        public void inicialitza(SeleccionarLlocDescarregaPage _pagina)
+        {
+            pagina = _pagina;
+            lv = new ListView { ItemTemplate = ((App)Application.Current).CrearPlantillaLlocsDescarrega() };
+            lv.ItemSelected += escollirLlocDescarrega;
+            layout = MapaZaldator.creaVistaMapaLlista(mapa, lv, nameof(llocsDescarregaPareTitol), mostraAmagaMapa);
+            OnPropertyChanged(nameof(layout));
+            inicialitzarMapa();
+        }
         async void inicialitzarMapa()
         {
 
@@ -116,7 +124,7 @@ namespace zaldator.ViewModels
             // carrego el mapa i busco ubicació usuari al mapa
             List<Lloc> llocsLlDProp = await MapaZaldator.instancia.filtraLlocsPropers(false);
             MapaZaldator.instancia.pintaLlocs(llocsLlDProp, false);
-            MapaZaldator.instancia.ordenaLlocs(ll: false);
+            MapaZaldator.instancia.ordenaLlocs(false);
             MapaZaldator.instancia.centraMapa();
             lvVisible = true;
             OnPropertyChanged("lvVisible");
@@ -231,7 +239,6 @@ namespace zaldator.ViewModels
             if (lldSeleccionat.distanciaActual > App.distanciaMinimaLlocDescarrega && !App.modeDebug)
             {
                 App.localitzacio = await App.locator.GetPositionAsync();
-                var posicioActual = new GeoCoordinate(App.localitzacio.Latitude, App.localitzacio.Longitude);
             }
             double nitrogenVehicle = await calcularNitrogenVehicle();
             // The ToString result depends on culture. Replacing the comma makes the decimal show
@@ -250,7 +257,7 @@ namespace zaldator.ViewModels
                 }
                 // Only in Client mode with DARP sending on does the driver have to be in the
                 // vehicle. Debug mode skips both this check and the distance check.
-                if (App.modeFuncionamentApp == App.ModeFuncionamentApp.Client && InfoApp.instancia.enviaDARP && !App.estaAlVehicle && !App.modeDebug)
+                if (App.modeFuncionamentApp == TipusTransport.Manual && InfoApp.instancia.enviaDARP && !App.estaAlVehicle && !App.modeDebug)
                 {   // si estarà solament online, comprovo que estigui al vehicle
                     await App.Current.MainPage.DisplayAlert(App.traduirPerClau("No_pots_descarregar"), App.traduirPerClau("Has_d_apos_estar_al_vehicle_per_poder_descarregar"), "OK");
                     return;

@@ -2,7 +2,6 @@ using zaldator.Utils;
 using zaldator.Views.TransportAutomaticContentViews;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using GeoCoordinatePortable;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -343,6 +342,28 @@ namespace zaldator.ViewModels
                     return Color.DarkGreen;
             }
         }
+        public TransportAutomaticVM(TransportAutomaticPage page)
+        {
+            delegatePage = page;
+            serveiPLC = DependencyService.Get<IBluetoothPLC>();
+            tipusLectura = App.BBDD.obteTipusDePuri();
+            transportEnCursView = new TransportAutomaticEnCursView();
+            mapaLlistaLlocsView = new MapaLlistaLlocsView();
+            canviEstatCMD = new Command(canviEstat);
+            clicItemLlocCMD = new Command(clicItemLlocLV);
+            canviEstatMarxaCMD = new Command(canviEstatMarxa);
+            resetTransportCMD = new Command(resetTransport);
+            modificaKgNHaCMD = new Command(ble);
+            ampladaBrac = App.vehicleEscollit.ampladaBrac;
+            radiRoda = App.vehicleEscollit.radiRoda;
+            puntsRoda = App.vehicleEscollit.puntsRoda;
+            formatejaMapa(true);
+            configuraVistaMapa();
+            vistaEscollida = transportEnCursView;
+            titolPagina = "Transport Automàtic";
+            subscripcioMessageCenter();
+        }
+
         /// <summary>
         /// The map is inserted at the top of the list view's StackLayout. A height of -1 means it
         /// has not been measured yet, so visibility waits for the first SizeChanged event.
@@ -528,7 +549,6 @@ namespace zaldator.ViewModels
             if (ll.distanciaActual > App.distanciaMinimaLlocCarrega && !App.modeDebug)
             {
                 App.localitzacio = await App.locator.GetPositionAsync();
-                var c1 = new GeoCoordinate(App.localitzacio.Latitude, App.localitzacio.Longitude);
             }
             if (!clicPoligon)
             {

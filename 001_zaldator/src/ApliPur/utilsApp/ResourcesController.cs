@@ -1,3 +1,4 @@
+using zaldator;
 using zaldator.Traduccions;
 using System;
 using System.Collections.Generic;
@@ -23,22 +24,14 @@ namespace ApliPur.utilsApp
 
         public void UpdateValueLabels ()
         {
-            // Each key is removed before it is added because ResourceDictionary.Add throws on a
-            // key that already exists.
-            Constants.myApp.Resources.Remove("keyValueLabelVistaLocation");
-            Constants.myApp.Resources.Add("keyValueLabelVistaLocation", createSpanWithStyle("keyValueLabelVistaLocation"));
-            Constants.myApp.Resources.Remove("keyValueLabelVistaLocationZoom");
-            Constants.myApp.Resources.Add("keyValueLabelVistaLocationZoom", createSpanWithStyle("keyValueLabelVistaLocationZoom"));
-            Constants.myApp.Resources.Remove("keyValueLabelMesureDetailsZoom");
-            Constants.myApp.Resources.Add("keyValueLabelMesureDetailsZoom", createSpanWithStyle("keyValueLabelMesureDetailsZoom"));
-            Constants.myApp.Resources.Remove("keyValueLabelMesureDetails");
-            Constants.myApp.Resources.Add("keyValueLabelMesureDetails", createSpanWithStyle("keyValueLabelMesureDetails"));
-            Constants.myApp.Resources.Remove("keyValueLabelPeticioServeiInsercio");
-            Constants.myApp.Resources.Add("keyValueLabelPeticioServeiInsercio", createSpanWithStyle("keyValueLabelPeticioServeiInsercio"));
-            Constants.myApp.Resources.Remove("keyValueLabelConfig");
-            Constants.myApp.Resources.Add("keyValueLabelConfig", createSpanWithStyle("keyValueLabelConfig"));
-            Constants.myApp.Resources.Remove("keyValueLabelConfig");
-            Constants.myApp.Resources.Add("keyValueLabelConfig", createSpanWithStyle("keyValueLabelConfig"));
+            // Each style is built from the key's current value before the key is replaced.
+            Constants.myApp.Resources["keyValueLabelVistaLocation"] = createSpanWithStyle("keyValueLabelVistaLocation");
+            Constants.myApp.Resources["keyValueLabelVistaLocationZoom"] = createSpanWithStyle("keyValueLabelVistaLocationZoom");
+            Constants.myApp.Resources["keyValueLabelMesureDetailsZoom"] = createSpanWithStyle("keyValueLabelMesureDetailsZoom");
+            Constants.myApp.Resources["keyValueLabelMesureDetails"] = createSpanWithStyle("keyValueLabelMesureDetails");
+            Constants.myApp.Resources["keyValueLabelPeticioServeiInsercio"] = createSpanWithStyle("keyValueLabelPeticioServeiInsercio");
+            Constants.myApp.Resources["keyValueLabelConfig"] = createSpanWithStyle("keyValueLabelConfig");
+            Constants.myApp.Resources["keyValueLabelConfig"] = createSpanWithStyle("keyValueLabelConfig");
         }
 
         private Style createSpanWithStyle(string key)

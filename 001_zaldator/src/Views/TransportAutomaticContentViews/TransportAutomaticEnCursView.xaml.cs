@@ -1,10 +1,4 @@
-using zaldator.Utils.dadesHorari.dadesLlocsHorari;
 using zaldator.ViewModels;
-using zaldator.ViewModels.FluxeriaFolder;
-using zaldator.Views.GestioTrams;
-using zaldator.Views.GestioTrams.FluxeriaViews;
-using zaldator.Views.GestioTrams.FluxionPopUps;
-using zaldator.Views.GestioTrams.FluxionPopUpsSIGUSA;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
