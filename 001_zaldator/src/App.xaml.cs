@@ -430,6 +430,60 @@ namespace zaldator
                 }
             };
 
+            var butonEscollirStyle = new Style(typeof(Button))
+            {
+                BasedOn = style1,
+                Setters = {
+                    new Setter {
+                        Property = View.HorizontalOptionsProperty,
+                        Value = LayoutOptions.FillAndExpand
+                    }
+                }
+            };
+
+            var butonAmbIconaStyle = new Style(typeof(Button))
+            {
+                BasedOn = style1,
+                Setters = {
+                    new Setter {
+                        Property = Button.ContentLayoutProperty,
+                        Value = new Button.ButtonContentLayout(Button.ButtonContentLayout.ImagePosition.Left, 8)
+                    }
+                }
+            };
+
+            var titolLabelStyle = new Style(typeof(Label))
+            {
+                BasedOn = labelNegretaBlancaCentrada,
+                Setters = {
+                    new Setter {
+                        Property = Label.FontSizeProperty,
+                        Value = 18d
+                    }
+                }
+            };
+
+            var labelConformatStyle = new Style(typeof(Label))
+            {
+                BasedOn = claveLabelStyle,
+                Setters = {
+                    new Setter {
+                        Property = Label.TextColorProperty,
+                        Value = marroFoscZaldator
+                    }
+                }
+            };
+
+            var entryAcceptaDecimalsStyle = new Style(typeof(Entry))
+            {
+                Setters = {
+                    new Setter {
+                        Property = InputView.KeyboardProperty,
+                        Value = Keyboard.Numeric
+                    }
+                }
+            };
+
             DataTemplate plantillaInfoLLCTemplate = AppResources;
 
             DataTemplate plantillaInfoLLDTemplate = CrearPlantillaLlocsDescarrega();
@@ -455,8 +509,23 @@ namespace zaldator
                 { "TaronjaMoltPalidZaldator", taronjaMoltPalidZaldator },
                 { "VerdZaldator", verdZaldator },
                 { "VermellZaldator", vermellZaldator },
+                { "TextColor1", taronjaZaldator },
+                { "LiniaNegra", Color.Black },
+                { "textSizeSmall", "14" },
+                { "textSizeBig", "18" },
+                { "keyValueLabelVistaLocation", Constants.VALOR_TEXT_PETIT },
+                { "keyValueLabelVistaLocationZoom", Constants.VALOR_TEXT_PETIT },
+                { "keyValueLabelMesureDetailsZoom", Constants.VALOR_TEXT_PETIT },
+                { "keyValueLabelMesureDetails", Constants.VALOR_TEXT_PETIT },
+                { "keyValueLabelPeticioServeiInsercio", Constants.VALOR_TEXT_PETIT },
+                { "keyValueLabelConfig", Constants.VALOR_TEXT_PETIT },
 
                 { "Butons1", style1 },
+                { "ButonEscollir", butonEscollirStyle },
+                { "ButonAmbIcona", butonAmbIconaStyle },
+                { "TitolLabel", titolLabelStyle },
+                { "LabelConformat", labelConformatStyle },
+                { "EntryAcceptaDecimals", entryAcceptaDecimalsStyle },
 
                 { "ActivityIndicator1", style2 },
 

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using zaldator.Utils;
 
 namespace zaldator
 {
@@ -40,43 +39,54 @@ namespace zaldator
         // Un sol enviament de la cua alhora
         static readonly SemaphoreSlim enviant = new SemaphoreSlim(1, 1);
 
+        // Els statics corren fora del fil de la pantalla: hi ha qui els espera amb Wait()
+
         /// <summary>
         /// Sends a closed transport, or leaves it queued when offline or when the server did not
         /// take it.
         /// </summary>
-        public static async Task guardarTransport(long idTransport)
+        public static Task guardarTransport(long idTransport)
         {
-            var s = new Sincronitza(typeof(Transport).ToString(), idTransport.ToString(), UPLOAD, "INSERT");
-            if (!App.BBDD.checkIfSincronitzaExists(s))
+            return Task.Run(async () =>
             {
-                await App.BBDD.SaveSincronitzaAsync(s).ConfigureAwait(false);
-            }
-            await enviaPendents().ConfigureAwait(false);
+                var s = new Sincronitza(typeof(Transport).ToString(), idTransport.ToString(), UPLOAD, "INSERT");
+                if (!App.BBDD.checkIfSincronitzaExists(s))
+                {
+                    await App.BBDD.SaveSincronitzaAsync(s);
+                }
+                await enviaCua();
+            });
         }
 
         /// <summary>
         /// Sends every queued entry (vehicles first, transports last, so that what a transport
-        /// refers to is on the server before it); an entry leaves the queue once the server took it.
+        /// refers to is on the server before it); an entry leaves the queue once the server took
+        /// it. Nothing happens offline or before a login.
         /// </summary>
-        public static async Task enviaPendents()
+        public static Task enviaPendents()
+        {
+            return Task.Run(enviaCua);
+        }
+
+        static async Task enviaCua()
         {
             if (!CrossConnectivity.Current.IsConnected || App.transportistaLoguejat == null)
             {
                 return;
             }
-            await enviant.WaitAsync().ConfigureAwait(false);
-            bool transportsEnviats = false;
+            await enviant.WaitAsync();
             try
             {
-                await App.BBDD.afegeixTransportsGravatsLocalASincronitzar().ConfigureAwait(false);
-                var cua = (await App.BBDD.GetSincronitzacionsAsync().ConfigureAwait(false))
+                await App.BBDD.afegeixTransportsGravatsLocalASincronitzar();
+                var cua = (await App.BBDD.GetSincronitzacionsAsync())
                     .Where(s => s.metode == UPLOAD).OrderBy(ordre).ThenBy(s => s.id).ToList();
+                bool transportsEnviats = false;
                 foreach (var s in cua)
                 {
                     bool enviat;
                     try
                     {
-                        enviat = await envia(s).ConfigureAwait(false);
+                        enviat = await envia(s);
                     }
                     catch (Exception ex)
                     {
@@ -85,19 +95,23 @@ namespace zaldator
                     }
                     if (enviat)
                     {
-                        await App.BBDD.DeleteSincronitzaAsync(s).ConfigureAwait(false);
+                        await App.BBDD.DeleteSincronitzaAsync(s);
                         transportsEnviats |= ordre(s) == 2;
                     }
                 }
+                if (transportsEnviats)
+                {
+                    // Els transports enviats tornen del servidor amb el seu id
+                    await baixaTransports(await DataSync.obteUltimaActualitzacio("Transport"), 0, true);
+                }
+            }
+            catch (Exception ex)
+            {
+                new cLogger(ex);
             }
             finally
             {
                 enviant.Release();
-            }
-            if (transportsEnviats)
-            {
-                // Els transports enviats tornen del servidor amb el seu id
-                await baixaTransports(await DataSync.obteUltimaActualitzacio("Transport").ConfigureAwait(false), 0, true).ConfigureAwait(false);
             }
         }
 
@@ -112,13 +126,13 @@ namespace zaldator
         {
             if (s.servei == "MailPrimerTransport")
             {
-                return await App.TransportistaManager.enviaMailInfoPrimerTransportDia(App.transportistaLoguejat, s.data ?? DateTime.Now, App.versioActual).ConfigureAwait(false) == "OK";
+                return await App.TransportistaManager.enviaMailInfoPrimerTransportDia(App.transportistaLoguejat, s.data ?? DateTime.Now, App.versioActual) == "OK";
             }
             if (s.taula == typeof(Vehicle).ToString())
             {
-                return await enviaVehicle(s).ConfigureAwait(false);
+                return await enviaVehicle(s);
             }
-            if (s.taula == typeof(Transport).ToString() || s.taula == "Transport")
+            if (ordre(s) == 2)
             {
                 // Un transport que ja no és local (o ja no hi és) no té res per enviar
                 Transport local = App.BBDD.GetTransportMontatAsync(long.Parse(s.idObjecte));
@@ -128,11 +142,12 @@ namespace zaldator
                 }
                 var transport = new Transport();
                 transport.obteBBDD(s.idObjecte);
-                if (await transport.publica().ConfigureAwait(false) != "OK")
+                if (await transport.publica() != "OK")
                 {
                     return false;
                 }
-                await App.BBDD.eliminaDadesLocals(transport.id).ConfigureAwait(false);
+                // La còpia local se'n va: el servidor la torna amb el seu id
+                await App.BBDD.eliminaDadesLocals(transport.id);
                 return true;
             }
             if (s.taula == typeof(cLogger).ToString() && App.BBDD.GetLogAsync(long.Parse(s.idObjecte)) == null)
@@ -141,7 +156,7 @@ namespace zaldator
             }
             var objecte = (ObjecteRAM)Activator.CreateInstance(typeof(Sincronitza).Assembly.GetType(s.taula));
             objecte.obteBBDD(s.idObjecte);
-            return await objecte.publica().ConfigureAwait(false) == "OK";
+            return await objecte.publica() == "OK";
         }
 
         /// <summary>
@@ -153,163 +168,172 @@ namespace zaldator
             long idLocal = long.Parse(s.idObjecte);
             if (s.servei == "DELETE")
             {
-                await App.VehicleManager.DeleteVehicleAsync(new Vehicle { id = idLocal }).ConfigureAwait(false);
+                await App.VehicleManager.DeleteVehicleAsync(new Vehicle { id = idLocal });
                 return true;
             }
-            Vehicle vehicle = await App.BBDD.GetVehicleAsync(idLocal).ConfigureAwait(false);
+            Vehicle vehicle = await App.BBDD.GetVehicleAsync(idLocal);
             if (vehicle == null)
             {
                 // Esborrat abans d'arribar al servidor
                 return true;
             }
-            long idRemot = await App.VehicleManager.SaveVehicleAsync(vehicle).ConfigureAwait(false);
+            long idRemot = await App.VehicleManager.SaveVehicleAsync(vehicle);
             if (idRemot > 0)
             {
-                await App.BBDD.canviVLocalPerVRemotAsync(vehicle, idRemot).ConfigureAwait(false);
-                await App.BBDD.canviaVehicleTransportsAsync(idLocal, idRemot).ConfigureAwait(false);
+                await App.BBDD.canviVLocalPerVRemotAsync(vehicle, idRemot);
+                await App.BBDD.canviaVehicleTransportsAsync(idLocal, idRemot);
             }
-            // -1: la unitat ja existia al servidor, no hi ha res més per enviar
+            // -1: la unitat ja era al servidor, no queda res per enviar
             return true;
         }
 
         /// <summary>
         /// Sends what is queued, then downloads the haulier's data changed since the last sync
-        /// (everything after InfoUsuariPage emptied DataSync). With true it lowers the counters
-        /// the login raised as each part arrives; with false it raises updatesBBDD, which the
-        /// caller lowers when done.
+        /// (everything once InfoUsuariPage emptied DataSync). With true it lowers the counters
+        /// that the login raised, each when its part has arrived; with false it raises
+        /// updatesBBDD, which the caller lowers when done.
         /// </summary>
-        public static async Task refrescaBBDD(bool baixaComptadors)
+        public static Task refrescaBBDD(bool baixaComptadors)
         {
-            if (!baixaComptadors)
+            return Task.Run(async () =>
             {
-                App.updatesBBDD++;
-            }
-            bool llcBaixat = false, lldBaixat = false;
-            try
-            {
-                await enviaPendents().ConfigureAwait(false);
-                long idT = App.transportistaLoguejat.id;
-
-                var dsVehicles = await DataSync.obteUltimaActualitzacio("Vehicle").ConfigureAwait(false);
-                var araVehicles = new DataSync("Vehicle");
-                foreach (Vehicle v in await App.VehicleManager.GetVehiclesAsync(idT, dsVehicles.dataHora).ConfigureAwait(false))
+                if (!baixaComptadors)
                 {
-                    if (v.dataBaixa != null)
+                    App.updatesBBDD++;
+                }
+                bool llcBaixat = false, lldBaixat = false;
+                try
+                {
+                    await enviaCua();
+                    long idT = App.transportistaLoguejat.id;
+
+                    var dsVehicles = await DataSync.obteUltimaActualitzacio("Vehicle");
+                    var araVehicles = new DataSync("Vehicle");
+                    foreach (Vehicle v in await App.VehicleManager.GetVehiclesAsync(idT, dsVehicles.dataHora))
                     {
-                        App.BBDD.DeleteVehicleAsync(v);
+                        if (v.dataBaixa != null)
+                        {
+                            App.BBDD.DeleteVehicleAsync(v);
+                        }
+                        else
+                        {
+                            await App.BBDD.SaveVehicleRemotAsync(v);
+                        }
                     }
-                    else
+                    await App.BBDD.SaveDataSyncAsync(araVehicles);
+
+                    // Plans de dejeccions, agrupacions, subtipus i concentracions: taules senceres
+                    var plans = await App.TransportistaManager.GetPlansDejeccionsAsync(idT);
+                    await App.BBDD.esborraTaulaAsync<PlaDejeccions_LlocCarrega>();
+                    await App.BBDD.esborraTaulaAsync<PlaDejeccions_LlocDescarrega>();
+                    foreach (var p in plans.carrega)
                     {
-                        await App.BBDD.SaveVehicleRemotAsync(v).ConfigureAwait(false);
+                        await App.BBDD.SavePDLloc(p.idComposta, p.idLloc ?? 0, p.idTipusLloc ?? 0, p.idPlaDejeccions ?? 0, true, false);
+                    }
+                    foreach (var p in plans.descarrega)
+                    {
+                        await App.BBDD.SavePDLloc(p.idComposta, p.idLloc ?? 0, p.idTipusLloc ?? 0, p.idPlaDejeccions ?? 0, false, true);
+                    }
+
+                    var agrupacions = await App.DescarregaManager.GetAgrupacionsAsync(idT);
+                    await App.BBDD.esborraTaulaAsync<AgrupacioRecinte>();
+                    foreach (var a in agrupacions)
+                    {
+                        await App.BBDD.SaveAgrupacioRecinte(a);
+                    }
+
+                    var tipus = await App.CarregaManager.GetTipusProducteAsync();
+                    await App.BBDD.esborraTaulaAsync<TipusProducte>();
+                    foreach (var t in tipus)
+                    {
+                        await App.BBDD.SaveTipusProducteAsync(t);
+                    }
+
+                    var valors = await App.LecturaManager.GetValorsConcentracioAsync();
+                    await App.BBDD.esborraTaulaAsync<ValorConcentracio>();
+                    foreach (var v in valors)
+                    {
+                        await App.BBDD.SaveValorConcentracioAsync(v);
+                    }
+
+                    await baixaLlocs("LlocCarrega", App.CarregaManager.GetLlocsCarregaAsync, idT);
+                    if (baixaComptadors)
+                    {
+                        llcBaixat = true;
+                        if (App.updatesLLC > 0) App.updatesLLC--;
+                    }
+                    await baixaLlocs("LlocDescarrega", App.DescarregaManager.GetLlocsDescarregaAsync, idT);
+                    if (baixaComptadors)
+                    {
+                        lldBaixat = true;
+                        if (App.updatesLLD > 0) App.updatesLLD--;
+                    }
+
+                    var dsLectures = await DataSync.obteUltimaActualitzacio("Lectura");
+                    var araLectures = new DataSync("Lectura");
+                    foreach (Lectura l in await App.LecturaManager.GetLecturesAsync(idT, dsLectures.dataHora))
+                    {
+                        await App.BBDD.SaveLecturaAsync(l);
+                    }
+                    await App.BBDD.SaveDataSyncAsync(araLectures);
+
+                    await baixaTransports(await DataSync.obteUltimaActualitzacio("Transport"), 0, true);
+                }
+                catch (Exception ex)
+                {
+                    new cLogger(ex);
+                }
+                finally
+                {
+                    // Els comptadors no baixen de 0: qui crida amb true no sempre els ha pujat
+                    if (baixaComptadors)
+                    {
+                        if (!llcBaixat && App.updatesLLC > 0) App.updatesLLC--;
+                        if (!lldBaixat && App.updatesLLD > 0) App.updatesLLD--;
+                        if (App.updatesBBDD > 0) App.updatesBBDD--;
                     }
                 }
-                await App.BBDD.SaveDataSyncAsync(araVehicles).ConfigureAwait(false);
-
-                // Plans de dejeccions, agrupacions, subtipus i concentracions: taules senceres
-                var plans = await App.TransportistaManager.GetPlansDejeccionsAsync(idT).ConfigureAwait(false);
-                await App.BBDD.esborraTaulaAsync<PlaDejeccions_LlocCarrega>().ConfigureAwait(false);
-                await App.BBDD.esborraTaulaAsync<PlaDejeccions_LlocDescarrega>().ConfigureAwait(false);
-                foreach (var p in plans.carrega)
-                {
-                    await App.BBDD.SavePDLloc(p.idComposta, p.idLloc ?? 0, p.idTipusLloc ?? 0, p.idPlaDejeccions ?? 0, true, false).ConfigureAwait(false);
-                }
-                foreach (var p in plans.descarrega)
-                {
-                    await App.BBDD.SavePDLloc(p.idComposta, p.idLloc ?? 0, p.idTipusLloc ?? 0, p.idPlaDejeccions ?? 0, false, true).ConfigureAwait(false);
-                }
-
-                var agrupacions = await App.DescarregaManager.GetAgrupacionsAsync(idT).ConfigureAwait(false);
-                await App.BBDD.esborraTaulaAsync<AgrupacioRecinte>().ConfigureAwait(false);
-                foreach (var a in agrupacions)
-                {
-                    await App.BBDD.SaveAgrupacioRecinte(a).ConfigureAwait(false);
-                }
-
-                var tipus = await App.CarregaManager.GetTipusProducteAsync().ConfigureAwait(false);
-                await App.BBDD.esborraTaulaAsync<TipusProducte>().ConfigureAwait(false);
-                foreach (var t in tipus)
-                {
-                    await App.BBDD.SaveTipusProducteAsync(t).ConfigureAwait(false);
-                }
-
-                var valors = await App.LecturaManager.GetValorsConcentracioAsync().ConfigureAwait(false);
-                await App.BBDD.esborraTaulaAsync<ValorConcentracio>().ConfigureAwait(false);
-                foreach (var v in valors)
-                {
-                    await App.BBDD.SaveValorConcentracioAsync(v).ConfigureAwait(false);
-                }
-
-                await baixaLlocs("LlocCarrega", App.CarregaManager.GetLlocsCarregaAsync, idT).ConfigureAwait(false);
-                llcBaixat = baixaComptador(baixaComptadors, () => App.updatesLLC--, App.updatesLLC);
-                await baixaLlocs("LlocDescarrega", App.DescarregaManager.GetLlocsDescarregaAsync, idT).ConfigureAwait(false);
-                lldBaixat = baixaComptador(baixaComptadors, () => App.updatesLLD--, App.updatesLLD);
-
-                var dsLectures = await DataSync.obteUltimaActualitzacio("Lectura").ConfigureAwait(false);
-                var araLectures = new DataSync("Lectura");
-                foreach (Lectura l in await App.LecturaManager.GetLecturesAsync(idT, dsLectures.dataHora).ConfigureAwait(false))
-                {
-                    await App.BBDD.SaveLecturaAsync(l).ConfigureAwait(false);
-                }
-                await App.BBDD.SaveDataSyncAsync(araLectures).ConfigureAwait(false);
-
-                await baixaTransports(await DataSync.obteUltimaActualitzacio("Transport").ConfigureAwait(false), 0, true).ConfigureAwait(false);
-            }
-            catch (Exception ex)
-            {
-                new cLogger(ex);
-            }
-            finally
-            {
-                if (!llcBaixat) baixaComptador(baixaComptadors, () => App.updatesLLC--, App.updatesLLC);
-                if (!lldBaixat) baixaComptador(baixaComptadors, () => App.updatesLLD--, App.updatesLLD);
-                baixaComptador(baixaComptadors, () => App.updatesBBDD--, App.updatesBBDD);
-            }
-        }
-
-        // Els comptadors no baixen de 0: qui crida amb true no sempre els ha pujat
-        static bool baixaComptador(bool baixa, Action baixar, int valor)
-        {
-            if (baixa && valor > 0)
-            {
-                baixar();
-            }
-            return true;
+            });
         }
 
         static async Task baixaLlocs(string taula, Func<long, DateTime, Task<List<Lloc>>> obte, long idT)
         {
-            var ds = await DataSync.obteUltimaActualitzacio(taula).ConfigureAwait(false);
+            var ds = await DataSync.obteUltimaActualitzacio(taula);
             var ara = new DataSync(taula);
-            foreach (Lloc ll in await obte(idT, ds.dataHora).ConfigureAwait(false))
+            foreach (Lloc ll in await obte(idT, ds.dataHora))
             {
-                await App.BBDD.SaveLlocAsync(ll).ConfigureAwait(false);
+                await App.BBDD.SaveLlocAsync(ll);
             }
-            await App.BBDD.SaveDataSyncAsync(ara).ConfigureAwait(false);
+            await App.BBDD.SaveDataSyncAsync(ara);
         }
 
-        /// <summary>Fetches the next page (20 a page) of the haulier's older closed transports.</summary>
-        public static async Task sincronitzaTransports(int pagina)
+        /// <summary>Fetches a page (20 a page, 0 the newest) of the haulier's closed transports.</summary>
+        public static Task sincronitzaTransports(int pagina)
         {
-            try
+            return Task.Run(async () =>
             {
-                await baixaTransports(new DataSync("Transport", new DateTime(1900, 1, 1)), pagina, false).ConfigureAwait(false);
-            }
-            catch (Exception ex)
-            {
-                new cLogger(ex);
-            }
+                try
+                {
+                    await baixaTransports(new DataSync("Transport", new DateTime(1900, 1, 1)), pagina, false);
+                }
+                catch (Exception ex)
+                {
+                    new cLogger(ex);
+                }
+            });
         }
 
+        // Transports tancats canviats des de desDe; desaData guarda l'hora d'aquesta baixada
         static async Task baixaTransports(DataSync desDe, int pagina, bool desaData)
         {
             var ara = new DataSync("Transport");
-            foreach (Transport t in await App.TransportManager.GetTransportsAsync(App.transportistaLoguejat.id, desDe.dataHora, pagina).ConfigureAwait(false))
+            foreach (Transport t in await App.TransportManager.GetTransportsAsync(App.transportistaLoguejat.id, desDe.dataHora, pagina))
             {
-                await App.BBDD.SaveTransportRemotaAsync(t).ConfigureAwait(false);
+                await App.BBDD.SaveTransportRemotaAsync(t);
             }
             if (desaData)
             {
-                await App.BBDD.SaveDataSyncAsync(ara).ConfigureAwait(false);
+                await App.BBDD.SaveDataSyncAsync(ara);
             }
         }
     }

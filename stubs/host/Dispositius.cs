@@ -146,7 +146,7 @@ namespace HostAndroid
 
         public bool tePermisBluetooth() => permisBluetooth;
 
-        public void obreAppSettings() => Pantalla.Avisa("(s'obre la configuració de l'app al telèfon)");
+        public void obreAppSettings() => Pantalla.Avisa("(the phone opens the app's settings)");
     }
 
     /// <summary>

@@ -66,7 +66,7 @@ namespace HostAndroid
         public void Executa(Action accio) => Executa(() => { accio(); return true; });
 
         /// <summary>
-        /// Espera que el fil principal i la xarxa estiguin en repòs uns 200 ms seguits (amb un límit).
+        /// Espera que el fil principal, la feina de fons i la xarxa estiguin en repòs uns 200 ms seguits (amb un límit).
         /// </summary>
         public void EsperaRepos(int maxMs = 20000)
         {
@@ -75,7 +75,9 @@ namespace HostAndroid
             while (quiets < 10 && rellotge.ElapsedMilliseconds < maxMs)
             {
                 Thread.Sleep(20);
-                bool actiu = Ocupat || Xarxa.EnCurs > 0 || ThreadPool.PendingWorkItemCount > 0;
+                ThreadPool.GetMaxThreads(out int maxim, out _);
+                ThreadPool.GetAvailableThreads(out int lliures, out _);
+                bool actiu = Ocupat || Xarxa.EnCurs > 0 || ThreadPool.PendingWorkItemCount > 0 || lliures < maxim;
                 quiets = actiu ? 0 : quiets + 1;
             }
         }
@@ -174,7 +176,7 @@ namespace HostAndroid
 
         public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException();
 
-        public void OpenUriAction(Uri uri) => Console.WriteLine("(obre " + uri + ")");
+        public void OpenUriAction(Uri uri) => Pantalla.Avisa("(the phone opens " + uri + ")");
 
         // Com Device.StartTimer a Android: la crida torna al fil principal i es repeteix mentre retorni true.
         public void StartTimer(TimeSpan interval, Func<bool> callback)
@@ -189,7 +191,7 @@ namespace HostAndroid
             }), null, interval, Timeout.InfiniteTimeSpan);
         }
 
-        public void QuitApplication() => Console.WriteLine("(l'app es tanca)");
+        public void QuitApplication() => Pantalla.Avisa("(the app quits)");
 
         // La mida que donaria el control natiu: una estimació a partir del text (8×20 per caràcter).
         public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint)

@@ -55,10 +55,17 @@ namespace zaldator
             return http.SendAsync(peticio);
         }
 
-        /// <summary>GET of a JSON object; throws when the server does not answer 2xx.</summary>
+        /// <summary>
+        /// GET of a JSON object: the default (null) when the server has none (404); throws on any
+        /// other answer that is not 2xx.
+        /// </summary>
         protected static async Task<T> obte<T>(string ruta)
         {
             var resposta = await envia(HttpMethod.Get, ruta).ConfigureAwait(false);
+            if (resposta.StatusCode == System.Net.HttpStatusCode.NotFound)
+            {
+                return default(T);
+            }
             resposta.EnsureSuccessStatusCode();
             return JsonConvert.DeserializeObject<T>(await resposta.Content.ReadAsStringAsync().ConfigureAwait(false));
         }
