@@ -72,12 +72,17 @@ namespace HostAndroid
         {
             var rellotge = Stopwatch.StartNew();
             int quiets = 0;
+            // Pool threads already busy when the caller started waiting (a test runner's own) are
+            // not the app's background work.
+            ThreadPool.GetMaxThreads(out int max0, out _);
+            ThreadPool.GetAvailableThreads(out int lliures0, out _);
+            int propi = Math.Max(0, max0 - lliures0 - (Ocupat ? 1 : 0) - Xarxa.EnCurs);
             while (quiets < 10 && rellotge.ElapsedMilliseconds < maxMs)
             {
                 Thread.Sleep(20);
                 ThreadPool.GetMaxThreads(out int maxim, out _);
                 ThreadPool.GetAvailableThreads(out int lliures, out _);
-                bool actiu = Ocupat || Xarxa.EnCurs > 0 || ThreadPool.PendingWorkItemCount > 0 || lliures < maxim;
+                bool actiu = Ocupat || Xarxa.EnCurs > 0 || ThreadPool.PendingWorkItemCount > 0 || lliures + propi < maxim;
                 quiets = actiu ? 0 : quiets + 1;
             }
         }

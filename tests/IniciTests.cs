@@ -1,0 +1,16 @@
+using Xunit;
+
+namespace Tests
+{
+    public class IniciTests
+    {
+        [Fact]
+        public void ElProgramaObreALaPantallaDeLogin()
+        {
+            string pantalla = Entorn.Inicia();
+            Assert.StartsWith("[LoginPage]", pantalla);
+            Assert.Contains("[entry emailUsuari", pantalla);
+            Assert.Contains("[entry pass", pantalla);
+        }
+    }
+}
