@@ -36,7 +36,7 @@ namespace Tests
             servidor?.WaitForExit();
             int port = PortLliure();
             string config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
-            servidor = Process.Start("bash", $"-c \"exec dotnet {arrel}/stubs/server/bin/{config}/net10.0/Server.dll --urls http://127.0.0.1:{port} > /dev/null 2>&1\"");
+            servidor = Vigilat($"dotnet {arrel}/stubs/server/bin/{config}/net10.0/Server.dll --urls http://127.0.0.1:{port} > /dev/null 2>&1");
             Url = $"http://127.0.0.1:{port}/api/";
             EsperaPort(port);
             Environment.SetEnvironmentVariable("ZALDATOR_SERVIDOR", Url);
@@ -76,10 +76,15 @@ namespace Tests
             if (smtp != null)
                 return;
             int port = PortLliure();
-            smtp = Process.Start("bash", $"-c \"exec /usr/bin/python3 -u -m aiosmtpd -n -l 127.0.0.1:{port} > {sortidaSmtp} 2>&1\"");
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { smtp.Kill(true); servidor?.Kill(true); };
+            smtp = Vigilat($"/usr/bin/python3 -u -m aiosmtpd -n -l 127.0.0.1:{port} > {sortidaSmtp} 2>&1");
             EsperaPort(port);
             Environment.SetEnvironmentVariable("ZALDATOR_SMTP", "127.0.0.1:" + port);
+        }
+
+        // The command ends with the test run, even when the test host is ended without notice.
+        static Process Vigilat(string ordre)
+        {
+            return Process.Start("bash", $"-c \"{ordre} & p=$!; while kill -0 {Environment.ProcessId} 2>/dev/null && kill -0 $p 2>/dev/null; do sleep 1; done; kill $p\"");
         }
 
         static int PortLliure()

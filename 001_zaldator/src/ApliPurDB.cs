@@ -220,7 +220,8 @@ namespace zaldator
 
         public Task<int> SaveTransportistaAsync(Transportista transportista)
         {
-            return bbdd.InsertAsync(transportista);
+            // El mateix transportista torna a entrar sense haver tancat la sessió: es conserven les seves dades
+            return bbdd.InsertOrReplaceAsync(transportista);
         }
 
         public Task<int> UpdateTransportistaAsync(Transportista transportista)
@@ -238,9 +239,6 @@ namespace zaldator
             }
             else
             {
-                // The UPDATE's WHERE clause does not include idRecinteSIGPAC, while the existence
-                // check does. It therefore rewrites every row of that site and transport, and
-                // idRecinteSIGPAC is one of the columns it overwrites.
                 return bbdd.ExecuteScalarAsync<Descarrega>("UPDATE Descarrega SET " +
                   "nomPareLloc = ?, " +
                   "data = ?, " +
@@ -269,7 +267,7 @@ namespace zaldator
                   "haDeSincronitzarDARP = ?, " +
                   "sincronitzadaDARP = ?, " +
                     "idRecinteSIGPAC = ? " +
-                  "WHERE idLloc = ? AND idTipusLloc = ? AND idTransport = ?",
+                  "WHERE idLloc = ? AND idTipusLloc = ? AND idTransport = ? AND idRecinteSIGPAC IS ?",
                   descarrega.nomPareLloc, descarrega.data, descarrega.idCultiu, descarrega.dataCultiu,
                   descarrega.aplicacioTones, descarrega.aplicacioM3, descarrega.concentracioKgN_T,
                   descarrega.concentracioKgN_M3, descarrega.concentracioKgP_T, descarrega.concentracioKgP_M3,
@@ -279,7 +277,7 @@ namespace zaldator
                   descarrega.esLocal, descarrega.nomLloc, descarrega.nomAgrupacio,
                   descarrega.idDescarregaAgrupada, descarrega.idDestiDARP,
                   descarrega.haDeSincronitzarDARP, descarrega.sincronitzadaDARP,
-                  descarrega.idRecinteSIGPAC, descarrega.idLloc, descarrega.idTipusLloc, descarrega.idTransport);
+                  descarrega.idRecinteSIGPAC, descarrega.idLloc, descarrega.idTipusLloc, descarrega.idTransport, descarrega.idRecinteSIGPAC);
 
             }
 
@@ -651,7 +649,7 @@ namespace zaldator
             List<Descarrega> descarregues = GetDescarreguesTransportAsync(transport.id);
             foreach (Descarrega d in descarregues)
             {
-                Lloc llocDecarrega = obtenirLloc(d.idCompostaLloc);
+                Lloc llocDecarrega = obtenirLloc(d);
                 if (llocDecarrega != null)
                 {
                     // If aplicacioKgN is null, the result is null and the .Value on the next line
@@ -687,12 +685,11 @@ namespace zaldator
                                                                                                 );
         }
 
-        public void DeleteDescarregaAsync(Descarrega descarrega)
+        public Task<int> DeleteDescarregaAsync(Descarrega descarrega)
         {
-            // Unlike the save methods, this delete matches by idCompostaLloc, not by idLloc and
-            // idTipusLloc.
-            bbdd.QueryAsync<Descarrega>("DELETE FROM Descarrega WHERE idTransport = ? AND idCompostaLloc = ?",
-                                                                                            descarrega.idTransport, descarrega.idCompostaLloc);
+            // The same row as the save methods: place, type, transport and SIGPAC enclosure.
+            return bbdd.ExecuteAsync("DELETE FROM Descarrega WHERE idTransport = ? AND idLloc = ? AND idTipusLloc = ? AND idRecinteSIGPAC IS ?",
+                                                                                            descarrega.idTransport, descarrega.idLloc, descarrega.idTipusLloc, descarrega.idRecinteSIGPAC);
         }
 
         internal List<AgrupacioRecinte> getAgrupacionsRecintesAsync()
@@ -1048,10 +1045,15 @@ namespace zaldator
                                                   .FirstOrDefaultAsync().Result;
         }
  
-        public Lloc obtenirLloc(string idCompostaLloc)
+        /// <summary>
+        /// The unload's place: Lloc.idComposta is "id-tipus-…", not the unload's "tipus-id", so it
+        /// is matched by id and type, and a SIGPAC enclosure also by its enclosure.
+        /// </summary>
+        public Lloc obtenirLloc(Descarrega d)
         {
-            Lloc lloc = bbdd.Table<Lloc>().Where(x => idCompostaLloc == x.idComposta).FirstOrDefaultAsync().Result;
-            return lloc;
+            long idLloc = d.idLloc;
+            return bbdd.Table<Lloc>().Where(x => x.id == idLloc && x.esPotDescarregar == true).ToListAsync().Result
+                .FirstOrDefault(x => x.idTipusLloc == d.idTipusLloc && (d.idRecinteSIGPAC == null || x.idRecinte == d.idRecinteSIGPAC));
         }
 
         internal List<Lloc> obteLlocsByIdsCompostes(List<string> idsCompostesActualitzar)
@@ -1250,9 +1252,7 @@ namespace zaldator
             }
             else
             {
-                // The next id is taken from the Lectura table, not from DadesDARP's own table, so
-                // it follows the readings counter.
-                dd.id = await bbdd.ExecuteScalarAsync<long>("SELECT coalesce(MAX(id),0) FROM Lectura;").ContinueWith(l => l.Result + 1).ConfigureAwait(false);
+                dd.id = await bbdd.ExecuteScalarAsync<long>("SELECT coalesce(MAX(id),0) FROM DadesDARP;").ContinueWith(l => l.Result + 1).ConfigureAwait(false);
                 await bbdd.InsertAsync(dd);
             }
             return dd.id;

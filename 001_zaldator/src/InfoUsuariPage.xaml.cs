@@ -409,7 +409,7 @@ namespace zaldator
         {
             // Logout is refused while any change is still waiting to be sent, so pending data is
             // not left behind on the device.
-            if (App.TransportistaManager.ComprovaPendentsActualitzarAlMenysUnaCosa().Result)
+            if (await App.TransportistaManager.ComprovaPendentsActualitzarAlMenysUnaCosa())
             {
                 await DisplayAlert(App.traduirPerClau("Encara_existeixen_dades_pel_enviament"), App.traduirPerClau("Et_deixes_dades"), "OK");
             }
@@ -587,7 +587,7 @@ namespace zaldator
             // change of mode, even when the same mode is picked again.
             if (App.modeFuncionamentApp == TipusTransport.AutoConductimetre)
             {
-                serveiPLC.tancaConnexio();
+                serveiPLC?.tancaConnexio();
             }
 
             Picker pickerTipusTransport   = (Picker)sender;

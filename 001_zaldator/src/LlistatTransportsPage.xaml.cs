@@ -156,6 +156,7 @@ namespace zaldator
         public LlistatTransportsPage()
         {
             var currentApp = (App)Application.Current;
+            currentApp.bucleComprovaPermisos();
             totsPermisosOk = currentApp.totsPermisosOk;
             BindingContext = this;
 
@@ -373,7 +374,8 @@ namespace zaldator
 
             bool resultat = await comprovarTransportIniciat();
 
-            if (resultat)
+            // Only when no transport is left open: a continued one already has its screen.
+            if (resultat && await App.BBDD.ThereIsTransportStarted() == null)
             {
                 if (App.modeFuncionamentApp == TipusTransport.Manual)
                 {
@@ -391,7 +393,9 @@ namespace zaldator
                     App.transportActual.id = await App.BBDD.SaveTransportAsync(novaTransport);
 
                     new cLogger("Fi Crear Transport", "Ara es salta a omplir dades transport", novaTransport, DateTime.Now, 1, App.transportistaLoguejat.id);
-
+                    await Navigation.PushAsync(new TransportPage(false, false));
+                    updatesTransports++;
+                    await Task.Run(obtenirTransports);
 
                 }
 
@@ -419,7 +423,7 @@ namespace zaldator
             if (totsPermisosNoOk)
             {
                 PermissionStatus statusLocation = await Xamarin.Essentials.Permissions.CheckStatusAsync<Xamarin.Essentials.Permissions.LocationAlways>();
-                if (statusLocation == PermissionStatus.Granted)
+                if (statusLocation != PermissionStatus.Granted)
                 {
                     await Xamarin.Essentials.Permissions.RequestAsync<Xamarin.Essentials.Permissions.LocationAlways>();
                 }
@@ -544,8 +548,8 @@ namespace zaldator
             string idTransportActual = transport.id.ToString();
             bool tancat = false;
 
-            //Busquem el vehicle associat al transport i actualitzem les dades
-            transport.vehicle = await App.BBDD.GetVehicleAsync(transport.idVehicle);
+            //Busquem el vehicle associat al transport i actualitzem les dades (sense vehicle, un de buit com a TransportPage)
+            transport.vehicle = await App.BBDD.GetVehicleAsync(transport.idVehicle) ?? new Vehicle();
 
             tancat = await DisplayAlert(App.traduirPerClau("Tens_un_transport_iniciat"), String.Format(App.traduirPerClau("S_en_ha_detectat_un_transport_no_integrat_del_dia_dataFormatada_iniciat_a_les_transport_horaInici_fins_ara_esperant_la_seva_integracio_Vols_integrar_noTableta_Ruta_ruta_cognomConductor_vehicle_compost_idVehicle_noTableta_est___de___duracio_hh_mm_"), dataFormatada, transport.horaInici, ruta, transport.conductor, transport.idVehicle, App.nomTablet, transport.estatTransport, duracio, transport.codiReferencia), App.traduirPerClau("Sí"), App.traduirPerClau("No"));
 
@@ -577,7 +581,6 @@ namespace zaldator
                         MessagingCenter.Send<TransportPage>(new TransportPage(), "guardarTransportHo");
                     }).ContinueWith(_ =>
                     {
-                        App.BBDD.DeleteTransportIniciatAsync(transport);
                         Mailer.enviarMailTransportEliminat(transportEliminat, App.transportistaLoguejat, App.traduirPerClau("Continuas_el_transport_anterior"));
                     });
 
@@ -609,7 +612,6 @@ namespace zaldator
             if (e.SelectedItem != null)
             {
                 Transport transport = (Transport)((ListView)sender).SelectedItem;
-                App.transportActual.finalitzatTransportManual = true;
                 //Busquem el transport i les seves carregues i descarregues
                 transport = App.BBDD.GetTransportMontatAsync(transport.id);
                 transport = await obteTransportAutomaticEnCursMontat(transport);
@@ -634,11 +636,12 @@ namespace zaldator
 
                 //assignem el transport actual i el transport a edició
                 App.transportActual = transport;
+                App.transportActual.finalitzatTransportManual = true;
 
                 try
                 {
 
-                    TransportPage tp = new TransportPage(false, false);
+                    TransportPage tp = new TransportPage(transport.tancat, transport.esLocal == 1);
                     await Navigation.PushAsync(tp);
                 }
                 catch (Exception ex)

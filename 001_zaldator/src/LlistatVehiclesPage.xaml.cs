@@ -52,14 +52,13 @@ namespace zaldator
                     Xamarin.Forms.Application.Current.Properties[Constants.CURR_VEHICLE_ID] = vehicle.id;
                     await Xamarin.Forms.Application.Current.SavePropertiesAsync();
 
-                    // The message is sent before the App state below is updated, so a receiver
-                    // reading App.vehicleEscollit at once still sees the previous vehicle.
+                    // The App state is set before the message, whose receivers read App.vehicleEscollit.
+                    App.vehicleEscollit = vehicle;
+                    App.reiniciaVolum(vehicle);
+
                     WeakReferenceMessenger.Default.Send(
                         new VehicleSeleccionatMessage("vehicleSeleccionat")
                         );
-
-                    App.vehicleEscollit = vehicle;
-                    App.reiniciaVolum(vehicle);
 
                     await this.Navigation.PopAsync();
                 }
@@ -147,7 +146,7 @@ namespace zaldator
         {
             // Unregisters only when the last page on the stack is of this type, so pushing
             // NouVehiclePage keeps the subscription alive to receive its refresh message.
-            if (this.Navigation.NavigationStack.Last().GetType() == this.GetType())
+            if (this.Navigation.NavigationStack.Count > 0 && this.Navigation.NavigationStack.Last().GetType() == this.GetType())
             {
                 this.desubscripcioMessagingCenter();
             }

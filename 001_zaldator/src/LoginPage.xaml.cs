@@ -135,7 +135,7 @@ namespace zaldator
                     {
                         //Asigno idioma a la cuenta
                         if (!string.IsNullOrEmpty(App.transportistaLoguejat.llenguatge))
-                            CultureInfo.CurrentUICulture = new CultureInfo(App.transportistaLoguejat.llenguatge);
+                            ((App)Application.Current).canviaIdioma(new CultureInfo(App.transportistaLoguejat.llenguatge));
 
                         // Replaces the whole navigation root, so the login page cannot be reached
                         // with Back.
@@ -157,9 +157,7 @@ namespace zaldator
             {
                 // A "Constraint" error after a valid sign-in is taken as a different user's data
                 // already being stored: the database is emptied and the login runs again.
-                // transpLoguejat is still null if GetOneAsync threw, so this check then throws
-                // from inside the catch.
-                if (ex.Message == "Constraint" && transpLoguejat.id > 0)
+                if ((ex as SQLite.SQLiteException)?.Result == SQLite.SQLite3.Result.Constraint && transpLoguejat.id > 0)
                 {
                     // S'ha intentat canviar s'usuari
                     // Eliminem la BBDD i tornem a lanzar les validacions d'usuari

@@ -74,9 +74,7 @@ namespace zaldator
                     {
                         if (car.dataHora.HasValue)
                         {
-                            // "hh" is the 12-hour clock with no AM/PM, so 08:00 and 20:00 print
-                            // the same.
-                            cucar.Add(car.dataHora.Value.ToString("dd/MM/yyyy hh:mm"));
+                            cucar.Add(car.dataHora.Value.ToString("dd/MM/yyyy HH:mm"));
                         }
                         cdcar.Add(car.llocCarrega.nom);
                     }
@@ -84,7 +82,7 @@ namespace zaldator
                     {
                         if (des.data.HasValue)
                         {
-                            cudes.Add(des.data.Value.ToString("dd/MM/yyyy hh:mm"));
+                            cudes.Add(des.data.Value.ToString("dd/MM/yyyy HH:mm"));
                         }
                         cddes.Add(des.llocDescarrega != null ? des.llocDescarrega.nom : des.nomLloc);
                         // A free-text unload with no place record shows its name in the place-id
@@ -102,9 +100,8 @@ namespace zaldator
                         // 1m".
                         transport.duracio = "";
                         System.TimeSpan durcalc = transport.dataHoraFi.Value - transport.dataHoraInici.Value;
-                        // TimeSpan "hh" wraps at 24, so a 25-hour transport shows "01h".
                         if (durcalc.TotalHours >=1)
-                            transport.duracio += durcalc.TotalHours >= 10 ? durcalc.ToString("hh'h'") : durcalc.ToString("h'h'");
+                            transport.duracio += (int)durcalc.TotalHours + "h";
                         if(durcalc.Minutes >= 1)
                             transport.duracio += durcalc.Minutes >= 10 ? " " + durcalc.ToString("mm'm'") : " " + durcalc.ToString("m'm'");
                         if(transport.duracio == "" && durcalc.Seconds <= 59.99999)

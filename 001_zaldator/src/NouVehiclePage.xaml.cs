@@ -64,10 +64,9 @@ namespace zaldator
             #region Control Volum segons idioma
             //Recupero los decimales según la cultura, se hace don doble split para quedarse solo con los decimales
             var culturaInfo = (NumberFormatInfo)NumberFormatInfo.CurrentInfo.Clone();
-            // Probe of the culture's decimal handling: the fixed string is parsed and reprinted in
-            // the current culture, and the part after the decimal separator is kept. Where the
-            // separator does not split it, indexing [1] throws outside the try.
-            var decimals = Double.Parse("11111.11", culturaInfo).ToString().Split(new[] { culturaInfo.NumberDecimalSeparator }, StringSplitOptions.None)[1];
+            // Probe of the culture's decimal handling: the fixed number is printed in the current
+            // culture, and the part after the decimal separator is kept.
+            var decimals = Double.Parse("11111.11", CultureInfo.InvariantCulture).ToString(culturaInfo).Split(new[] { culturaInfo.NumberDecimalSeparator }, StringSplitOptions.None)[1];
             // Drops anything after a space in the printed decimal part, so only the fractional
             // digits are counted.
             decimals = decimals.Split(' ')[0];

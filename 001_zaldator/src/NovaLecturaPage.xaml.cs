@@ -4,8 +4,10 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 
+using CommunityToolkit.Mvvm.Messaging;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using zaldator.Utils;
 
 namespace zaldator
 {
@@ -99,22 +101,27 @@ namespace zaldator
                     await App.BBDD.SaveLecturaAsync(lectura);
                     Mailer.enviarCorreuLecturaNova(lectura, llocCarrega.tipusPuri);
                     isBusy = true;
-                    // Only the first page that is not the map is removed, then the loop stops,
-                    // because the stack must not change while it is being enumerated further.
-                    foreach (Page item in Navigation.NavigationStack)
+                    // The page below (the product page) shows the new reading.
+                    WeakReferenceMessenger.Default.Send(new NovaLecturaMessage("novaLectura", lectura));
+                    if (Navigation.NavigationStack.Any(x => x.GetType() == typeof(PaginaMapaGeneral)))
                     {
-                        if (Navigation.NavigationStack.Contains(item))
+                        // Only the first page that is not the map is removed, then the loop stops,
+                        // because the stack must not change while it is being enumerated further.
+                        foreach (Page item in Navigation.NavigationStack)
                         {
-                            if (item.GetType() != typeof(PaginaMapaGeneral))
+                            if (Navigation.NavigationStack.Contains(item))
                             {
-                                Navigation.RemovePage(item);
-                                break;
+                                if (item.GetType() != typeof(PaginaMapaGeneral))
+                                {
+                                    Navigation.RemovePage(item);
+                                    break;
+                                }
                             }
                         }
+                        // A fresh map page is placed before the existing one so that popping returns
+                        // to a rebuilt map rather than the stale instance.
+                        Navigation.InsertPageBefore(new PaginaMapaGeneral(false), Navigation.NavigationStack.FirstOrDefault(x => x.GetType() == typeof(PaginaMapaGeneral)));
                     }
-                    // A fresh map page is placed before the existing one so that popping returns
-                    // to a rebuilt map rather than the stale instance.
-                    Navigation.InsertPageBefore(new PaginaMapaGeneral(false), Navigation.NavigationStack.FirstOrDefault(x => x.GetType() == typeof(PaginaMapaGeneral)));
                     await Navigation.PopAsync();
                     break;
             }

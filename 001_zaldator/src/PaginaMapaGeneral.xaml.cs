@@ -70,6 +70,8 @@ namespace zaldator
                         vistaActual = "Multiple";
                         // The map's visibility follows mapaVisible, which canviarVista toggles.
                         mapa.SetBinding(IsVisibleProperty, nameof(mapaVisible));
+                        // El mapa és compartit: surt de la pàgina on era abans
+                        (mapa.Parent as Layout<View>)?.Children.Remove(mapa);
                         layout.Children.Insert(0, mapa);
                     }
                     else
@@ -124,6 +126,11 @@ namespace zaldator
                 Lloc lloc = m.poligon.Tag as Lloc;
                 await lloc.mostraInfoMapaGeneral(sonLlocsDeCarrega);
             });
+            // MapaZaldator.ordenaLlocs substitueix les llistes generals i ho avisa amb aquest missatge
+            WeakReferenceMessenger.Default.Register<UpLvGenMessage>(this, (r, m) =>
+            {
+                Device.BeginInvokeOnMainThread(() => llistaGeneral.ItemsSource = sonLlocsDeCarrega ? MapaZaldator.instancia.llocsCarregaGeneralAmbPareTitol : MapaZaldator.instancia.llocsDescarregaGeneralAmbPareTitol);
+            });
         }
 
         protected override void OnDisappearing()
@@ -131,10 +138,15 @@ namespace zaldator
             base.OnDisappearing();
 
             WeakReferenceMessenger.Default.Unregister<clicPoligonGeneralMessage>(this);
+            WeakReferenceMessenger.Default.Unregister<UpLvGenMessage>(this);
         }
 
         private async void detallSeleccionat(object sender, SelectedItemChangedEventArgs e)
         {
+            if (e.SelectedItem == null)
+                return;
+            // Es desselecciona perquè tornar a tocar el mateix lloc en torni a mostrar la info
+            llistaGeneral.SelectedItem = null;
             await ((Lloc)e.SelectedItem).mostraInfoMapaGeneral(sonLlocsDeCarrega);
         }
 

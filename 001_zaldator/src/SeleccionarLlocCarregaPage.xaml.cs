@@ -14,5 +14,17 @@ namespace zaldator
             // bound to layout.
             vm.inicialitza(this);
         }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            ((SeleccionarLlocCarregaVM)BindingContext).subscriuPoligons();
+        }
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            ((SeleccionarLlocCarregaVM)BindingContext).desubscriuPoligons();
+        }
     }
 }

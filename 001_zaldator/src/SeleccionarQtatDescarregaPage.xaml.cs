@@ -243,11 +243,11 @@ namespace zaldator
                             // Not awaited, so saving the screen returns while registration runs; a
                             // failure inside it is not observed here. When the transport is about
                             // to close, the await below makes registration finish first.
-                            Task.Run(() => registreDescarregaDARP(descarregaEnCurs));
+                            Task.Run(() => registreDescarregaDARP(descarregaEnCurs, llocDescarregaEscollit));
                         }
                         else
                         {
-                            await registreDescarregaDARP(descarregaEnCurs);
+                            await registreDescarregaDARP(descarregaEnCurs, llocDescarregaEscollit);
                         }
                     }
                 }
@@ -322,9 +322,8 @@ namespace zaldator
                 Lloc parcelaT = pare.FirstOrDefault(x => x.idComposta == llocDescarregaEscollit.idComposta);
                 if (parcelaT != null)
                 {
-                    parcelaT.nitrogen = parcelaT.nitrogen + (double?)aplicacioKgN;
-                    // The copy in the map list takes the selected plot's already updated total
-                    // instead of its own sum, so the two copies stay equal.
+                    // The entry in the map list (usually the selected plot itself) takes the
+                    // selected plot's updated total, so the kg N is not added twice.
                     parcelaT.nitrogen = Math.Round(llocDescarregaEscollit.nitrogen.Value, 2);
 
                     // Fem calcul del N per tirar
@@ -341,12 +340,13 @@ namespace zaldator
         /// Registra la descàrrega a DARP, o la deixa pendent de sincronitzar si no hi ha connexió.
         /// </summary>
         /// <param name="descarregaActual"></param>
+        /// <param name="llocActual">El lloc on s'ha fet (a una agrupació, el recinte de la descàrrega)</param>
         /// <returns></returns>
-        private async Task registreDescarregaDARP(Descarrega descarregaActual)
+        private async Task registreDescarregaDARP(Descarrega descarregaActual, Lloc llocActual)
         {
             // The registration carries a copy of the plot with the map info removed, so the
             // payload does not include map data.
-            descarregaActual.llocDescarrega = (Lloc)llocDescarregaEscollit.Clone();
+            descarregaActual.llocDescarrega = (Lloc)llocActual.Clone();
             descarregaActual.llocDescarrega.infoMaps = null;
 
             DadesDARP ddActual = new DadesDARP(carreguesFetes[0], App.transportistaLoguejat, App.vehicleEscollit, descarregaActual, App.lecturaEscollida);
@@ -465,7 +465,7 @@ namespace zaldator
                 {
                     // Registration runs one plot at a time, so with a connection each plot waits
                     // for its own call before the next is saved.
-                    await registreDescarregaDARP(descarregaTemp).ConfigureAwait(false);
+                    await registreDescarregaDARP(descarregaTemp, llocActual).ConfigureAwait(false);
                 }
             }
         }

@@ -372,7 +372,7 @@ namespace zaldator
         /// </summary>
         private async Task registreCarregaDARP(Carrega carregaActual)
         {
-            var enviaris = new Utils.DadesDARP(carregaActual, App.transportistaLoguejat, App.vehicleEscollit, lecturaEscollida);
+            var enviaris = new Utils.DadesDARP(carregaActual, App.transportistaLoguejat, App.vehicleEscollit, carregaActual.lectura ?? lecturaEscollida);
 
             if (!CrossConnectivity.Current.IsConnected)
             {
@@ -793,9 +793,9 @@ namespace zaldator
 
         protected override void OnDisappearing()
         {
-            // The page unsubscribes here only when the top page is still of this type. The save
-            // paths unsubscribe on their own.
-            if (Navigation.NavigationStack.Last().GetType() == GetType())
+            // The page unsubscribes here when it has been popped or the top page is still of this
+            // type. The save paths unsubscribe on their own.
+            if (Navigation.NavigationStack.LastOrDefault()?.GetType() is var dalt && (dalt == null || dalt == GetType()))
             {
                 desubscripcioMessagingCenter();
             }

@@ -371,6 +371,42 @@ namespace zaldator {
         }
 
         #region "Missatges" 
+        /// <summary>
+        /// Repeats the loads of the day's previous transport on this one, when all its load places
+        /// are near.
+        /// </summary>
+        private async void repetirCarrega(object sender, EventArgs e) {
+            if(accioBotoEnCurs) {
+                return;
+            }
+
+            accioBotoEnCurs = true;
+            isBusyRepetirCarrega = true;
+            if(await App.comprovaPermisos(this, "GPS")) {
+                if(await comprovaApropLlocCarrega()) {
+                    foreach (Carrega c in ultimTransportDelDia.carregues) {
+                        Carrega carrega = new Carrega(c.idLloc, c.idTipusLloc, App.transportActual.id, c.idLectura ?? 0, c.quantitatCarregada) {
+                            esLocal = 1,
+                            valorNTotal = c.valorNTotal,
+                            subtipusProducte = c.subtipusProducte,
+                            lectura = c.lectura,
+                            haDeSincronitzarDARP = InfoApp.instancia.enviaDARP
+                        };
+                        await App.BBDD.SaveCarregaAsync(carrega);
+                        if(carrega.haDeSincronitzarDARP) {
+                            await registreCarregaDARP(carrega);
+                        }
+                    }
+                    WeakReferenceMessenger.Default.Send(new ActualitzaTransportMessage("actualitzaTransport"));
+                } else {
+                    await DisplayAlert("No pots carregar", "Has d'estar a menys de " + App.distanciaMinimaLlocCarrega + " m del punt de càrrega per carregar", "OK");
+                }
+            }
+
+            isBusyRepetirCarrega = false;
+            accioBotoEnCurs = false;
+        }
+
         private async void seleccionarVehicle(object sender, EventArgs e) {
             // The busy flag is set before the reentrancy check, so a second tap only hides the
             // button and leaves the flag reset to the first handler.
@@ -517,14 +553,14 @@ namespace zaldator {
                 }
             } else {
                 //Si no pertany, esborrem només la descarrega.
-                Lloc llocModificar = App.BBDD.obtenirLloc(dAEliminar.idCompostaLloc);
+                Lloc llocModificar = App.BBDD.obtenirLloc(dAEliminar);
                 llocModificar.nitrogen = llocModificar.nitrogen - (double?) dAEliminar.aplicacioKgN;
                 // Rounding to two decimals stops float drift from piling up over repeated
                 // deletions. For example, 12.3 - 4.1 gives 8.2, not 8.200000000000001. Without it,
                 // later comparisons on the site's nitrogen would see stray tails.
                 llocModificar.nitrogen = Math.Round((double) llocModificar.nitrogen, 2);
                 await App.BBDD.SaveLlocAsync(llocModificar);
-                App.BBDD.DeleteDescarregaAsync(dAEliminar);
+                await App.BBDD.DeleteDescarregaAsync(dAEliminar);
             }
             WeakReferenceMessenger.Default.Send(new ActualitzaDescarreguesMessage("descarregaEliminada"));
         }
@@ -540,11 +576,11 @@ namespace zaldator {
                 //Fem el mateix codi que abans.
                 {
 
-                    Lloc llocModificar = App.BBDD.obtenirLloc(item.idCompostaLloc);
+                    Lloc llocModificar = App.BBDD.obtenirLloc(item);
                     llocModificar.nitrogen = llocModificar.nitrogen - (double?) item.aplicacioKgN;
                     llocModificar.nitrogen = Math.Round((double) llocModificar.nitrogen, 2);
                     await App.BBDD.SaveLlocAsync(llocModificar);
-                    App.BBDD.DeleteDescarregaAsync(item);
+                    await App.BBDD.DeleteDescarregaAsync(item);
                 }
             }
         }

@@ -282,6 +282,7 @@ namespace zaldator
             {
                 return;
             }
+            this.id = vLog.id;
             accio = vLog.accio;
             descripcio = vLog.descripcio;
             objecteRel = vLog.objecteRel;

@@ -10,9 +10,10 @@ using zaldator.Utils;
 namespace HostAndroid
 {
     /// <summary>
-    /// El controlador de la cisterna (PLC): connectat només després de "plc connect ID". Guarda l'estat
-    /// dels sensors i lectures que posen les ordres "plc" i, mentre la tasca de lectura corre, cada canvi
-    /// és una trama nova (currentStringPLC i el missatge "novaTramaLlegida").
+    /// El controlador de la cisterna (PLC). "plc connect ID" l'encén a l'abast i s'hi connecta (amb més d'un
+    /// id, n'hi ha diversos a l'abast i l'app tria quan els busca). Connectat, la tasca de lectura corre i cada
+    /// canvi dels sensors o lectures que posen les ordres "plc" és una trama nova (currentStringPLC i el
+    /// missatge "novaTramaLlegida"). Guarda el que l'app envia a la tasca d'escriptura.
     /// </summary>
     public class PLC : IBluetoothPLC
     {
@@ -22,34 +23,55 @@ namespace HostAndroid
             ["posterior"] = 0x01, ["carrega"] = 0x02, ["descarrega"] = 0x04, ["lateral"] = 0x08,
         };
 
-        public string idEnAbast { get; private set; }
+        public List<string> enAbast { get; private set; } = new List<string>();
+        public string idConnectat { get; private set; }
         public int estatSensors { get; private set; } = 0x08; // tots tancats
         public int obertura, cabalimetre, conductimetre, litres, kgN, kmH;
+
+        // El que rep la tasca d'escriptura (missatges de l'app).
+        public int consigna, radiRoda, puntsRoda;
+        public decimal ampladaBrac;
+        public bool enMarxa;
 
         public bool connexioJaEstablerta { get; private set; }
         public string currentStringPLC { get; private set; }
         public bool lecturaEnProces { get; private set; }
         public bool escripturaEnProces { get; private set; }
 
-        // La trama en el format que llegeix TramaPLC: capçalera, bytes que segueixen, tipus, id (4 bytes), dades.
-        public string Trama()
+        public PLC()
         {
-            string id = new string((idEnAbast ?? "").Where(Uri.IsHexDigit).ToArray()).PadLeft(8, '0');
+            MessagingCenter.Subscribe<App, int>(this, "canviConsigna", (s, v) => consigna = v);
+            MessagingCenter.Subscribe<App, bool>(this, "canviEnMarxa", (s, v) => enMarxa = v);
+            MessagingCenter.Subscribe<App, decimal>(this, "canviAmpladaBrac", (s, v) => ampladaBrac = v);
+            MessagingCenter.Subscribe<App, int>(this, "canviRadiRoda", (s, v) => radiRoda = v);
+            MessagingCenter.Subscribe<App, int>(this, "canviPuntsRoda", (s, v) => puntsRoda = v);
+            MessagingCenter.Subscribe<App, string>(this, "plcAVincular", (s, id) => Connecta(id));
+        }
+
+        // La trama en el format que llegeix TramaPLC: capçalera, bytes que segueixen, tipus ("01" estat,
+        // "02" calibratge), id (4 bytes), dades.
+        public string Trama(string tipus = "01")
+        {
+            string id = new string((idConnectat ?? "").Where(Uri.IsHexDigit).ToArray()).PadLeft(8, '0');
             int[] dades = { estatSensors, obertura, cabalimetre, conductimetre, litres, kgN, kmH, 0 };
-            return "020D01" + id.Substring(id.Length - 8).ToUpperInvariant() + string.Concat(dades.Select(b => b.ToString("X2")));
+            return "020D" + tipus + id.Substring(id.Length - 8).ToUpperInvariant() + string.Concat(dades.Select(b => b.ToString("X2")));
         }
 
-        // El PLC amb aquest id s'encén a l'abast del telèfon, i el telèfon s'hi connecta.
-        public void Encen(string id)
+        // Els PLC amb aquests ids s'encenen a l'abast; si només n'hi ha un, es connecta al telèfon.
+        public void Encen(IEnumerable<string> ids)
         {
-            idEnAbast = id;
-            Connecta();
+            enAbast = ids.ToList();
+            if (enAbast.Count == 1)
+                Connecta(enAbast[0]);
         }
 
+        // S'apaga: perd la connexió i les lectures.
         public void Apaga()
         {
-            idEnAbast = null;
             tancaConnexio();
+            enAbast.Clear();
+            estatSensors = 0x08;
+            obertura = cabalimetre = conductimetre = litres = kgN = kmH = 0;
         }
 
         public void PosaSensor(string sensor, bool obert)
@@ -67,10 +89,19 @@ namespace HostAndroid
                 LlegeixTrama();
         }
 
+        // Busca els PLC dels vehicles: cap a l'abast, "noEmparellat"; sense Bluetooth no s'obre el socket
+        // ("reiniciaPLC"); un, s'hi connecta; diversos, l'app tria ("seleccionaPLCVincular", resposta "plcAVincular").
         public void comprovaDisponibilitatPLCIEstablirConnexio(List<string> idsPLC)
         {
-            if (idEnAbast != null && idsPLC.Contains(idEnAbast))
-                Connecta();
+            var trobats = enAbast.Where(idsPLC.Contains).ToList();
+            if (trobats.Count == 0)
+                Envia("noEmparellat");
+            else if (!Host.Funcions.permisBluetooth)
+                Envia("reiniciaPLC");
+            else if (trobats.Count == 1)
+                Connecta(trobats[0]);
+            else
+                Device.BeginInvokeOnMainThread(() => MessagingCenter.Send((App)Application.Current, "seleccionaPLCVincular", trobats));
         }
 
         public void tancaConnexio()
@@ -78,6 +109,7 @@ namespace HostAndroid
             bool eraConnectat = connexioJaEstablerta;
             connexioJaEstablerta = lecturaEnProces = escripturaEnProces = false;
             currentStringPLC = null;
+            idConnectat = null;
             if (eraConnectat)
                 Envia("dispositiuDesconnectat");
         }
@@ -85,7 +117,10 @@ namespace HostAndroid
         public void inicialitzaTascaDeLectura()
         {
             if (!connexioJaEstablerta)
+            {
+                Envia("connexioSocketNoEstablerta");
                 return;
+            }
             lecturaEnProces = true;
             Envia("canviEstatTascaLectura");
             LlegeixTrama();
@@ -109,18 +144,19 @@ namespace HostAndroid
             Envia("canviEstatTascaEscriptura");
         }
 
+        // La resposta de calibratge porta el zero de conductivitat on la d'estat porta el conductímetre.
         public Task<TramaPLC> calibraPLC(string direccioMAC)
-            => Task.FromResult(connexioJaEstablerta ? new TramaPLC(Trama()) : null);
+            => Task.FromResult(connexioJaEstablerta ? new TramaPLC(Trama("02")) : null);
 
-        void Connecta()
+        // Connectat, el PLC comença a enviar trames (la tasca de lectura).
+        void Connecta(string id)
         {
+            if (!enAbast.Contains(id))
+                return;
+            idConnectat = id;
             connexioJaEstablerta = true;
-            string id = idEnAbast;
-            Device.BeginInvokeOnMainThread(() =>
-            {
-                MessagingCenter.Send((App)Application.Current, "dispositiuConnectat", id);
-                MessagingCenter.Send((App)Application.Current, "dispositiuConnectat");
-            });
+            Device.BeginInvokeOnMainThread(() => MessagingCenter.Send((App)Application.Current, "dispositiuConnectat", id));
+            inicialitzaTascaDeLectura();
         }
 
         void LlegeixTrama()

@@ -307,7 +307,7 @@ namespace HostAndroid
             string que = p.Count > 1 ? p[1].ToLowerInvariant() : "";
             var inv = CultureInfo.InvariantCulture;
             if (que == "connect" && p.Count > 2)
-                plc.Encen(p[2]);
+                plc.Encen(p.Skip(2));
             else if (que == "disconnect")
                 plc.Apaga();
             else if (PLC.bitsSensors.ContainsKey(que) && p.Count > 2)
@@ -318,7 +318,7 @@ namespace HostAndroid
             else if (que == "conductivity" && p.Count > 2)
                 plc.Canvia(() => plc.conductimetre = Math.Min(255, int.Parse(p[2])));
             else
-                return "?? plc connect ID | plc disconnect | plc posterior|carrega|descarrega|lateral open|closed | plc litres N | plc conductivity N";
+                return "?? plc connect ID [ID…] | plc disconnect | plc posterior|carrega|descarrega|lateral open|closed | plc litres N | plc conductivity N";
             return null;
         }
     }

@@ -14,6 +14,8 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 
+[assembly: Dependency(typeof(HostAndroid.Propietats))]
+
 namespace HostAndroid
 {
     /// <summary>
@@ -29,8 +31,17 @@ namespace HostAndroid
         // Excepcions no tractades al fil principal (a Android tancarien l'app): la pantalla les mostra.
         public readonly ConcurrentQueue<Exception> errors = new ConcurrentQueue<Exception>();
 
+        // Pool threads that are busy before the app exists (a test runner's own) are not the app's work.
+        static int poolAliena;
+
         public FilPrincipal()
         {
+            for (int i = 0; i < 25; i++, Thread.Sleep(20))
+            {
+                ThreadPool.GetMaxThreads(out int maxim, out _);
+                ThreadPool.GetAvailableThreads(out int lliures, out _);
+                poolAliena = Math.Max(poolAliena, maxim - lliures);
+            }
             fil = new Thread(Bucle) { IsBackground = true, Name = "main" };
             fil.Start();
         }
@@ -72,17 +83,12 @@ namespace HostAndroid
         {
             var rellotge = Stopwatch.StartNew();
             int quiets = 0;
-            // Pool threads already busy when the caller started waiting (a test runner's own) are
-            // not the app's background work.
-            ThreadPool.GetMaxThreads(out int max0, out _);
-            ThreadPool.GetAvailableThreads(out int lliures0, out _);
-            int propi = Math.Max(0, max0 - lliures0 - (Ocupat ? 1 : 0) - Xarxa.EnCurs);
             while (quiets < 10 && rellotge.ElapsedMilliseconds < maxMs)
             {
                 Thread.Sleep(20);
                 ThreadPool.GetMaxThreads(out int maxim, out _);
                 ThreadPool.GetAvailableThreads(out int lliures, out _);
-                bool actiu = Ocupat || Xarxa.EnCurs > 0 || ThreadPool.PendingWorkItemCount > 0 || lliures + propi < maxim;
+                bool actiu = Ocupat || Xarxa.EnCurs > 0 || ThreadPool.PendingWorkItemCount > 0 || maxim - lliures > poolAliena;
                 quiets = actiu ? 0 : quiets + 1;
             }
         }
@@ -246,5 +252,19 @@ namespace HostAndroid
     class RecursosSistema : ISystemResourcesProvider
     {
         public IResourceDictionary GetSystemResources() => new ResourceDictionary();
+    }
+
+    // On Application.Properties es desa (a Android, un fitxer de l'app): aquí, en memòria.
+    public class Propietats : IDeserializer
+    {
+        static IDictionary<string, object> desades = new Dictionary<string, object>();
+
+        public Task<IDictionary<string, object>> DeserializePropertiesAsync() => Task.FromResult<IDictionary<string, object>>(new Dictionary<string, object>(desades));
+
+        public Task SerializePropertiesAsync(IDictionary<string, object> properties)
+        {
+            desades = new Dictionary<string, object>(properties);
+            return Task.CompletedTask;
+        }
     }
 }

@@ -692,6 +692,12 @@ namespace zaldator.Utils
                 return new List<Lloc>();
             }
 
+            // With no known position yet, the default one is used, as centraMapa does.
+            if (App.localitzacio == null)
+            {
+                App.posarLocalitzacioPerDefecte();
+            }
+
             // Builds a region whose radius is the working distance. Half of its span in each
             // direction gives the box edges.
             var ds = MapSpan.FromCenterAndRadius(new Position(App.localitzacio.Latitude, App.localitzacio.Longitude), (esCarrega) ? Distance.FromMeters(App.distanciaMinimaLlocCarrega) : Distance.FromMeters(App.distanciaMinimaLlocDescarrega));
@@ -805,6 +811,7 @@ namespace zaldator.Utils
                         ll.nitrogen = 0;
                         ll.fosfor = 0;
                         ll.potassi = 0;
+                        ll.calculaNitrogenPerTirar();
                         ll.esPotDescarregar = true;
                         ll.esPotCarregar = false;
 

@@ -78,12 +78,23 @@ namespace zaldator.ViewModels
             {
                 OnPropertyChanged("llocsCarregaPareTitol"); //actualitzazació de la LvLLC
             });
+        }
+        /// <summary>
+        /// The page listens for polygon taps only while it is shown (OnAppearing/OnDisappearing),
+        /// since the same map is shown by other screens too.
+        /// </summary>
+        public void subscriuPoligons()
+        {
             // springat per si s'ha clicat un pin
             WeakReferenceMessenger.Default.Register<clicPoligonLLCMessage>(this, async (r, m) =>
             {
                 // The tapped polygon's Tag must hold a Lloc, or this cast throws.
                 await seleccioLlocCarrega((Lloc)m.poligon.Tag);
             });
+        }
+        public void desubscriuPoligons()
+        {
+            WeakReferenceMessenger.Default.Unregister<clicPoligonLLCMessage>(this);
         }
         public void inicialitza(SeleccionarLlocCarregaPage _pagina)
         {

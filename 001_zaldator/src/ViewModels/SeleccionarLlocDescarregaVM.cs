@@ -274,11 +274,11 @@ namespace zaldator.ViewModels
                     {
                         // eliminaré l'anterior i desprès seguiré amb la cirtuació normal
                         Descarrega descarregaTrobada;
-                        // SIGPAC places match on idComposta. Other places match on the key
+                        // SIGPAC places match on their parcel id. Other places match on the key
                         // "idTipusLloc-id", e.g. type 3 and id 17 give "3-17".
-                        if (lldSeleccionat.esDeSIGPAC)  // del que s'ha descarregat mirar si és de SIGPAC cerca amb idComposta, sino autogenerat cerca amb idTipllLloc + "-" + id
+                        if (lldSeleccionat.esDeSIGPAC)  // del que s'ha descarregat mirar si és de SIGPAC cerca amb idRecinte, sino autogenerat cerca amb idTipllLloc + "-" + id
                         {
-                            descarregaTrobada = descarreguesFetes.Find(d => d.idCompostaLloc.Trim() == lldSeleccionat.idComposta); // busco si coincideix l'idComposta amb l'idCompostaLlocDesar
+                            descarregaTrobada = descarreguesFetes.Find(d => d.idCompostaLloc.Trim() == lldSeleccionat.idTipusLloc.ToString() + "-" + lldSeleccionat.id.ToString() && d.idRecinteSIGPAC == lldSeleccionat.idRecinte);
                         }
                         else
                         {
@@ -287,7 +287,7 @@ namespace zaldator.ViewModels
                         // The earlier unload is removed from the database and from the in-memory
                         // list. Then a message is sent so other views refresh before the new
                         // unload starts.
-                        App.BBDD.DeleteDescarregaAsync(descarregaTrobada);
+                        await App.BBDD.DeleteDescarregaAsync(descarregaTrobada);
                         descarreguesFetes.Remove(descarregaTrobada);
                         WeakReferenceMessenger.Default.Send(new ActualitzaDescarreguesMessage("llocDescarregaDuplicat"));
                         // Only SIGPAC places carry a parcel id. For other places it is null.

@@ -138,7 +138,8 @@ namespace zaldator.ViewModels
         public bool lvVisible { get; set; }
         public bool unevenRows { get; set; }
         public bool groupingEnabled { get; set; }
-        public bool mapaVisible { get; set; }
+        // Visible from the start: a hidden map is never laid out, so its SizeChanged would never come.
+        public bool mapaVisible { get; set; } = true;
         public bool hiHaCarregues
         {
             get
@@ -358,15 +359,17 @@ namespace zaldator.ViewModels
             radiRoda = App.vehicleEscollit.radiRoda;
             puntsRoda = App.vehicleEscollit.puntsRoda;
             formatejaMapa(true);
-            configuraVistaMapa();
             vistaEscollida = transportEnCursView;
             titolPagina = "Transport Automàtic";
+            WeakReferenceMessenger.Default.Register<clicPoligonLLCMessage>(this, (r, m) => Polygon_Clicked(m.poligon, EventArgs.Empty));
+            WeakReferenceMessenger.Default.Register<clicPoligonLLDMessage>(this, (r, m) => Polygon_Clicked(m.poligon, EventArgs.Empty));
             subscripcioMessageCenter();
         }
 
         /// <summary>
-        /// The map is inserted at the top of the list view's StackLayout. A height of -1 means it
-        /// has not been measured yet, so visibility waits for the first SizeChanged event.
+        /// The map is inserted at the top of the list view's StackLayout, in place of the one shown
+        /// before. A height of -1 means it has not been measured yet, so visibility waits for the
+        /// first SizeChanged event.
         /// </summary>
         private async void configuraVistaMapa()
         {
@@ -376,7 +379,16 @@ namespace zaldator.ViewModels
             {
                 mapa.SizeChanged += mostraAmagaMapa;
             }
-            Device.BeginInvokeOnMainThread(() => ((StackLayout)mapaLlistaLlocsView.Content).Children.Insert(0, mapa));
+            var mapaVist = mapa;
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                var fills = ((StackLayout)mapaLlistaLlocsView.Content).Children;
+                if (fills.Contains(mapaVist))
+                    return;
+                if (fills[0] is Map)
+                    fills.RemoveAt(0);
+                fills.Insert(0, mapaVist);
+            });
         }
         public async void clicItemLlocLV(object obj)
         {
@@ -474,11 +486,14 @@ namespace zaldator.ViewModels
             OnPropertyChanged(nameof(plantillaObjecteLlista));
             mapa = esCarrega ? MapaZaldator.instancia.mapaLLC : MapaZaldator.instancia.mapaLLD;
             OnPropertyChanged(nameof(mapa));
+            configuraVistaMapa();
             unevenRows = true;
             groupingEnabled = true;
             OnPropertyChanged(nameof(unevenRows));
             OnPropertyChanged(nameof(groupingEnabled));
-            Device.BeginInvokeOnMainThread(() => {
+            // The places in range are painted on the map, as the manual place pickers do.
+            Device.BeginInvokeOnMainThread(async () => {
+                MapaZaldator.instancia.pintaLlocs(await MapaZaldator.instancia.filtraLlocsPropers(esCarrega), esCarrega);
                 MapaZaldator.instancia.centraMapa();
             });
             lvVisible = true;
@@ -617,9 +632,8 @@ namespace zaldator.ViewModels
                                 else
                                 {
                                     // Before a new place starts, the previous unload is sent to
-                                    // the registry. This only happens once the list already holds
-                                    // more than one unload.
-                                    if (transportEnCurs.descarreguesObs.Count > 1 && transportEnCurs.descarregues.Last().haDeSincronitzarDARP)
+                                    // the registry.
+                                    if (transportEnCurs.descarreguesObs.Count > 0 && transportEnCurs.descarregues.Last().haDeSincronitzarDARP)
                                         await registreDescarregaDARP(transportEnCurs.descarregues.Last());
                                     descarregaActual = new Descarrega(ll.id, ll.idTipusLloc, ll.superficie.Value, App.transportActual.id, ll.esDeSIGPAC ? ll.idRecinte : null);
                                     descarregaActual.esLocal = 1;
@@ -700,7 +714,7 @@ namespace zaldator.ViewModels
                             }
                             else
                             {
-                                if (transportEnCurs.descarreguesObs.Count > 1 && transportEnCurs.descarregues.Last().haDeSincronitzarDARP)
+                                if (transportEnCurs.descarreguesObs.Count > 0 && transportEnCurs.descarregues.Last().haDeSincronitzarDARP)
                                     await registreDescarregaDARP(transportEnCurs.descarregues.Last());
                                 descarregaActual = new Descarrega(ll.id, ll.idTipusLloc, ll.superficie.Value, App.transportActual.id, ll.esDeSIGPAC ? ll.idRecinte : null);
                                 descarregaActual.esLocal = 1;
@@ -932,7 +946,7 @@ namespace zaldator.ViewModels
                         d.zv = d.llocDescarrega.zv != null ? d.llocDescarrega.zv.Value : false;
                         await App.BBDD.SaveDescarregaAsync(d);
                     }
-                    var index = transportEnCurs.descarregues.ToList().FindIndex(x => x.idLloc == d.idLloc && x.idTipusLloc == d.idTipusLloc);
+                    var index = transportEnCurs.descarregues.ToList().FindIndex(x => x.idLloc == d.idLloc && x.idTipusLloc == d.idTipusLloc && x.idRecinteSIGPAC == d.idRecinteSIGPAC);
                     transportEnCurs.descarregues[index] = d;
                 }
                 else
@@ -1028,9 +1042,9 @@ namespace zaldator.ViewModels
                 }
                 new cLogger("Fi Crear Descàrrega", "Salt a Transport amb descàrrega feta", descarregaActual, DateTime.Now, 1, App.transportistaLoguejat.id);
 
-                // Replaces the list entry by place and type with the calculated object. The caller
+                // Replaces the list entry by place, type and parcel with the calculated object. The caller
                 // then rebuilds the observable list from this list.
-                var index = transportEnCurs.descarregues.ToList().FindIndex(x => x.idLloc == descarregaActual.idLloc && x.idTipusLloc == descarregaActual.idTipusLloc);
+                var index = transportEnCurs.descarregues.ToList().FindIndex(x => x.idLloc == descarregaActual.idLloc && x.idTipusLloc == descarregaActual.idTipusLloc && x.idRecinteSIGPAC == descarregaActual.idRecinteSIGPAC);
                 transportEnCurs.descarregues[index] = descarregaActual;
 
                 descarregaActual = null;
@@ -1055,7 +1069,7 @@ namespace zaldator.ViewModels
             foreach (var llocDescarrega in llocsDescarregaAgrupats)
             {
                 float supDescarrega = llocDescarrega.superficie.Value;
-                float quantitatTones = transportEnCurs.vehicle.volum - (tramaPLC.litres/10);
+                float quantitatTones = transportEnCurs.vehicle.volum - (tramaPLC.litres / 10f);
                 float quantitatTonesSegonDescarrega = (float)Math.Round(quantitatTones * ((float)llocDescarrega.superficie / totalHectarees), 2, MidpointRounding.ToEven);
 
                 if (App.vehicleEscollit.unitats == "0")
@@ -1117,7 +1131,7 @@ namespace zaldator.ViewModels
             {
                 foreach (var d in transportEnCurs.descarregues)
                 {
-                    d.llocDescarrega.nitrogen = d.llocDescarrega.nitrogen + d.aplicacioKgN;
+                    d.llocDescarrega.nitrogen = (d.llocDescarrega.nitrogen ?? 0) + (d.aplicacioKgN ?? 0);
                     d.llocDescarrega.nitrogen = Math.Round(d.llocDescarrega.nitrogen.Value, 2);
                     await App.BBDD.SaveLlocAsync(d.llocDescarrega);
                 }
@@ -1139,10 +1153,9 @@ namespace zaldator.ViewModels
             }).ConfigureAwait(false);
         }
         /// <summary>
-        /// Picks a place without asking when exactly one is within range, or when automatic
-        /// selection is on. In that case llocs[0] is used, the first in the list rather than the
-        /// one in range. If several are in range, the single one containing the current position is
-        /// used instead. Returns false when the driver has to choose.
+        /// Picks a place without asking when exactly one is within range, or the first in range when
+        /// automatic selection is on. If several are in range, the single one containing the current
+        /// position is used instead. Returns false when the driver has to choose.
         /// </summary>
         private bool escullSiNomesUnLlocProxim(bool esCarrega)
         {
@@ -1156,9 +1169,9 @@ namespace zaldator.ViewModels
             double distanciaMaxima = esCarrega ? App.distanciaMinimaLlocCarrega : App.distanciaMinimaLlocDescarrega;
             List<Lloc> llocs = esCarrega ? MapaZaldator.instancia.llocsCarrega : MapaZaldator.instancia.llocsDescarrega;
             llocsDistanciaCorrecte.AddRange(llocs.Where(x => x.distanciaActual <= distanciaMaxima).ToList());
-            if (llocsDistanciaCorrecte.Count == 1 || InfoApp.instancia.seleccioAutomatica)
+            if (llocsDistanciaCorrecte.Count == 1 || (InfoApp.instancia.seleccioAutomatica && llocsDistanciaCorrecte.Count > 0))
             {
-                var ll = llocs[0];
+                var ll = llocsDistanciaCorrecte[0];
                 escullLlocManeraAutomatica(ll, esCarrega);
                 return true;
             }
@@ -1211,7 +1224,7 @@ namespace zaldator.ViewModels
                     }
                     else
                     {
-                        if (transportEnCurs.descarreguesObs.Count > 1 && transportEnCurs.descarregues.Last().haDeSincronitzarDARP)
+                        if (transportEnCurs.descarreguesObs.Count > 0 && transportEnCurs.descarregues.Last().haDeSincronitzarDARP)
                             await registreDescarregaDARP(transportEnCurs.descarregues.Last());
                         descarregaActual = new Descarrega(ll.id, ll.idTipusLloc, ll.superficie.Value, App.transportActual.id, ll.esDeSIGPAC ? ll.idRecinte : null);
                         descarregaActual.esLocal = 1;
@@ -1491,10 +1504,10 @@ namespace zaldator.ViewModels
             {
                 tancantTransport = true;
                 enMarxa = false;
-                // The last unload is sent to the registry alongside the close, since it has no
+                // The last unload is sent to the registry before the close, since it has no
                 // later place to trigger its upload.
                 if (transportEnCurs.descarregues.Last().haDeSincronitzarDARP)
-                    _ = Task.Run(() => registreDescarregaDARP(transportEnCurs.descarregues.Last()));
+                    await Task.Run(() => registreDescarregaDARP(transportEnCurs.descarregues.Last()));
                 _ = Task.Run(tancarTransport);
 
             }
@@ -1506,7 +1519,7 @@ namespace zaldator.ViewModels
         /// </summary>
         private async void subscripcioMessageCenter()
         {
-            MessagingCenter.Subscribe<App>(this, "dispositiuConnectat", sender =>
+            MessagingCenter.Subscribe<App, string>(this, "dispositiuConnectat", (sender, plc) =>
             {
                 _ = Task.Run(serveiPLC.inicialitzaTascaDeLectura);
                 
@@ -1573,13 +1586,14 @@ namespace zaldator.ViewModels
         public void desubscripcioMessagingCenter()
         {
             MessagingCenter.Unsubscribe<App, string>(this, "dispositiuConnectat");
-            MessagingCenter.Unsubscribe<App>(this, "canviStringPLC");
+            MessagingCenter.Unsubscribe<TramaPLC>(this, "canviStringPLC");
             MessagingCenter.Unsubscribe<App>(this, "novaTramaLlegida");
             MessagingCenter.Unsubscribe<App>(this, "canviEstatTascaEscriptura");
             MessagingCenter.Unsubscribe<App>(this, "canviEstatTascaLectura");
-            MessagingCenter.Unsubscribe<App>(this, "activatSensorCarrega");
             MessagingCenter.Unsubscribe<App>(this, "connexioSocketNoEstablerta");
-            MessagingCenter.Unsubscribe<App, string>(this, "dispositiuDesconnectat");
+            MessagingCenter.Unsubscribe<App>(this, "dispositiuDesconnectat");
+            WeakReferenceMessenger.Default.Unregister<clicPoligonLLCMessage>(this);
+            WeakReferenceMessenger.Default.Unregister<clicPoligonLLDMessage>(this);
         }
         /// <summary>
         /// Steps the target kg N/ha by 1 within 0..100. The target value is that figure divided by
@@ -1588,11 +1602,13 @@ namespace zaldator.ViewModels
         /// </summary>
         private void ble(object param)
         {
-            if (tramaPLC != null && param.ToString() == "+")
+            if (tramaPLC == null)
+                return;
+            if (param.ToString() == "+")
             {
                 tramaPLC.kgNHa += tramaPLC.kgNHa != 100 ? 1 : 0;
             }
-            else if (tramaPLC != null && param.ToString() == "-")
+            else if (param.ToString() == "-")
             {
                 tramaPLC.kgNHa -= tramaPLC.kgNHa != 0 ? 1 : 0;
             }
