@@ -145,9 +145,11 @@ namespace Tests
         {
             Entra("Manual");
             Entorn.Executa("tap Perfil", "check #1 on", "back");
+            // A manual transport with the seed's tanker, at the load place picker.
             AlFil(() =>
             {
                 App.vehicleEscollit = App.BBDD.GetVehicleTransport(1);
+                App.transportActual = new Transport { esLocal = 1, idTransportista = 1, idVehicle = 1, vehicle = App.vehicleEscollit };
                 return App.Current.MainPage.Navigation.PushAsync(new SeleccionarLlocCarregaPage(App.vmLlocCarrega));
             });
             string p = Entorn.Executa("row 1", "answer Sí");

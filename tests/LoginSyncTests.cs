@@ -63,13 +63,15 @@ namespace Tests
         }
 
         [Fact]
-        public void UnSegonLoginSobreLaBBDDExistentLaBuidaIEntra()
+        public void UnSegonLoginDelMateixTransportistaEntraIConservaElMode()
         {
             Entorn.Login();
+            Entorn.Executa("tap Perfil", "pick \"Mode de funcionament\" AutoSensorsCD", "back");
             Host.Inicia(App.localPath);
             string pantalla = Entorn.Executa("type emailUsuari " + Entorn.Email, "type pass " + Entorn.Contrasenya, "tap Entrar");
             Assert.StartsWith("[LlistatTransportsPage]", pantalla);
             Assert.Contains("Tot Actualitzat", pantalla);
+            Assert.Equal(TipusTransport.AutoSensorsCD, App.modeFuncionamentApp);
         }
 
         [Fact]

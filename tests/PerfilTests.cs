@@ -21,13 +21,6 @@ namespace Tests
             return Entorn.Executa("tap Perfil");
         }
 
-        // Torna a engegar el programa sobre la mateixa carpeta i hi entra
-        static string Reinicia()
-        {
-            Host.Inicia();
-            return Entorn.Executa("type emailUsuari " + Entorn.Email, "type pass " + Entorn.Contrasenya, "tap Entrar");
-        }
-
         static string Envia(HttpMethod metode, string ruta, string json = null)
         {
             using var client = new HttpClient();
@@ -65,7 +58,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ElModeEsDesaLaLlistaElFaServirIEsConservaAlTornarAEntrar()
+        public void ElModeEsDesaILaLlistaElFaServir()
         {
             Perfil();
             Entorn.Executa("pick #1 3");
@@ -73,9 +66,6 @@ namespace Tests
             string llista = Entorn.Executa("back");
             Assert.Contains("el mode automàtic", llista);
             Assert.DoesNotContain("Nou transport", llista);
-
-            Reinicia();
-            Assert.Contains("[picker \"Mode de funcionament\": AutoSensorsCD]", Entorn.Executa("tap Perfil"));
         }
 
         [Fact]
@@ -128,9 +118,7 @@ namespace Tests
             Entorn.Inicia();
             string avui = DateTime.Today.ToString("yyyy-MM-dd");
             Envia(HttpMethod.Post, "transports", "{\"dataHoraInici\":\"" + avui + "T08:00:00\",\"dataHoraFi\":\"" + avui + "T09:00:00\",\"idVehicle\":1,\"carregues\":[],\"descarregues\":[]}");
-            Entorn.Executa("type emailUsuari " + Entorn.Email, "type pass " + Entorn.Contrasenya, "tap Entrar");
-            // La llista nova llegeix el que la sincronització ha desat
-            string llista = Reinicia();
+            string llista = Entorn.Executa("type emailUsuari " + Entorn.Email, "type pass " + Entorn.Contrasenya, "tap Entrar", "refresh", "wait 2", "show");
             Assert.Contains("  1. ", llista);
 
             llista = Entorn.Executa("tap Perfil", "tap Eliminar BBDD local", "back");

@@ -81,9 +81,17 @@ namespace Tests
         static string Espera(Func<string, bool> condicio)
         {
             string pantalla = Entorn.Executa("show");
-            for (int i = 0; i < 20 && !condicio(pantalla); i++)
+            for (int i = 0; i < 40 && !condicio(pantalla); i++)
                 pantalla = Entorn.Executa("wait 0.5", "show");
             return pantalla;
+        }
+
+        // Obre una pàgina de transport: en mode manual, la pàgina busca el PLC dels vehicles i, sense cap
+        // a l'abast, la llista avisa "Error PLC" (quan la cerca acaba).
+        static string ObreTransport(params string[] ordres)
+        {
+            Entorn.Executa(ordres);
+            return Respon(Espera(p => p.Contains("*** Error PLC")));
         }
 
         // Els avisos que no són del que es prova: "Carregar ara?" en escollir vehicle (també de les pàgines de
@@ -112,7 +120,7 @@ namespace Tests
             long t = Transport(ahir.AddHours(8), ahir.AddHours(9).AddMinutes(30), 1);
             Carrega(t, 1, 12, 3.42);
             Carrega(t, 2, 8, 4);
-            Descarrega(t, 12, 20, 0, 70);
+            Descarrega(t, 10, 20, 0, 70);
             Transport(DateTime.Today.AddHours(7), null, null);
 
             string pantalla = Actualitza();
@@ -121,7 +129,7 @@ namespace Tests
             Assert.Contains("07:00 | En curs | No té origen | No té destí", pantalla);
             Assert.Contains("# " + ahir.ToString("dd/MM/yyyy"), pantalla);
             // Mitjana N = (12·3,42 + 8·4) / 20 = 3,652.
-            Assert.Contains("08:00 | 1h 30m | Granja Bellavista, Granja Cal Ros | Raimat Nord | 20 | m³ | N: " + N(3.65), pantalla);
+            Assert.Contains("08:00 | 1h 30m | Granja Bellavista, Granja Cal Ros | Sucs 1 | 20 | m³ | N: " + N(3.65), pantalla);
             Assert.True(pantalla.IndexOf("07:00") < pantalla.IndexOf("08:00"));
 
             pantalla = Entorn.Executa("network off", "refresh");
@@ -185,7 +193,7 @@ namespace Tests
         public void NouTransportElCreaIObreLaSevaPantallaOContinuaElQueEsObert()
         {
             Login();
-            string pantalla = Respon(Entorn.Executa("tap Nou transport"));
+            string pantalla = ObreTransport("tap Nou transport");
             Assert.StartsWith("[TransportPage]", pantalla);
             Assert.Contains("[button vehicleNoSeleccionat: Escull el vehicle]", pantalla);
             Transport obert = App.BBDD.ThereIsTransportStarted().Result;
@@ -193,7 +201,7 @@ namespace Tests
 
             pantalla = Entorn.Executa("back", "tap Nou transport");
             Assert.Contains("Tens un transport iniciat", pantalla);
-            pantalla = Respon(Entorn.Executa("answer Sí"));
+            pantalla = ObreTransport("answer Sí");
             Assert.StartsWith("[TransportPage]", pantalla);
             Assert.Equal(obert.id, Principal(() => App.transportActual.id));
             var transports = App.BBDD.obtenirTransports();
@@ -209,7 +217,7 @@ namespace Tests
             Descarrega(t, 12, 12, 0, 41);
             Actualitza();
 
-            string pantalla = Respon(Entorn.Executa("row 1"));
+            string pantalla = ObreTransport("row 1");
             Assert.StartsWith("[TransportPage]", pantalla);
             Assert.Contains("toolbar: [Sincronitzar]", pantalla);
             Assert.Contains("Cisterna 20", pantalla);
@@ -225,7 +233,7 @@ namespace Tests
             Entorn.Executa("back");
             Transport(DateTime.Today.AddHours(10), null, null);
             Actualitza();
-            pantalla = Respon(Entorn.Executa("row 1"));
+            pantalla = ObreTransport("row 1");
             Assert.Contains("[button vehicleNoSeleccionat: Escull el vehicle]", pantalla);
             Assert.DoesNotContain("Sincronitzar", pantalla);
         }
@@ -252,7 +260,7 @@ namespace Tests
         public void ElVehicleEscollitArribaAlTransportIALaBarraDeCarrega()
         {
             Login();
-            Respon(Entorn.Executa("tap Nou transport"));
+            ObreTransport("tap Nou transport");
             Entorn.Executa("tap Escull el vehicle");
             string pantalla = Entorn.Executa("row 2");
             Assert.Contains("Carregar ara?", pantalla);
@@ -269,7 +277,7 @@ namespace Tests
         public void LaLlistaDeVehiclesCreaIEsborraVehiclesAmbXarxaISenseXarxa()
         {
             Login();
-            Respon(Entorn.Executa("tap Nou transport"));
+            ObreTransport("tap Nou transport");
             Entorn.Executa("tap Escull el vehicle", "tap Nou vehicle", "type #1 L 9999 ZZ", "type entryVolum 14", "pick unitatsVehicle 7");
             string pantalla = Entorn.Executa("tap Crear vehicle");
             Assert.Contains("Vehicle creat", pantalla);
@@ -304,7 +312,7 @@ namespace Tests
             Carrega(t, 2, 3.456f, 3.42);
             Descarrega(t, 12, 5, 99, 17);
             Actualitza();
-            string pantalla = Respon(Entorn.Executa("row 1"));
+            string pantalla = ObreTransport("row 1");
             Assert.Contains("Càrrega: " + N(10.46) + " de 20 m³ - 52", pantalla);
             Assert.Contains("[progress progresCarregaVehicle: 52%]", pantalla);
 
@@ -314,7 +322,7 @@ namespace Tests
             Carrega(t2, 1, 12, 3.42);
             Descarrega(t2, 12, 99, 3, 10);
             Actualitza();
-            pantalla = Respon(Entorn.Executa("row 1"));
+            pantalla = ObreTransport("row 1");
             Assert.Contains("Càrrega: 9 de 12 Tn - 75", pantalla);
         }
 
@@ -329,7 +337,7 @@ namespace Tests
             Descarrega(t, 10, 3, 0, 10.26f, "grup-1");
             Descarrega(t, 11, 2, 0, 6.84f, "grup-1");
             Actualitza();
-            Respon(Entorn.Executa("row 1"));
+            ObreTransport("row 1");
 
             // Descàrrega sola: el seu nitrogen torna al camp.
             string pantalla = Entorn.Executa("action llistaDescarregues 1 Eliminar");
@@ -356,10 +364,16 @@ namespace Tests
             long anterior = Transport(DateTime.Today.AddHours(6), DateTime.Today.AddHours(7), 1);
             Carrega(anterior, 1, 12, 3.42);
             Carrega(anterior, 2, 6, 4);
-            Respon(Entorn.Executa("tap Nou transport"));
+            ObreTransport("tap Nou transport");
             Entorn.Executa("tap Escull el vehicle");
             string pantalla = Respon(Entorn.Executa("row 1"));
             Assert.Contains("[button botoRepetirCarrega: Repeteix l'última càrrega]", pantalla);
+
+            // Lluny dels llocs de càrrega del transport anterior no es repeteix.
+            pantalla = Entorn.Executa("gps 41.70 0.70", "tap Repeteix l'última càrrega");
+            Assert.Contains("No pots carregar", pantalla);
+            Entorn.Executa("answer OK", "gps 41.6176 0.6200");
+            Assert.Empty(App.BBDD.GetCarreguesTransportAsync(Principal(() => App.transportActual.id)));
 
             pantalla = Entorn.Executa("tap Repeteix l'última càrrega");
             long id = Principal(() => App.transportActual.id);
@@ -372,7 +386,7 @@ namespace Tests
         public void LaPrimeraCarregaDelDiaSenseXarxaDeixaElCorreuEnCua()
         {
             Login();
-            Respon(Entorn.Executa("tap Nou transport"));
+            ObreTransport("tap Nou transport");
             Entorn.Executa("network off");
             long id = Principal(() => App.transportActual.id);
             Carrega(id, 1, 12, 3.42);

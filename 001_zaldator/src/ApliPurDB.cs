@@ -220,8 +220,7 @@ namespace zaldator
 
         public Task<int> SaveTransportistaAsync(Transportista transportista)
         {
-            // El mateix transportista torna a entrar sense haver tancat la sessió: es conserven les seves dades
-            return bbdd.InsertOrReplaceAsync(transportista);
+            return bbdd.InsertAsync(transportista);
         }
 
         public Task<int> UpdateTransportistaAsync(Transportista transportista)
@@ -677,9 +676,9 @@ namespace zaldator
             return bbdd.DeleteAsync(lloc);
         }
 
-        public void DeleteCarregaAsync(Carrega carrega)
+        public Task DeleteCarregaAsync(Carrega carrega)
         {
-            bbdd.QueryAsync<Carrega>("DELETE FROM Carrega WHERE idTransport = " + carrega.idTransport.ToString()
+            return bbdd.QueryAsync<Carrega>("DELETE FROM Carrega WHERE idTransport = " + carrega.idTransport.ToString()
                                                                                                 + " AND idLloc = " + carrega.idLloc.ToString()
                                                                                                 + " AND idTipusLloc = " + carrega.idTipusLloc.ToString()
                                                                                                 );

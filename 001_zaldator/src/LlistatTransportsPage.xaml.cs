@@ -571,7 +571,7 @@ namespace zaldator
                     updatesTransports++;
 
 
-                    //Copiem els transports que venim a continuar i els eliminem de la BBDD
+                    //Copiem el transport que continuem per enviar-lo per correu (es continua, no s'elimina)
                     Transport transportEliminat = new Transport(App.transportActual, false);
                     transportEliminat.idTransportExtern = App.transportActual.id;
 

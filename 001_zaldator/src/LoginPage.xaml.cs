@@ -82,8 +82,13 @@ namespace zaldator
                 // and goes to the catch.
                 if (transpLoguejat.id > 0)
                 {
-                    // Desa la info de l'usuari a BBDD
-                    await App.BBDD.SaveTransportistaAsync(transpLoguejat);
+                    // Desa la info de l'usuari a BBDD. The same haulier logging in again keeps his
+                    // local data; a row of another one makes the insert fail and the catch empties
+                    // the database.
+                    if (Transportista.estaLoguejat()?.id == transpLoguejat.id)
+                        await App.BBDD.UpdateTransportistaAsync(transpLoguejat);
+                    else
+                        await App.BBDD.SaveTransportistaAsync(transpLoguejat);
 
                     App.transportistaLoguejat = transpLoguejat;
 

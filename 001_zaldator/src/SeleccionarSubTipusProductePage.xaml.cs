@@ -558,7 +558,11 @@ namespace zaldator
             if (CrossConnectivity.Current.IsConnected)
             {
                 ultimaLectura = App.LecturaManager.GetUltimaLecturaAsync(idLloc, idTipusLloc, dataUltimaLectura).Result;
-                await App.BBDD.SaveLecturaAsync(ultimaLectura);
+                // The server has none (null) for a place with no reading yet.
+                if (ultimaLectura != null)
+                {
+                    await App.BBDD.SaveLecturaAsync(ultimaLectura);
+                }
             }
             
             // The reading is always read back from the local database, so when offline the last
@@ -795,7 +799,8 @@ namespace zaldator
         {
             // The page unsubscribes here when it has been popped or the top page is still of this
             // type. The save paths unsubscribe on their own.
-            if (Navigation.NavigationStack.LastOrDefault()?.GetType() is var dalt && (dalt == null || dalt == GetType()))
+            var dalt = Navigation.NavigationStack.LastOrDefault();
+            if (dalt == null || dalt.GetType() == GetType())
             {
                 desubscripcioMessagingCenter();
             }

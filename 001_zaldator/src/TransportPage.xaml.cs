@@ -528,10 +528,11 @@ namespace zaldator {
             ((ListView) sender).SelectedItem = null;
         }
 
-        public void OnDeleteC(object sender, EventArgs e) {
+        public async void OnDeleteC(object sender, EventArgs e) {
             var mi = ((MenuItem) sender);
             Carrega toDelete = (Carrega) mi.CommandParameter;
-            App.BBDD.DeleteCarregaAsync(toDelete);
+            // Deleted before the message, whose handler reads the loads again.
+            await App.BBDD.DeleteCarregaAsync(toDelete);
             WeakReferenceMessenger.Default.Send(new ActualitzaTransportMessage("actualitzaTransport"));
 
         }

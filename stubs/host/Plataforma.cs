@@ -79,6 +79,9 @@ namespace HostAndroid
         /// <summary>
         /// Espera que el fil principal, la feina de fons i la xarxa estiguin en repòs uns 200 ms seguits (amb un límit).
         /// </summary>
+        // The program's own "refresh in progress" state, which the host also waits for.
+        public Func<bool> AppTreballa = () => false;
+
         public void EsperaRepos(int maxMs = 20000)
         {
             var rellotge = Stopwatch.StartNew();
@@ -88,7 +91,7 @@ namespace HostAndroid
                 Thread.Sleep(20);
                 ThreadPool.GetMaxThreads(out int maxim, out _);
                 ThreadPool.GetAvailableThreads(out int lliures, out _);
-                bool actiu = Ocupat || Xarxa.EnCurs > 0 || ThreadPool.PendingWorkItemCount > 0 || maxim - lliures > poolAliena;
+                bool actiu = Ocupat || Xarxa.EnCurs > 0 || ThreadPool.PendingWorkItemCount > 0 || maxim - lliures > poolAliena || AppTreballa();
                 quiets = actiu ? 0 : quiets + 1;
             }
         }

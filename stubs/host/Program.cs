@@ -32,6 +32,7 @@ namespace HostAndroid
             if (Fil == null)
             {
                 Fil = new FilPrincipal();
+                Fil.AppTreballa = () => App.updatesBBDD + App.updatesLLC + App.updatesLLD > 0;
                 Xarxa.Escolta();
                 Device.PlatformServices = new Plataforma(Fil);
                 Device.Info = new InfoDispositiu();

@@ -387,6 +387,8 @@ namespace zaldator.ViewModels
                     return;
                 if (fills[0] is Map)
                     fills.RemoveAt(0);
+                // The maps are shared with the manual place pickers: taken out of where they were.
+                (mapaVist.Parent as Layout<View>)?.Children.Remove(mapaVist);
                 fills.Insert(0, mapaVist);
             });
         }
