@@ -26,6 +26,10 @@ namespace Tests
         static string TransportCarregat(bool darp = false)
         {
             Entorn.Login();
+            // Les pàgines de les apps d'altres tests ja no són a la pantalla: que no escoltin més.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
             Espera(() => App.BBDD.GetLlocsAsync(false).Count > 0);
             Principal(() =>
             {

@@ -5,6 +5,8 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using HostAndroid;
+using zaldator;
+using zaldator.Utils;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -43,7 +45,22 @@ namespace Tests
             string carpeta = Path.Combine(Path.GetTempPath(), "zaldator-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(carpeta);
             Host.Inicia(carpeta);
-            return Executa("network on", "gps 41.6176 0.6200", "permission LocationAlways granted", "bluetooth on");
+            // What a new process starts with: the program's statics as declared, the PLC out of
+            // reach, and no pages of an earlier run still listening.
+            Host.Fil.Executa(() =>
+            {
+                App.aturaMonitoritzacioVehicleAProp();
+                App.vehicleEscollit = new Vehicle();
+                App.transportActual = null;
+                App.lecturaEscollida = null;
+                App.carregaEscollida = null;
+                App.modeFuncionamentApp = TipusTransport.Manual;
+                App.modeDebug = false;
+                App.localitzacio = null;
+            });
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            return Executa("plc disconnect", "network on", "gps 41.6176 0.6200", "permission LocationAlways granted", "bluetooth on");
         }
 
         /// <summary>Logs in with the seed's haulier and returns the transport list.</summary>

@@ -67,13 +67,24 @@ namespace Tests
             return Entorn.Executa("show");
         }
 
+        // Les pàgines d'una App anterior del mateix procés (un test anterior) encara reben missatges fins
+        // que el recol·lector les treu: es treuen abans d'engegar.
+        static void Inicia()
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+            Entorn.Inicia();
+        }
+
         // Un nombre com el mostra el programa (en la cultura de l'idioma del transportista).
         static string N(double x) => x.ToString(Principal(() => System.Globalization.CultureInfo.CurrentCulture));
 
         // La llista, un cop acabada la baixada del login (els llocs hi han de ser).
         static string Login()
         {
-            Entorn.Login();
+            Inicia();
+            Entorn.Executa("type emailUsuari " + Entorn.Email, "type pass " + Entorn.Contrasenya, "tap Entrar");
             return Espera(p => p.Contains("Tot Actualitzat"));
         }
 
@@ -95,7 +106,7 @@ namespace Tests
         }
 
         // Els avisos que no són del que es prova: "Carregar ara?" en escollir vehicle (també de les pàgines de
-        // transport que ja no es veuen: el host les treu de la pila abans del Disappearing) i, en obrir un
+        // transport ja tancades: el host els envia el Disappearing quan ja són fora de la pila, i no es donen de baixa) i, en obrir un
         // transport en mode manual, la cerca de PLC que no en troba cap.
         static string Respon(string pantalla)
         {
@@ -145,7 +156,7 @@ namespace Tests
         [Fact]
         public void EnBaixarLaLlistaEsDemanenElsTransportsMesVells()
         {
-            Entorn.Inicia();
+            Inicia();
             using (var http = Http())
                 for (int i = 0; i < 23; i++)
                 {
@@ -173,7 +184,7 @@ namespace Tests
         [Fact]
         public void SenseElPermisDeLocalitzacioElBotoDePermisosElDemana()
         {
-            Entorn.Inicia();
+            Inicia();
             Entorn.Executa("permission LocationAlways denied");
             string pantalla = Entorn.Executa("type emailUsuari " + Entorn.Email, "type pass " + Entorn.Contrasenya, "tap Entrar");
             Assert.Contains("[button botoPermisos: Revisa els permisos]", pantalla);

@@ -268,6 +268,8 @@ namespace zaldator
                         lldBaixat = true;
                         if (App.updatesLLD > 0) App.updatesLLD--;
                     }
+                    // The shared maps and place lists take the places just stored.
+                    MapaZaldator.instancia.carregaLlocs();
 
                     var dsLectures = await DataSync.obteUltimaActualitzacio("Lectura");
                     var araLectures = new DataSync("Lectura");
