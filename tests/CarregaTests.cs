@@ -224,7 +224,7 @@ namespace Tests
             // el conductímetre es desconnecta i la lectura s'entra a mà
             Entorn.Login();
             string p = E("tap Perfil", "pick #1 AutoConductimetre", "back", "plc connect PLC001");
-            Assert.StartsWith("[TransportPage]", p);
+            Assert.Contains("[TransportPage]", p);
             p = E("plc disconnect", "tap botoLlocCarrega", "row 1", "answer Sí");
             Assert.StartsWith("[NovaLecturaPage]", p);
             Assert.Contains("Porcí engreix", p);

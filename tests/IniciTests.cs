@@ -8,7 +8,7 @@ namespace Tests
         public void ElProgramaObreALaPantallaDeLogin()
         {
             string pantalla = Entorn.Inicia();
-            Assert.StartsWith("[LoginPage]", pantalla);
+            Assert.StartsWith("[LoginPage]\n== Zaldator ==", pantalla);
             Assert.Contains("[entry emailUsuari", pantalla);
             Assert.Contains("[entry pass", pantalla);
         }

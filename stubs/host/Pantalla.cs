@@ -181,6 +181,8 @@ namespace HostAndroid
                         v.Add(new Visible { objecte = t, nom = Nom(t), text = t.Text, linia = "toolbar: [" + t.Text + "]" + (t.IsEnabled ? "" : " (disabled)") });
                 }
             }
+            else if (!string.IsNullOrEmpty(pagina.Title))
+                v.Add(new Visible { objecte = pagina, text = pagina.Title, linia = "== " + pagina.Title + " ==" });
             Recorre(pagina, v);
             if (popup != null)
             {
