@@ -143,7 +143,7 @@ namespace Tests
             NouVehicleAlServidor();
             pantalla = Entorn.Executa("tap botoCheck");
             Assert.Contains("Vehicles al Servidor: 3 --- Vehicles a l'App: 2", pantalla);
-            Entorn.Executa("answer Refrescar Dades", "wait 1");
+            Entorn.Executa("answer Refrescar Dades", "wait 3");
             pantalla = Entorn.Executa("tap botoCheck");
             Assert.Contains("Vehicles al Servidor: 3 --- Vehicles a l'App: 3", pantalla);
         }
