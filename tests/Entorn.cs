@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.Threading;
 using HostAndroid;
 using zaldator;
-using zaldator.Utils;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
