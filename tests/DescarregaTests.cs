@@ -181,11 +181,13 @@ namespace Tests
                 Assert.All(Descarregues(), d => Assert.True(d.sincronitzadaDARP && d.idDestiDARP > 0));
             }
 
-            // Sense connexió, cada descàrrega queda a la cua
+            // Sense connexió, cada descàrrega queda a la cua (el registre corre de fons: s'espera
+            // com ho faria qui condueix abans de la següent)
+            Func<int> encuades = () => App.BBDD.GetSincronitzacionsAsync().Result.Count(s => s.taula == typeof(DadesDARP).ToString());
             string p = E("tap botoLlocDescarrega", "network off");
             E(Poligon(p, "25:120:0:0:7:201:1"), "answer Sí", "type qtatDescarrega 1", "tap OK");
+            Espera(() => encuades() == 1);
             Descarrega("row 3", "1");
-            Func<int> encuades = () => App.BBDD.GetSincronitzacionsAsync().Result.Count(s => s.taula == typeof(DadesDARP).ToString());
             Espera(() => encuades() == 2);
             Assert.Equal(2, encuades());
         }
