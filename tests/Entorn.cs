@@ -80,6 +80,18 @@ namespace Tests
             return pantalla;
         }
 
+        /// <summary>
+        /// The screen once the condition holds (background work can outlast the host's rest), or
+        /// after a minute.
+        /// </summary>
+        public static string Espera(Func<string, bool> condicio)
+        {
+            string pantalla = Executa("show");
+            for (int i = 0; i < 120 && !condicio(pantalla); i++)
+                pantalla = Executa("wait 0.5", "show");
+            return pantalla;
+        }
+
         /// <summary>What the SMTP server has received so far.</summary>
         public static string Correus()
         {

@@ -118,7 +118,8 @@ namespace Tests
             Entorn.Inicia();
             string avui = DateTime.Today.ToString("yyyy-MM-dd");
             Envia(HttpMethod.Post, "transports", "{\"dataHoraInici\":\"" + avui + "T08:00:00\",\"dataHoraFi\":\"" + avui + "T09:00:00\",\"idVehicle\":1,\"carregues\":[],\"descarregues\":[]}");
-            string llista = Entorn.Executa("type emailUsuari " + Entorn.Email, "type pass " + Entorn.Contrasenya, "tap Entrar", "refresh", "wait 2", "show");
+            string llista = Entorn.Executa("type emailUsuari " + Entorn.Email, "type pass " + Entorn.Contrasenya, "tap Entrar", "refresh");
+            llista = Entorn.Espera(p => !p.Contains("(refreshing)"));
             Assert.Contains("  1. ", llista);
 
             llista = Entorn.Executa("tap Perfil", "tap Eliminar BBDD local", "back");
@@ -143,7 +144,9 @@ namespace Tests
             NouVehicleAlServidor();
             pantalla = Entorn.Executa("tap botoCheck");
             Assert.Contains("Vehicles al Servidor: 3 --- Vehicles a l'App: 2", pantalla);
-            Entorn.Executa("answer Refrescar Dades", "wait 3");
+            // La pàgina gira fins que la baixada acaba.
+            Entorn.Executa("answer Refrescar Dades");
+            Entorn.Espera(p => !p.Contains("[busy"));
             pantalla = Entorn.Executa("tap botoCheck");
             Assert.Contains("Vehicles al Servidor: 3 --- Vehicles a l'App: 3", pantalla);
         }

@@ -85,16 +85,7 @@ namespace Tests
         {
             Inicia();
             Entorn.Executa("type emailUsuari " + Entorn.Email, "type pass " + Entorn.Contrasenya, "tap Entrar");
-            return Espera(p => p.Contains("Tot Actualitzat"));
-        }
-
-        // La pantalla quan es compleix la condició (la feina de fons pot durar més que el repòs del host).
-        static string Espera(Func<string, bool> condicio)
-        {
-            string pantalla = Entorn.Executa("show");
-            for (int i = 0; i < 40 && !condicio(pantalla); i++)
-                pantalla = Entorn.Executa("wait 0.5", "show");
-            return pantalla;
+            return Entorn.Espera(p => p.Contains("Tot Actualitzat"));
         }
 
         // Obre una pàgina de transport: en mode manual, la pàgina busca el PLC dels vehicles i, sense cap
@@ -102,7 +93,7 @@ namespace Tests
         static string ObreTransport(params string[] ordres)
         {
             Entorn.Executa(ordres);
-            return Respon(Espera(p => p.Contains("*** Error PLC")));
+            return Respon(Entorn.Espera(p => p.Contains("*** Error PLC")));
         }
 
         // Els avisos que no són del que es prova: "Carregar ara?" en escollir vehicle (també de les pàgines de
@@ -147,7 +138,7 @@ namespace Tests
             Assert.Contains("No pots actualitzar la llista", pantalla);
             Entorn.Executa("answer OK", "network on");
             Entorn.Executa("refresh");
-            pantalla = Espera(p => !p.Contains("(refreshing)"));
+            pantalla = Entorn.Espera(p => !p.Contains("(refreshing)"));
             Assert.DoesNotContain("(refreshing)", pantalla);
             Assert.Contains("08:00 | 1h 30m", pantalla);
             Assert.DoesNotContain("No pots actualitzar", pantalla);
@@ -166,7 +157,7 @@ namespace Tests
                 }
             // La baixada del login no torna a llegir la llista: s'estira per refrescar.
             Entorn.Executa("type emailUsuari " + Entorn.Email, "type pass " + Entorn.Contrasenya, "tap Entrar", "refresh");
-            Assert.Contains("  20. ", Espera(p => !p.Contains("(refreshing)")));
+            Assert.Contains("  20. ", Entorn.Espera(p => !p.Contains("(refreshing)") && p.Contains("Tot Actualitzat")));
             Assert.Equal(20, App.BBDD.obtenirTransports().Count);
 
             // El renderer avisa quan una fila apareix en pantalla: aquí, la darrera.
@@ -177,7 +168,7 @@ namespace Tests
                 llista.SendCellAppearing(new TextCell { BindingContext = darrer });
                 return true;
             });
-            Assert.Contains("# " + DateTime.Today.AddDays(-23).ToString("dd/MM/yyyy"), Espera(p => p.Contains("  23. ")));
+            Assert.Contains("# " + DateTime.Today.AddDays(-23).ToString("dd/MM/yyyy"), Entorn.Espera(p => p.Contains("  23. ")));
             Assert.Equal(23, App.BBDD.obtenirTransports().Count);
         }
 
