@@ -46,7 +46,7 @@ namespace Tests
         {
             Entorn.Login();
             App(() => { zaldator.App.BBDD.execSQL("UPDATE InfoApp SET enviaDARP = 1"); return 0; });
-            string pantalla = Entorn.Executa("wait 0.3", "tap Perfil");
+            string pantalla = Entorn.Executa("tap Perfil");
             Assert.StartsWith("[InfoUsuariPage]", pantalla);
             Assert.Contains("Versió 1.0.0", pantalla);
             Assert.Contains("Transports Segrià", pantalla);

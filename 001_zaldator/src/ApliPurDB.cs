@@ -84,7 +84,7 @@ namespace zaldator
         //exec de procediment SQL general
         public void execSQL(string sql)
         {
-            var a = bbdd.ExecuteAsync(sql);
+            bbdd.ExecuteAsync(sql).Wait();
         }
 
 
