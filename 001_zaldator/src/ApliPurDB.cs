@@ -523,9 +523,7 @@ namespace zaldator
 
             descarreguesRemotes.AddRange(transport.descarregues);            
 
-            // The transport is written first, then its loadings, readings and unloadings. None of
-            // the inserts in the helpers below are awaited, so these writes can finish in any
-            // order after this method returns.
+            // The transport is written first, then its loadings, readings and unloadings.
             guardaOModificaTransport(transport);
 
             foreach (Carrega carrega in carreguesRemotes)
@@ -545,8 +543,7 @@ namespace zaldator
 
         }
         /// <summary>
-        /// Existing rows are replaced by a delete followed by an insert. The final insert is not
-        /// awaited, so it can fail without the caller ever seeing the exception.
+        /// Existing rows are replaced by a delete followed by an insert.
         /// </summary>
         private void guardaOModificaTransport(Transport transport) {
            List<Transport> transports = bbdd.QueryAsync<Transport>("SELECT * FROM Transport WHERE id = " + transport.id.ToString()).Result;
@@ -554,7 +551,7 @@ namespace zaldator
             {
                 bbdd.QueryAsync<Transport>("DELETE FROM Transport WHERE id = " + transport.id.ToString()).Wait();
             }
-            bbdd.InsertAsync(transport).ConfigureAwait(false);
+            bbdd.InsertAsync(transport).Wait();
 
         }
         private void guardaOModificaCarrega(Carrega carrega)
@@ -570,7 +567,7 @@ namespace zaldator
                                                                                                 + " AND idTipusLloc = " + carrega.idTipusLloc.ToString()
                                                                                                 ).Wait();
             }
-            bbdd.InsertAsync(carrega).ConfigureAwait(false);
+            bbdd.InsertAsync(carrega).Wait();
         }
 
         private void guardaOModificaLectura(Lectura lectura)
@@ -582,7 +579,7 @@ namespace zaldator
                 // result rows would be mapped, and a DELETE returns no rows.
                 bbdd.QueryAsync<Carrega>("DELETE FROM Lectura WHERE id = " + lectura.id.ToString()).Wait();
             }
-            bbdd.InsertAsync(lectura).ConfigureAwait(false);
+            bbdd.InsertAsync(lectura).Wait();
         }
 
         private void guardaOModificaDescarrega(Descarrega descarrega)
@@ -596,7 +593,7 @@ namespace zaldator
                                                                                                 + " AND idLloc = " + descarrega.idLloc.ToString()
                                                                                                 + " AND idtipusLloc = " + descarrega.idTipusLloc.ToString()).Wait();
             }
-            bbdd.InsertAsync(descarrega).ConfigureAwait(false);
+            bbdd.InsertAsync(descarrega).Wait();
         }
         //Sincronitza
         public Task<int> SaveSincronitzaAsync(Sincronitza sincronitza)
