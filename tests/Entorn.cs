@@ -44,8 +44,8 @@ namespace Tests
             string carpeta = Path.Combine(Path.GetTempPath(), "zaldator-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(carpeta);
             Host.Inicia(carpeta);
-            // What a new process starts with: the program's statics as declared, the PLC out of
-            // reach, and no pages of an earlier run still listening.
+            // What a new process starts with: the program's statics as declared and the PLC out of
+            // reach. Pages of an earlier run are collected once nothing holds them.
             Host.Fil.Executa(() =>
             {
                 App.aturaMonitoritzacioVehicleAProp();

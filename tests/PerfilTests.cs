@@ -118,8 +118,8 @@ namespace Tests
             Entorn.Inicia();
             string avui = DateTime.Today.ToString("yyyy-MM-dd");
             Envia(HttpMethod.Post, "transports", "{\"dataHoraInici\":\"" + avui + "T08:00:00\",\"dataHoraFi\":\"" + avui + "T09:00:00\",\"idVehicle\":1,\"carregues\":[],\"descarregues\":[]}");
-            string llista = Entorn.Executa("type emailUsuari " + Entorn.Email, "type pass " + Entorn.Contrasenya, "tap Entrar", "refresh");
-            llista = Entorn.Espera(p => !p.Contains("(refreshing)"));
+            Entorn.Executa("type emailUsuari " + Entorn.Email, "type pass " + Entorn.Contrasenya, "tap Entrar", "refresh");
+            string llista = Entorn.Espera(p => !p.Contains("(refreshing)"));
             Assert.Contains("  1. ", llista);
 
             llista = Entorn.Executa("tap Perfil", "tap Eliminar BBDD local", "back");
