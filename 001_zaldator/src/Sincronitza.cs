@@ -71,13 +71,15 @@ namespace zaldator
 
         static async Task enviaCua()
         {
-            if (!CrossConnectivity.Current.IsConnected || App.transportistaLoguejat == null)
-            {
-                return;
-            }
+            // Checked once it is this call's turn: the connection may have gone while an earlier
+            // sending ran.
             await enviant.WaitAsync();
             try
             {
+                if (!CrossConnectivity.Current.IsConnected || App.transportistaLoguejat == null)
+                {
+                    return;
+                }
                 await App.BBDD.afegeixTransportsGravatsLocalASincronitzar();
                 var cua = (await App.BBDD.GetSincronitzacionsAsync())
                     .Where(s => s.metode == UPLOAD).OrderBy(ordre).ThenBy(s => s.id).ToList();
