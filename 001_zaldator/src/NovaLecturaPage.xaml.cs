@@ -98,6 +98,7 @@ namespace zaldator
                 default: // Todo correcto enviamos
                     // The reading is stored locally before mailing, so the record is kept even if
                     // the mail step does not complete.
+                    lectura.esLocal = 1;
                     await App.BBDD.SaveLecturaAsync(lectura);
                     Mailer.enviarCorreuLecturaNova(lectura, llocCarrega.tipusPuri);
                     isBusy = true;
