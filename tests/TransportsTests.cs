@@ -285,7 +285,7 @@ namespace Tests
             Assert.Contains("Vehicle creat", pantalla);
             pantalla = Respon(Entorn.Executa("answer Sí"));
             Assert.StartsWith("[VehicleHoraris]", pantalla);
-            Assert.Contains("Matrícula: L9999ZZ", pantalla);
+            Assert.Contains("Matrícula: L9999ZZ / Volum: 14m³", pantalla);
             using (var http = Http())
                 Assert.Contains(JArray.Parse(http.GetStringAsync(Entorn.Url + "transportistes/1/vehicles").Result), v => (string)v["matricula"] == "L9999ZZ" && (string)v["alias"] == "7");
 

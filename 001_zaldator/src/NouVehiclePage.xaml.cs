@@ -79,8 +79,8 @@ namespace zaldator
                 if (CultureInfo.CurrentCulture.NumberFormat == NumberFormatInfo.CurrentInfo)
                 {
                     culturaInfo.NumberDecimalSeparator = ".";
-                    // Only on this branch is volumAmbPunyo set from the text; in the online path
-                    // below it keeps whatever value the binding gave it.
+                    // Only on this branch is the volume parsed again from the text; otherwise it
+                    // keeps the value parsed above.
                     this.vehicle.volumAmbPunyo = double.Parse(this.entryVolum.Text.Replace(",", "."));
                 }
                 else //Si la cultura del idioma del dispositivo no se corresponde con la cultura del sistema

@@ -36,8 +36,11 @@ namespace zaldator
         public int tipusCarretó { get; set; }
         public string alias { get; set; }
         public bool actiu { get; set; }
-        public double volumAmbPunyo { get; set; }
-        public double volumAmbPunyoAux { get; set; }
+        // Other names of volum: what NouVehiclePage writes is the vehicle's capacity
+        [Ignore, Newtonsoft.Json.JsonIgnore]
+        public double volumAmbPunyo { get => volum; set => volum = (float)value; }
+        [Ignore, Newtonsoft.Json.JsonIgnore]
+        public double volumAmbPunyoAux { get => volum; set => volum = (float)value; }
         public double? nivellGasoil { get; set; }
         public bool girAutomatic { get; set; }
         public string memoMatricula { get; set; }
