@@ -305,6 +305,26 @@ namespace Tests
         }
 
         [Fact]
+        public void UnVehicleNouSenseXarxaDesDUnTransportSenseVehicleTeLaSevaCapacitatIArribaAlServidor()
+        {
+            Login();
+            ObreTransport("tap Nou transport");
+            string pantalla = Entorn.Executa("tap Escull el vehicle", "network off", "tap Nou vehicle", "type #1 L 8888 YY", "type entryVolum 14", "pick unitatsVehicle 8", "tap Crear vehicle", "answer D'acord");
+            Assert.Contains("Matrícula: L8888YY | Capacitat: 14m³", pantalla);
+            Assert.DoesNotContain("Carregar ara?", pantalla);
+
+            // Amb xarxa, la cua s'envia i el transport (encara sense vehicle) s'obre.
+            Entorn.Executa("back", "back", "network on", "sleep", "resume");
+            using (var http = Http())
+            {
+                Func<bool> arribat = () => JArray.Parse(http.GetStringAsync(Entorn.Url + "transportistes/1/vehicles").Result).Any(v => (string)v["matricula"] == "L8888YY" && (double)v["volum"] == 14);
+                Entorn.Espera(_ => arribat());
+                Assert.True(arribat());
+            }
+            Assert.Contains("[button vehicleNoSeleccionat: Escull el vehicle]", ObreTransport("row 1"));
+        }
+
+        [Fact]
         public void LaBarraDeCarregaRestaLesDescarreguesEnLaUnitatDelVehicle()
         {
             Login();

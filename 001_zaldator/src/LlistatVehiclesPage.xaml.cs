@@ -121,8 +121,8 @@ namespace zaldator
                 //Action para actualizar listado de vehiculos
                 this.obtenirVehicles();
                 // "refrescaAmbNou" is sent after creating a vehicle; it also re-sends the
-                // selection message.
-                if (m.Value == "refrescaAmbNou")
+                // selection message when a vehicle is chosen.
+                if (m.Value == "refrescaAmbNou" && App.vehicleEscollit.id > 0)
                 {
                     WeakReferenceMessenger.Default.Send(
                         new VehicleSeleccionatMessage("vehicleSeleccionat")
