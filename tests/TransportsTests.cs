@@ -96,8 +96,7 @@ namespace Tests
             return Respon(Entorn.Espera(p => p.Contains("*** Error PLC")));
         }
 
-        // Els avisos que no són del que es prova: "Carregar ara?" en escollir vehicle (també de les pàgines de
-        // transport ja tancades: el host els envia el Disappearing quan ja són fora de la pila, i no es donen de baixa) i, en obrir un
+        // Els avisos que no són del que es prova: "Carregar ara?" en escollir vehicle i, en obrir un
         // transport en mode manual, la cerca de PLC que no en troba cap.
         static string Respon(string pantalla)
         {
@@ -322,6 +321,19 @@ namespace Tests
                 Assert.True(arribat());
             }
             Assert.Contains("[button vehicleNoSeleccionat: Escull el vehicle]", ObreTransport("row 1"));
+        }
+
+        [Fact]
+        public void LesPantallesDeTransportQueEsDeixenNoPreguntenEnEscollirVehicle()
+        {
+            Login();
+            ObreTransport("tap Nou transport");
+            Entorn.Executa("back");
+            ObreTransport("row 1");
+            Entorn.Executa("back");
+            ObreTransport("row 1");
+            Assert.Contains("*** Carregar ara?", Entorn.Executa("tap Escull el vehicle", "row 1"));
+            Assert.DoesNotContain("*** Carregar ara?", Entorn.Executa("answer No"));
         }
 
         [Fact]

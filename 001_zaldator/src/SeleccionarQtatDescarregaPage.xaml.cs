@@ -280,6 +280,8 @@ namespace zaldator
                 // is removed too, along with anything else, until the transport list is next. The
                 // cast to TransportPage holds because the first loop stopped exactly there.
                 pagActual = (TransportPage)Navigation.NavigationStack[Navigation.NavigationStack.Count - 2];
+                // A removed page gets no Disappearing: the closed transport's page stops listening here
+                ((TransportPage)pagActual).desubscripcioMessagingCenter();
                 while (pagActual.GetType().ToString() != "zaldator.LlistatTransportsPage")
                 {
                     Navigation.RemovePage(pagActual);

@@ -743,10 +743,10 @@ namespace zaldator {
             }
         }
         protected override void OnDisappearing() {
-            // Unsubscribing happens only when this page is still on top of the stack, as when a
-            // popup covers it. Pushing a child page keeps the subscriptions so its messages update
-            // this page.
-            if(Navigation.NavigationStack.Count > 0 && Navigation.NavigationStack.Last().GetType() == this.GetType()) {
+            // Unsubscribing happens when this page has left the stack or is still on top of it, as
+            // when a popup covers it. Pushing a child page keeps the subscriptions so its messages
+            // update this page.
+            if(!Navigation.NavigationStack.Contains(this) || Navigation.NavigationStack.Last().GetType() == this.GetType()) {
                 desubscripcioMessagingCenter();
                 estaActivaAquestaPagina = false;
             }
