@@ -337,6 +337,20 @@ namespace Tests
         }
 
         [Fact]
+        public void RepetirLaCarregaSenseVehiclePrenElDelTransportAnterior()
+        {
+            Login();
+            long anterior = Transport(DateTime.Today.AddHours(6), DateTime.Today.AddHours(7), 1);
+            Carrega(anterior, 1, 12, 3.42);
+            ObreTransport("tap Nou transport");
+            string pantalla = Entorn.Executa("tap Repeteix l'última càrrega");
+            Assert.Contains("[button vehicleSeleccionat: Cisterna 20]", pantalla);
+            Assert.Contains("Càrrega: 12 de 20 m³", pantalla);
+            Assert.Contains("[button botoLlocDescarrega: Lloc Descàrrega]\n", pantalla);
+            Assert.Equal(1, App.BBDD.GetTransportMontatAsync(Principal(() => App.transportActual.id)).idVehicle);
+        }
+
+        [Fact]
         public void LaBarraDeCarregaRestaLesDescarreguesEnLaUnitatDelVehicle()
         {
             Login();

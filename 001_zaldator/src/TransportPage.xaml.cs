@@ -384,6 +384,14 @@ namespace zaldator {
             isBusyRepetirCarrega = true;
             if(await App.comprovaPermisos(this, "GPS")) {
                 if(await comprovaApropLlocCarrega()) {
+                    // Without a chosen vehicle the transport takes the previous one's, as
+                    // App.vehicleEscollit does when the page opens.
+                    if(vehicleEscollit.id == 0) {
+                        vehicleEscollit = App.vehicleEscollit = ultimTransportDelDia.vehicle;
+                        OnPropertyChanged(nameof(vehicleEscollit));
+                        App.transportActual.idVehicle = vehicleEscollit.id;
+                        await App.BBDD.SaveTransportAsync(App.transportActual);
+                    }
                     foreach (Carrega c in ultimTransportDelDia.carregues) {
                         Carrega carrega = new Carrega(c.idLloc, c.idTipusLloc, App.transportActual.id, c.idLectura ?? 0, c.quantitatCarregada) {
                             esLocal = 1,
