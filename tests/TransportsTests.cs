@@ -351,6 +351,19 @@ namespace Tests
         }
 
         [Fact]
+        public void UnTransportAmbDataTriadaDesaLesCarreguesAlSeuDia()
+        {
+            Login();
+            DateTime dia = DateTime.Today.AddDays(-3);
+            Entorn.Executa("tap Perfil", "tap clicsDebug", "tap clicsDebug", "tap clicsDebug", "tap clicsDebug", "tap botoDebug", "back", "date dataTransportManual " + dia.ToString("yyyy-MM-dd"));
+            ObreTransport("tap Nou transport");
+            Respon(Entorn.Executa("tap Escull el vehicle", "row 1"));
+            Entorn.Executa("tap botoLlocCarrega", "row 1", "answer Sí", "tap botoUltimaLectura", "tap OK");
+            var carrega = Assert.Single(App.BBDD.GetCarreguesTransportAsync(Principal(() => App.transportActual.id)));
+            Assert.Equal(dia, carrega.dataHora.Value.Date);
+        }
+
+        [Fact]
         public void LaBarraDeCarregaRestaLesDescarreguesEnLaUnitatDelVehicle()
         {
             Login();

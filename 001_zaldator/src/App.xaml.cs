@@ -827,7 +827,15 @@ namespace zaldator
 
         public static DateTime? obtenirDataHoraInici()
         {
-            return DateTime.Now;
+            // In modeDebug, the day of the current transport (the date picked on the list) at the
+            // current time, as LlistatTransportsPage.obtenirDataHoraIniciTransport does
+            DateTime dtn = DateTime.Now;
+            if (modeDebug && transportActual != null)
+            {
+                DateTime data = BBDD.obtenirDataTransport(transportActual.id);
+                return new DateTime(data.Year, data.Month, data.Day, dtn.Hour, dtn.Minute, dtn.Second);
+            }
+            return dtn;
         }
 
         public static void generarAuthHeaderPeticions(string email, string password)
