@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using HostAndroid;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using zaldator;
 using zaldator.Utils;
@@ -138,6 +139,28 @@ namespace Tests
             p = Entorn.Executa("plc conductivity 12");
             Assert.Contains("[entry entryLectura: \"12\"] (disabled)", p);
             Assert.Contains("3,42", p);
+        }
+
+        [Fact]
+        public void ElTransportDelConductimetreArribaAmbLaLecturaNovaIElPLCNoElTornaAObrir()
+        {
+            Entra("AutoConductimetre");
+            Entorn.Executa("plc conductivity 25", "plc connect PLC001", "tap botoLlocCarrega", "row 1", "answer Sí", "tap botoGuardar", "tap OK",
+                "tap botoLlocDescarrega", "row 3", "answer Sí", "tap OK");
+            Entorn.Espera(_ => Llegeix("transportistes/1/transports") != "[]");
+            var t = JArray.Parse(Llegeix("transportistes/1/transports")).Single();
+            Assert.Equal((int)TipusTransport.AutoConductimetre, (int)t["tipusTransport"]);
+            Assert.Equal(25, (double)t["carregues"][0]["lectura"]["lectura1"]);
+            Func<Transport> local = () => AlFil(() => App.BBDD.GetTransportMontatAsync((long)t["id"]));
+            Entorn.Espera(_ => local()?.esLocal == 0);
+            Assert.Equal(TipusTransport.AutoConductimetre, local().tipusTransport);
+
+            // Reconnecting opens a new transport: the closed one stays closed, its reading is the last one.
+            Entorn.Executa("plc disconnect", "plc connect PLC001");
+            Assert.True(local().tancat);
+            string p = Entorn.Executa("tap botoLlocCarrega", "row 1", "answer Sí", "back");
+            Assert.Contains("Última lectura: ", p);
+            Assert.DoesNotContain("20/11/2026", p);
         }
 
         [Fact]

@@ -280,6 +280,7 @@ namespace zaldator
             this.idVehicle = registreRecuperat.idVehicle;
             this.tancat = registreRecuperat.tancat;
             this.esLocal = registreRecuperat.esLocal;
+            this.tipusTransport = registreRecuperat.tipusTransport;
             // A stored transportista id of 0 is replaced with the logged-in user's id.
             this.idTransportista = registreRecuperat.idTransportista == 0 ? (int)App.transportistaLoguejat.id : registreRecuperat.idTransportista;
             this.vehicle = registreRecuperat.vehicle;
