@@ -61,19 +61,6 @@ namespace Tests
             return p;
         }
 
-        // El dit sobre el botó de la fila n (des de 0) d'una llista de la pàgina de dalt.
-        static string Prem(string llista, int n)
-        {
-            Principal(() =>
-            {
-                var pagina = ((NavigationPage)Application.Current.MainPage).CurrentPage;
-                var cel = (ViewCell)((ITemplatedItemsView<Cell>)pagina.FindByName<ListView>(llista)).TemplatedItems[n];
-                var boto = cel.View as Button ?? ((Layout<View>)cel.View).Children.OfType<Button>().First();
-                ((IButtonController)boto).SendClicked();
-            });
-            return E("show");
-        }
-
         // El color de fons de cada fila de la llista de llocs que es veu
         static Color[] ColorsFiles() => Principal(() =>
         {
@@ -161,7 +148,7 @@ namespace Tests
         {
             PantallaTransport();
             E("tap botoLlocCarrega", "row 1", "answer Sí");
-            string p = Prem("llistaTipus", 0);
+            string p = E("tap Valor predeterminat: Porcí engreix");
             Assert.Contains("| 20", p);    // carreguem el que cap a la cisterna
             Assert.Contains("| 90", p);    // 20 m³ × 4,5 KgN/m³
             p = E("tap OK");
@@ -180,7 +167,7 @@ namespace Tests
         {
             PantallaTransport();
             E("tap botoLlocCarrega", "row 1", "answer Sí");
-            string p = Prem("llistaTipus", 3);
+            string p = E("tap Entrar valor manual");
             Assert.Contains("[entry entryValorNManual", p);
             string buit = Text("Entra_el_valor_de_sp") + Text("KgN_bar_M_manualment_com_si_no_el_tens_prem_el_botó_Valor_Predeterminat_conbar_dquo");
             Assert.Contains(buit, E("tap OK"));
@@ -258,7 +245,7 @@ namespace Tests
         {
             PantallaTransport(darp: true);
             E("beacon " + BeaconCisterna, "tap botoLlocCarrega", "row 1", "answer Sí");
-            Prem("llistaTipus", 0);
+            E("tap Valor predeterminat: Porcí engreix");
             Assert.StartsWith("[TransportPage]", E("tap OK"));
             var c = Assert.Single(Carregues());
             Assert.True(c.sincronitzadaDARP);
@@ -270,7 +257,7 @@ namespace Tests
         {
             PantallaTransport(darp: true);
             E("beacon " + BeaconCisterna, "network off", "sleep", "resume", "tap botoLlocCarrega", "row 2", "answer Sí");
-            Prem("llistaTipus", 0);
+            E("tap Valor predeterminat: Vaca de llet");
             Assert.StartsWith("[TransportPage]", E("tap OK"));
             var c = Assert.Single(Carregues());
             Assert.False(c.sincronitzadaDARP);

@@ -160,14 +160,7 @@ namespace Tests
             Assert.Contains("  20. ", Entorn.Espera(p => !p.Contains("(refreshing)") && p.Contains("Tot Actualitzat")));
             Assert.Equal(20, App.BBDD.obtenirTransports().Count);
 
-            // El renderer avisa quan una fila apareix en pantalla: aquí, la darrera.
-            Principal(() =>
-            {
-                var llista = (ListView)((LlistatTransportsPage)((NavigationPage)Application.Current.MainPage).CurrentPage).FindByName("llistaTransports");
-                var darrer = ((System.Collections.Generic.List<GroupingListTransportData>)llista.ItemsSource).Last().Last();
-                llista.SendCellAppearing(new TextCell { BindingContext = darrer });
-                return true;
-            });
+            Entorn.Executa("scroll");
             Assert.Contains("# " + DateTime.Today.AddDays(-23).ToString("dd/MM/yyyy"), Entorn.Espera(p => p.Contains("  23. ")));
             Assert.Equal(23, App.BBDD.obtenirTransports().Count);
         }
@@ -408,15 +401,8 @@ namespace Tests
             Transport(ahir.AddHours(11), null, null);
             string pantalla = Actualitza();
 
-            // El botó de la capçalera del dia (el host no toca les capçaleres: es fa com el renderer).
-            Principal(() =>
-            {
-                var llista = (ListView)((LlistatTransportsPage)((NavigationPage)Application.Current.MainPage).CurrentPage).FindByName("llistaTransports");
-                var capcalera = (ViewCell)((ITemplatedItemsView<Cell>)llista).TemplatedItems.GetGroup(0).HeaderContent;
-                ((IButtonController)((StackLayout)capcalera.View).Children.OfType<Button>().Single()).SendClicked();
-                return true;
-            });
-            pantalla = Entorn.Executa("show");
+            // El botó de la capçalera del dia
+            pantalla = Entorn.Executa("tap Informe");
             Assert.Contains("Estàs segur?", pantalla);
             pantalla = Entorn.Executa("answer Sí");
             Assert.Contains("Mail Enviat", pantalla);

@@ -161,9 +161,18 @@ namespace HostAndroid
                     ((IMenuItemController)accio).Activate();
                     return null;
                 case "refresh":
+                case "scroll":
                     var llista = (p.Count > 1 ? Busca(p[1], v => v.objecte is ListView) : Elements().FirstOrDefault(v => v.objecte is ListView))?.objecte as ListView;
                     if (llista == null)
                         return "?? no list";
+                    // Com el renderer quan l'usuari arriba al final de la llista: la darrera fila apareix.
+                    if (verb == "scroll")
+                    {
+                        var darrera = Elements().LastOrDefault(v => v.llista == llista);
+                        if (darrera != null)
+                            llista.SendCellAppearing((Cell)darrera.objecte);
+                        return null;
+                    }
                     if (!llista.RefreshAllowed || !llista.IsEnabled)
                         return "?? the list cannot be pulled to refresh";
                     ((IListViewController)llista).SendRefreshing();
@@ -202,7 +211,7 @@ namespace HostAndroid
 
         static bool Tocable(Visible v)
         {
-            if (v.objecte is IButtonController || v.objecte is ToolbarItem || v.objecte is Polygon)
+            if (v.objecte is IButtonController || v.objecte is ToolbarItem || v.objecte is Polygon || v.objecte is NavigationPage)
                 return true;
             for (var e = v.objecte as Element; e != null; e = e.Parent)
                 if ((e as View)?.GestureRecognizers.OfType<TapGestureRecognizer>().Any() == true)
@@ -230,6 +239,10 @@ namespace HostAndroid
                     return null;
                 case Polygon poligon:
                     poligon.SendTap();
+                    return null;
+                // La fletxa enrere de la barra de navegació treu la pàgina sense preguntar-li.
+                case NavigationPage navegacio:
+                    navegacio.PopAsync();
                     return null;
             }
             // Un toc sobre una etiqueta o imatge arriba al primer TapGestureRecognizer d'ella o dels seus pares.

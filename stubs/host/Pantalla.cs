@@ -21,7 +21,7 @@ namespace HostAndroid
         public object objecte;   // l'Element, la ToolbarItem, la Cell o el Polygon
         public string nom;       // x:Name (el camp que el guarda), si en té
         public string text;      // el text pel qual l'usuari el reconeix
-        public string linia;     // com es veu
+        public string linia;     // com es veu (null: es veu dins una altra línia)
         public object llista;    // per a les files: la ListView o TableView
         public int grup, fila;   // per a les files: grup i posició dins el grup
     }
@@ -173,6 +173,8 @@ namespace HostAndroid
             {
                 bool enrere = navegacio.Navigation.NavigationStack.Count > 1 && NavigationPage.GetHasBackButton(pagina);
                 v.Add(new Visible { objecte = pagina, text = pagina.Title, linia = "== " + (enrere ? "< " : "") + pagina.Title + " ==" });
+                if (enrere)
+                    v.Add(new Visible { objecte = navegacio, text = "<" });
                 // La barra mostra les ToolbarItems de la pàgina i dels seus contenidors.
                 for (Element e = pagina; e is Page p; e = e.Parent)
                 {
@@ -289,15 +291,25 @@ namespace HostAndroid
         void Files(object llista, string nom, List<Visible> v)
         {
             int n = 0;
-            void fila(Cell c, int g, int i) => v.Add(new Visible
+            // Els controls de dins les files i les capçaleres es poden tocar; es veuen a la línia de la fila.
+            var dins = new List<Visible>();
+            void fila(Cell c, int g, int i)
             {
-                objecte = c, nom = nom, llista = llista, grup = g, fila = i, text = TextCella(c),
-                linia = "  " + ++n + ". " + TextCella(c) + (c.ContextActions.Count > 0 ? "  {" + string.Join(" / ", c.ContextActions.Select(a => a.Text)) + "}" : ""),
-            });
+                string text = TextCella(c, dins);
+                v.Add(new Visible
+                {
+                    objecte = c, nom = nom, llista = llista, grup = g, fila = i, text = text,
+                    linia = "  " + ++n + ". " + text + (c.ContextActions.Count > 0 ? "  {" + string.Join(" / ", c.ContextActions.Select(a => a.Text)) + "}" : ""),
+                });
+                v.AddRange(dins);
+                dins.Clear();
+            }
             void capcalera(string titol)
             {
                 if (!string.IsNullOrEmpty(titol))
                     v.Add(new Visible { objecte = llista, linia = "  # " + titol });
+                v.AddRange(dins);
+                dins.Clear();
             }
             if (llista is ListView lv)
             {
@@ -308,7 +320,7 @@ namespace HostAndroid
                     for (int g = 0; g < items.Count; g++)
                     {
                         var grup = items.GetGroup(g);
-                        capcalera(grup.HeaderContent != null ? TextCella(grup.HeaderContent) : null);
+                        capcalera(grup.HeaderContent != null ? TextCella(grup.HeaderContent, dins) : null);
                         for (int i = 0; i < grup.Count; i++)
                             fila(grup[i], g, i);
                     }
@@ -330,7 +342,7 @@ namespace HostAndroid
             }
         }
 
-        string TextCella(Cell c)
+        string TextCella(Cell c, List<Visible> controls)
         {
             switch (c)
             {
@@ -343,6 +355,7 @@ namespace HostAndroid
                 case ViewCell vc when vc.View != null:
                     var dins = new List<Visible>();
                     Recorre(vc.View, dins);
+                    controls.AddRange(dins.Select(x => new Visible { objecte = x.objecte, nom = x.nom, text = x.text }));
                     return string.Join(" | ", dins.Where(x => !string.IsNullOrEmpty(x.linia)).Select(x => x.linia.Trim()));
             }
             return "";
@@ -373,7 +386,7 @@ namespace HostAndroid
                 linies.Add("(the app is in the background)");
             else
             {
-                linies.AddRange(Elements().Select(x => x.linia));
+                linies.AddRange(Elements().Where(x => x.linia != null).Select(x => x.linia));
                 foreach (var d in dialegs)
                 {
                     linies.Add("*** " + d.titol);
