@@ -63,7 +63,7 @@ namespace Tests
         }
 
         [Fact]
-        public void UnSegonLoginDelMateixTransportistaEntraIConservaElMode()
+        public void UnSegonLoginDelMateixTransportistaConservaElModeIElDUnAltreNoHeretaRes()
         {
             Entorn.Login();
             Entorn.Executa("tap Perfil", "pick \"Mode de funcionament\" AutoSensorsCD", "back");
@@ -72,6 +72,14 @@ namespace Tests
             Assert.StartsWith("[LlistatTransportsPage]", pantalla);
             Assert.Contains("Tot Actualitzat", pantalla);
             Assert.Equal(TipusTransport.AutoSensorsCD, App.modeFuncionamentApp);
+
+            // Un altre transportista al mateix telèfon, sense tancar la sessió del primer
+            Host.Inicia(App.localPath);
+            pantalla = Entorn.Executa("type emailUsuari altre@agromap.example", "type pass altre2026", "tap Entrar", "tap Perfil", "tap Vehicles");
+            Assert.Contains("Camio Altre", pantalla);
+            Assert.DoesNotContain("Cisterna 20", pantalla);
+            Assert.Equal(TipusTransport.Manual, App.modeFuncionamentApp);
+            Assert.Equal(2, Host.Fil.Executa(() => App.BBDD.GetTransportista().id));
         }
 
         [Fact]
@@ -120,6 +128,21 @@ namespace Tests
             Entorn.Executa("network on", "tap Perfil", "tap Sincronitzar");
             Assert.Equal(0, Cua());
             Assert.Null(Host.Fil.Executa(() => App.BBDD.GetLogAsync(long.Parse(entrada.idObjecte))));
+        }
+
+        [Fact]
+        public void SisEntradesDelLogSenseXarxaEsCuenCadascunaAmbElSeuIdIEsEnvienTotes()
+        {
+            Entorn.Login();
+            Entorn.Executa("network off");
+            Host.Fil.Executa(() => { for (int i = 0; i < 6; i++) new cLogger("Sense xarxa " + i, DateTime.Now, 1, 1); });
+            Entorn.Executa("show");
+            var cua = Host.Fil.Executa(() => App.BBDD.GetSincronitzacionsAsync().Result.Select(s => long.Parse(s.idObjecte)).OrderBy(id => id).ToArray());
+            Assert.Equal(new long[] { 1, 2, 3, 4, 5, 6 }, cua);
+
+            Entorn.Executa("network on", "tap Perfil", "tap Sincronitzar");
+            Assert.Equal(0, Cua());
+            Assert.All(cua, id => Assert.Null(Host.Fil.Executa(() => App.BBDD.GetLogAsync(id))));
         }
 
         [Fact]

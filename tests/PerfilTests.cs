@@ -171,6 +171,19 @@ namespace Tests
             pantalla = Entorn.Executa("polygon 1");
             Assert.Contains("Granja Bellavista", pantalla.Split("***")[1]);
             Assert.Contains("Sucs 1", pantalla.Split("***")[1]);
+            Assert.DoesNotContain("Raimat Nord", pantalla.Split("***")[1]);
+        }
+
+        [Fact]
+        public void CadaLlocTeUnSolPoligonDespresDeCadaSincronitzacio()
+        {
+            Perfil();
+            for (int i = 0; i < 2; i++)
+            {
+                string mapa = Entorn.Executa("tap Llocs de càrrega");
+                Assert.Equal(2, mapa.Split('\n').Count(l => l.StartsWith("  polygon ")));
+                Entorn.Executa("back", "tap Sincronitzar", "tap Sincronitzar");
+            }
         }
 
         [Fact]
@@ -185,6 +198,7 @@ namespace Tests
             {
                 pantalla = Entorn.Executa("row 1");
                 Assert.Contains("Granja Bellavista", pantalla.Split("***")[1]);
+                Assert.DoesNotContain("Granja Cal Ros", pantalla.Split("***")[1]);
                 Entorn.Executa("answer D'acord");
             }
 

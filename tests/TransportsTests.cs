@@ -124,6 +124,7 @@ namespace Tests
             Carrega(t, 2, 8, 4);
             Descarrega(t, 10, 20, 0, 70);
             Transport(DateTime.Today.AddHours(7), null, null);
+            Transport(ahir.AddDays(-1).AddHours(6), ahir.AddHours(8).AddMinutes(30), 1);
 
             string pantalla = Actualitza();
             Assert.Contains("Tot Actualitzat", pantalla);
@@ -133,6 +134,7 @@ namespace Tests
             // Mitjana N = (12·3,42 + 8·4) / 20 = 3,652.
             Assert.Contains("08:00 | 1h 30m | Granja Bellavista, Granja Cal Ros | Sucs 1 | 20 | m³ | N: " + N(3.65), pantalla);
             Assert.True(pantalla.IndexOf("07:00") < pantalla.IndexOf("08:00"));
+            Assert.Contains("06:00 | 26h 30m", pantalla);
 
             pantalla = Entorn.Executa("network off", "refresh");
             Assert.Contains("No pots actualitzar la llista", pantalla);
@@ -155,9 +157,9 @@ namespace Tests
                     string cos = "{\"dataHoraInici\":\"" + inici.ToString("s") + "\",\"dataHoraFi\":\"" + inici.AddHours(1).ToString("s") + "\",\"idVehicle\":1,\"carregues\":[],\"descarregues\":[]}";
                     http.PostAsync(Entorn.Url + "transports", new StringContent(cos, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
                 }
-            // La baixada del login no torna a llegir la llista: s'estira per refrescar.
-            Entorn.Executa("type emailUsuari " + Entorn.Email, "type pass " + Entorn.Contrasenya, "tap Entrar", "refresh");
-            Assert.Contains("  20. ", Entorn.Espera(p => !p.Contains("(refreshing)") && p.Contains("Tot Actualitzat")));
+            // La llista es torna a llegir quan acaba la baixada del login, sense estirar-la.
+            Entorn.Executa("type emailUsuari " + Entorn.Email, "type pass " + Entorn.Contrasenya, "tap Entrar");
+            Assert.Contains("  20. ", Entorn.Espera(p => p.Contains("  20. ")));
             Assert.Equal(20, App.BBDD.obtenirTransports().Count);
 
             // El renderer avisa quan una fila apareix en pantalla: aquí, la darrera.

@@ -14,7 +14,9 @@ namespace zaldator
         {
             try
             {
-                bbdd = new SQLiteAsyncConnection(dbPath);
+                // Without FullMutex each call holds the connection's lock, so an insert reads its
+                // own new id and not one of an insert running at the same moment.
+                bbdd = new SQLiteAsyncConnection(dbPath, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create);
                 // Table creation blocks the constructor. If any step fails, the error is
                 // swallowed, and bbdd may be left null.
                 creaBBDD();
@@ -1131,7 +1133,7 @@ namespace zaldator
                 llocsCarrega.Find(ll => ll.idComposta == llocCarrega.idComposta).esDelPla = true;
             }
 
-            return llocsCarrega;
+            return llocs;
         }
 
         //  <summary>
@@ -1155,7 +1157,7 @@ namespace zaldator
                 llocsDescarregas.Find(ll => ll.idComposta == llocDescarrega.idComposta).esDelPla = true;
             }
 
-            return llocsDescarregas;
+            return llocs;
         }
 
         public async Task SavePDLloc(string idComposta, long idLloc, int idTipusLloc, long idPlaDejeccions, bool esPotCarregar, bool esPotDescarregar)

@@ -218,7 +218,7 @@ namespace zaldator
 
                     if (diff.TotalHours >= 1)
                     {
-                        t.duracio += (diff.TotalHours >= 10 ? diff.ToString("hh'h'") : diff.ToString("h'h'"));
+                        t.duracio += (int)diff.TotalHours + "h";
                     }
                     if (diff.Minutes >= 1)
                     {

@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.Messaging;
 using zaldator.Utils;
 using System;
 using Xamarin.Forms;
@@ -83,12 +84,16 @@ namespace zaldator
                 if (transpLoguejat.id > 0)
                 {
                     // Desa la info de l'usuari a BBDD. The same haulier logging in again keeps his
-                    // local data; a row of another one makes the insert fail and the catch empties
-                    // the database.
-                    if (Transportista.estaLoguejat()?.id == transpLoguejat.id)
+                    // local data; another one's data is emptied first, as the catch below does.
+                    Transportista anterior = Transportista.estaLoguejat();
+                    if (anterior?.id == transpLoguejat.id)
                         await App.BBDD.UpdateTransportistaAsync(transpLoguejat);
                     else
+                    {
+                        if (anterior != null)
+                            App.BBDD.buidarBBDD();
                         await App.BBDD.SaveTransportistaAsync(transpLoguejat);
+                    }
 
                     App.transportistaLoguejat = transpLoguejat;
 
@@ -118,6 +123,8 @@ namespace zaldator
                     Task.Run(async () =>
                     {
                         await Sincronitza.refrescaBBDD(true);
+                        // La llista es torna a llegir amb el que s'ha baixat
+                        WeakReferenceMessenger.Default.Send(new ActualitzaTransportsMessage("actualitzaTransports"));
 
                         (App.Current as App).arrencaGPS();
                             

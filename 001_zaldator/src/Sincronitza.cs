@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using zaldator.Utils;
 
 namespace zaldator
 {
@@ -271,8 +270,6 @@ namespace zaldator
                         lldBaixat = true;
                         if (App.updatesLLD > 0) App.updatesLLD--;
                     }
-                    // The shared maps and place lists take the places just stored.
-                    MapaZaldator.instancia.carregaLlocs();
 
                     var dsLectures = await DataSync.obteUltimaActualitzacio("Lectura");
                     var araLectures = new DataSync("Lectura");
