@@ -253,7 +253,11 @@ namespace Tests
             string p = Entorn.Executa("plc descarrega closed", "plc carrega open", "wait 1", "show");
             Assert.Contains("Pendent de càrrega", p);
             Assert.Empty(AlFil(() => App.transportActual.carregues));
-            Assert.Contains("\"idLloc\":11", Llegeix("transportistes/1/transports?pagina=0"));
+            // Both shares reach the server, and nothing goes to DARP with "Enviar DARP" off.
+            string servidor = Llegeix("transportistes/1/transports?pagina=0");
+            Assert.Contains("\"aplicacioM3\":9.01", servidor);
+            Assert.Contains("\"aplicacioM3\":6.49", servidor);
+            Assert.DoesNotContain("\"sincronitzadaDARP\":true", servidor);
         }
 
         [Fact]

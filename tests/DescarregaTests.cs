@@ -50,9 +50,13 @@ namespace Tests
                 App.BBDD.SaveCarregaAsync(new Carrega(1, 1, t.id, 1, 10) { esLocal = 1, valorNTotal = 3.42 }).Wait();
                 return App.Current.MainPage.Navigation.PushAsync(new TransportPage(false, false));
             });
-            // La pantalla busca el PLC del vehicle, que no hi és: s'accepten els avisos (un per
-            // cada llista de transports que l'escolta, també les d'altres tests).
-            string p = E("show");
+            return Avisos(Entorn.Espera(p => p.Contains("\n*** ")));
+        }
+
+        // La pantalla del transport busca el PLC del vehicle, que no hi és: s'esperen i s'accepten
+        // els avisos (un per cada llista de transports que l'escolta, també les d'altres tests).
+        static string Avisos(string p)
+        {
             for (int i = 0; i < 20 && p.Contains("\n*** "); i++)
                 p = E("answer OK");
             return p;
@@ -166,6 +170,45 @@ namespace Tests
             var transports = JArray.Parse(http.GetStringAsync(Entorn.Url + "transportistes/1/transports").Result);
             var t = Assert.Single(transports);
             Assert.Equal(10, (double)t["descarregues"][0]["aplicacioM3"]);
+
+            // Un camp del pla (a la còpia que torna del servidor): la seva finca a la pantalla i el
+            // seu recinte SIGPAC a l'informe
+            Espera(() => Descarregues().Any(d => d.esLocal == 0));
+            Assert.Contains("Raimat Nord - 10 m³ | Finca Raimat", Avisos(E("row 1")));
+            E("back", "tap Perfil", "tap Informe de transports", "tap Enviar informe");
+            string correus = Entorn.Correus();
+            Assert.Contains("<td style='text-align:center;'>25:120:0:0:6:40:2</td>", correus.Substring(correus.LastIndexOf("Subject:")));
+        }
+
+        [Fact]
+        public void ElNitrogenDelCampEsLaSumaDeLesSevesDescarregues()
+        {
+            TransportCarregat();
+            Descarrega("row 3", "4");
+            // Substituïda per 3 m³ (10,26 kg N): 779 − 10,26 per tirar
+            string p = E("tap botoLlocDescarrega", "row 3", "answer Sí", "answer Sí", "type qtatDescarrega 3", "tap OK", "tap botoLlocDescarrega");
+            Assert.Contains("KgN per tirar: 768.74 KgN", p);
+            Assert.Equal(10.26, Camp(12).nitrogen);
+
+            // Esborrada a la pantalla del transport; la següent suma al que queda
+            E("back", "action llistaDescarregues 1 Eliminar");
+            Assert.Equal(0, Camp(12).nitrogen);
+            Descarrega("row 3", "5");
+            Assert.Equal(17.1, Camp(12).nitrogen);
+        }
+
+        [Fact]
+        public void UnTransportEnviatTornaAmbTotesLesDescarreguesALesParcelles()
+        {
+            TransportCarregat();
+            string p = E("tap botoLlocDescarrega");
+            string r201 = Poligon(p, "25:120:0:0:7:201:1"), r204 = Poligon(p, "25:120:0:0:7:204:1");
+            E("back");
+            Descarrega("row 3", "4");
+            Descarrega(r201, "2");
+            Descarrega(r204, "4");
+            Espera(() => Descarregues().Count(d => d.esLocal == 0) == 3);
+            Assert.Equal(new float?[] { 4, 2, 4 }, Descarregues().Where(d => d.esLocal == 0).OrderBy(d => d.idRecinteSIGPAC).Select(d => d.aplicacioM3));
         }
 
         [Fact]

@@ -588,12 +588,14 @@ namespace zaldator
         {
             List<Descarrega> Descarregues = bbdd.QueryAsync<Descarrega>("SELECT * FROM Descarrega WHERE idTransport = " + descarrega.idTransport.ToString()
                                                                                                 + " AND idLloc = " + descarrega.idLloc.ToString()
-                                                                                                + " AND idtipusLloc = " + descarrega.idTipusLloc.ToString()).Result;
+                                                                                                + " AND idtipusLloc = " + descarrega.idTipusLloc.ToString()
+                                                                                                + " AND idRecinteSIGPAC IS ?", descarrega.idRecinteSIGPAC).Result;
             if (Descarregues.Count > 0)
             {
                 bbdd.QueryAsync<Descarrega>("DELETE FROM Descarrega WHERE idTransport = " + descarrega.idTransport.ToString()
                                                                                                 + " AND idLloc = " + descarrega.idLloc.ToString()
-                                                                                                + " AND idtipusLloc = " + descarrega.idTipusLloc.ToString()).Wait();
+                                                                                                + " AND idtipusLloc = " + descarrega.idTipusLloc.ToString()
+                                                                                                + " AND idRecinteSIGPAC IS ?", descarrega.idRecinteSIGPAC).Wait();
             }
             bbdd.InsertAsync(descarrega).Wait();
         }
@@ -825,10 +827,9 @@ namespace zaldator
             List<Lloc> llocsDescarregues = bbdd.QueryAsync<Lloc>(sqlRecinte, idsRecintesSIGPAC.ToArray()).Result;
             foreach (Descarrega descarrega in llistaDescarrega)
             {
-                // A site matches only if its enclosure also equals the unloading's
-                // idRecinteSIGPAC. When both are null, the == on nullable values treats them as
-                // equal.
-                Lloc lld = llocsDescarregues.Find(lld => lld.id == descarrega.idLloc && lld.idTipusLloc == descarrega.idTipusLloc && lld.idRecinte == descarrega.idRecinteSIGPAC);
+                // A site matches by id and type, and a SIGPAC enclosure also by its enclosure (as
+                // obtenirLloc does): a plan field's unloading has no idRecinteSIGPAC.
+                Lloc lld = llocsDescarregues.Find(lld => lld.id == descarrega.idLloc && lld.idTipusLloc == descarrega.idTipusLloc && (descarrega.idRecinteSIGPAC == null || lld.idRecinte == descarrega.idRecinteSIGPAC));
                 if (lld == null)
                 {
                     descarrega.nomPareLloc = "Desconegut";

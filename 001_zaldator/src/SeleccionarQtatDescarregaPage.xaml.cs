@@ -310,8 +310,10 @@ namespace zaldator
         /// <param name="aplicacioKgN"></param>
         private void restaKgNLloc(float? aplicacioKgN) {
             bool haDeBuscarElLlocAlPare = false;
-            // Despite the method name, the applied nitrogen is added to the plot's running total.
-            llocDescarregaEscollit.nitrogen = llocDescarregaEscollit.nitrogen + (double?)aplicacioKgN;
+            // Despite the method name, the applied nitrogen is added to the plot's running total,
+            // as the database holds it (an unload deleted or replaced has been taken off there).
+            Lloc llocBBDD = App.BBDD.obtenirLloc(descarregaEnCurs);
+            llocDescarregaEscollit.nitrogen = (llocBBDD ?? llocDescarregaEscollit).nitrogen + (double?)aplicacioKgN;
             llocDescarregaEscollit.nitrogen = Math.Round(llocDescarregaEscollit.nitrogen.Value, 2);
 
             GroupingListLL pare = MapaZaldator.instancia.llocsDescarregaGeneralAmbPareTitol.FirstOrDefault(x => x.titol == llocDescarregaEscollit.nomPare);

@@ -284,9 +284,13 @@ namespace zaldator.ViewModels
                         {
                             descarregaTrobada = descarreguesFetes.Find(d => d.idCompostaLloc.Trim() == lldSeleccionat.idTipusLloc.ToString() + "-" + lldSeleccionat.id.ToString()); // busco si coincideix l'idComposta amb l'idCompostaLlocDesar
                         }
-                        // The earlier unload is removed from the database and from the in-memory
-                        // list. Then a message is sent so other views refresh before the new
-                        // unload starts.
+                        // The earlier unload's kg N is taken off its field, as the transport
+                        // screen's delete does, and the unload is removed from the database and
+                        // from the in-memory list. Then a message is sent so other views refresh
+                        // before the new unload starts.
+                        Lloc llocModificar = App.BBDD.obtenirLloc(descarregaTrobada);
+                        llocModificar.nitrogen = Math.Round((double)(llocModificar.nitrogen - (double?)descarregaTrobada.aplicacioKgN), 2);
+                        await App.BBDD.SaveLlocAsync(llocModificar);
                         await App.BBDD.DeleteDescarregaAsync(descarregaTrobada);
                         descarreguesFetes.Remove(descarregaTrobada);
                         WeakReferenceMessenger.Default.Send(new ActualitzaDescarreguesMessage("llocDescarregaDuplicat"));

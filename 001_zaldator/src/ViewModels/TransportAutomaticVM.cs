@@ -1044,10 +1044,12 @@ namespace zaldator.ViewModels
                 }
                 new cLogger("Fi Crear Descàrrega", "Salt a Transport amb descàrrega feta", descarregaActual, DateTime.Now, 1, App.transportistaLoguejat.id);
 
-                // Replaces the list entry by place, type and parcel with the calculated object. The caller
-                // then rebuilds the observable list from this list.
+                // Replaces the list entry by place, type and parcel with the calculated object (a
+                // group's entries already hold its calculated unloads). The caller then rebuilds
+                // the observable list from this list.
                 var index = transportEnCurs.descarregues.ToList().FindIndex(x => x.idLloc == descarregaActual.idLloc && x.idTipusLloc == descarregaActual.idTipusLloc && x.idRecinteSIGPAC == descarregaActual.idRecinteSIGPAC);
-                transportEnCurs.descarregues[index] = descarregaActual;
+                if (descarregaActual.llocDescarrega.idAgrupacio == null)
+                    transportEnCurs.descarregues[index] = descarregaActual;
 
                 descarregaActual = null;
             });
@@ -1116,6 +1118,14 @@ namespace zaldator.ViewModels
                 novaDescarregaAmbValorsSuperficie.zv = llocDescarrega.zv != null ? llocDescarrega.zv.Value : false;
                 await App.BBDD.SaveDescarregaAsync(novaDescarregaAmbValorsSuperficie);
                 await App.BBDD.SaveLlocAsync(llocDescarrega);
+                // The transport's list takes the calculated unload in place of the pick: the close
+                // books the nitrogen and registers the last unload from that list.
+                novaDescarregaAmbValorsSuperficie.llocDescarrega = llocDescarrega;
+                int index = comprovarDescarregaFetaLlocDescarrega(llocDescarrega.id, llocDescarrega.idTipusLloc, novaDescarregaAmbValorsSuperficie.idRecinteSIGPAC);
+                if (index > -1)
+                    transportEnCurs.descarregues[index] = novaDescarregaAmbValorsSuperficie;
+                else
+                    transportEnCurs.descarregues.Add(novaDescarregaAmbValorsSuperficie);
             }
         }
         /// <summary>
