@@ -31,23 +31,19 @@ namespace Tests
             GC.WaitForPendingFinalizers();
             GC.Collect();
             Espera(() => App.BBDD.GetLlocsAsync(false).Count > 0);
+            // La BBDD des del fil del test: els mètodes async que continuen al fil principal s'hi encallarien.
+            App.BBDD.execSQL("UPDATE InfoApp SET enviaDARP = " + (darp ? 1 : 0));
+            var vehicle = App.BBDD.GetVehicleAsync(1).Result;
+            var lectura = App.BBDD.GetLecturaCarrega(1).Result;
+            var t = new Transport { dataHoraInici = DateTime.Now, esLocal = 1, idTransportista = 1, tipusTransport = TipusTransport.Manual, idVehicle = 1 };
+            t.id = App.BBDD.SaveTransportAsync(t).Result;
+            App.BBDD.SaveCarregaAsync(new Carrega(1, 1, t.id, 1, 10) { esLocal = 1, valorNTotal = 3.42 }).Wait();
             Principal(() =>
             {
-                // Els mapes com en un procés nou: els camps d'aquesta BBDD, sense els polígons ni
-                // els recintes SIGPAC que hi hagi deixat un altre test.
-                var mapa = MapaZaldator.instancia;
-                mapa.mapaLLD.Polygons.Clear();
-                mapa.mapaLLD_General.Polygons.Clear();
-                mapa.token.idsRecintesJaPintatsArr.Clear();
-                mapa.carregaLlocs();
-                App.BBDD.execSQL("UPDATE InfoApp SET enviaDARP = " + (darp ? 1 : 0));
                 App.estaAlVehicle = darp;
-                App.vehicleEscollit = App.BBDD.GetVehicleAsync(1).Result;
-                App.lecturaEscollida = App.BBDD.GetLecturaCarrega(1).Result;
-                var t = new Transport { dataHoraInici = DateTime.Now, esLocal = 1, idTransportista = 1, tipusTransport = TipusTransport.Manual, idVehicle = 1 };
-                t.id = App.BBDD.SaveTransportAsync(t).Result;
+                App.vehicleEscollit = vehicle;
+                App.lecturaEscollida = lectura;
                 App.transportActual = t;
-                App.BBDD.SaveCarregaAsync(new Carrega(1, 1, t.id, 1, 10) { esLocal = 1, valorNTotal = 3.42 }).Wait();
                 return App.Current.MainPage.Navigation.PushAsync(new TransportPage(false, false));
             });
             return Avisos(Entorn.Espera(p => p.Contains("\n*** ")));

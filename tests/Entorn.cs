@@ -1,12 +1,14 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using HostAndroid;
 using zaldator;
 using zaldator.Utils;
+using Xamarin.Forms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -44,6 +46,14 @@ namespace Tests
             Environment.SetEnvironmentVariable("ZALDATOR_SERVIDOR", Url);
             string carpeta = Path.Combine(Path.GetTempPath(), "zaldator-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(carpeta);
+            // The earlier run ends as its process would: its pages and their view models stop
+            // listening (a page under another one keeps its subscriptions while it is left).
+            Host.Fil?.Executa(() =>
+            {
+                var pagines = Application.Current.MainPage.Navigation;
+                foreach (var o in pagines.NavigationStack.Concat(pagines.ModalStack).SelectMany(p => new object[] { p, p.BindingContext }))
+                    o?.GetType().GetMethod("desubscripcioMessagingCenter")?.Invoke(o, null);
+            });
             Host.Inicia(carpeta);
             // What a new process starts with: the program's statics as declared and the PLC out of
             // reach. Pages of an earlier run are collected once nothing holds them.
