@@ -154,6 +154,7 @@ namespace Tests
             Func<Transport> local = () => AlFil(() => App.BBDD.GetTransportMontatAsync((long)t["id"]));
             Entorn.Espera(_ => local()?.esLocal == 0);
             Assert.Equal(TipusTransport.AutoConductimetre, local().tipusTransport);
+            Assert.NotEmpty(local().descarregues);
 
             // Reconnecting opens a new transport: the closed one stays closed, its reading is the last one.
             Entorn.Executa("plc disconnect", "plc connect PLC001");
