@@ -1125,15 +1125,6 @@ namespace zaldator
 
             List<Lloc> llocs = await bbdd.QueryAsync<Lloc>(sqlQuery, lloc_ids.ToArray()).ConfigureAwait(false);
 
-            List<Lloc> llocsCarrega = GetLlocsAsync(true);
-
-            foreach (Lloc llocCarrega in llocs)
-            {
-                // Every site returned by the plan query must also be in the loading-site list,
-                // otherwise Find returns null and this line throws.
-                llocsCarrega.Find(ll => ll.idComposta == llocCarrega.idComposta).esDelPla = true;
-            }
-
             return llocs;
         }
 
@@ -1148,15 +1139,6 @@ namespace zaldator
                 " inner join Lloc ll on pdlld.idComposta = ll.idComposta";
 
             List<Lloc> llocs = await bbdd.QueryAsync<Lloc>(sqlQuery, lloc_ids.ToArray()).ConfigureAwait(false);
-
-            List<Lloc> llocsDescarregas = GetLlocsAsync(false);
-
-            foreach (Lloc llocDescarrega in llocs)
-            {
-                // Every site returned by the plan query must also be in the unloading-site list,
-                // otherwise this line throws.
-                llocsDescarregas.Find(ll => ll.idComposta == llocDescarrega.idComposta).esDelPla = true;
-            }
 
             return llocs;
         }
