@@ -85,6 +85,18 @@ namespace Tests
         static string Descarrega(string seleccio, string quantitat) =>
             E("tap botoLlocDescarrega", seleccio, "answer Sí", "type qtatDescarrega " + quantitat, "tap OK");
 
+        // Descàrregues a Raimat Nord i als recintes SIGPAC 201 i 204; retorna com es tria el 201.
+        static string DescarreguesARaimatIRecintes(string m3Raimat, string m3201, string m3204)
+        {
+            string p = E("tap botoLlocDescarrega");
+            string r201 = Poligon(p, "25:120:0:0:7:201:1"), r204 = Poligon(p, "25:120:0:0:7:204:1");
+            E("back");
+            Descarrega("row 3", m3Raimat);
+            Descarrega(r201, m3201);
+            Descarrega(r204, m3204);
+            return r201;
+        }
+
         [Fact]
         public void EsTriaElCampAlMapaIALaLlista()
         {
@@ -197,12 +209,7 @@ namespace Tests
         public void UnTransportEnviatTornaAmbTotesLesDescarreguesALesParcelles()
         {
             TransportCarregat();
-            string p = E("tap botoLlocDescarrega");
-            string r201 = Poligon(p, "25:120:0:0:7:201:1"), r204 = Poligon(p, "25:120:0:0:7:204:1");
-            E("back");
-            Descarrega("row 3", "4");
-            Descarrega(r201, "2");
-            Descarrega(r204, "4");
+            DescarreguesARaimatIRecintes("4", "2", "4");
             Espera(() => Descarregues().Count(d => d.esLocal == 0) == 3);
             Assert.Equal(new float?[] { 4, 2, 4 }, Descarregues().Where(d => d.esLocal == 0).OrderBy(d => d.idRecinteSIGPAC).Select(d => d.aplicacioM3));
         }
@@ -235,15 +242,10 @@ namespace Tests
         public void UnaAltraDescarregaAlMateixLlocSubstitueixLAnterior()
         {
             TransportCarregat(darp: true);
-            string p = E("tap botoLlocDescarrega");
-            string r201 = Poligon(p, "25:120:0:0:7:201:1"), r204 = Poligon(p, "25:120:0:0:7:204:1");
-            E("back");
-            Descarrega("row 3", "4");
-            Descarrega(r201, "1");
-            Descarrega(r204, "2");
+            string r201 = DescarreguesARaimatIRecintes("4", "1", "2");
 
             // El nitrogen que queda al vehicle: (10 − 7) × 3,42
-            p = E("tap botoLlocDescarrega", r201);
+            string p = E("tap botoLlocDescarrega", r201);
             Assert.Contains("10.26 KgN", p);
             p = E("answer Sí");
             Assert.Contains(T("Ja_has_fet_una_descàrrega_en_aquest_lloc_de_descàrrega_amb_aquest_transport_com_vols_eliminar_l_apos_anterior_i_afegir_aquesta_int"), p);
