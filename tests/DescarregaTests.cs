@@ -198,9 +198,14 @@ namespace Tests
             Assert.Contains("KgN per tirar: 768.74 KgN", p);
             Assert.Equal(10.26, Camp(12).nitrogen);
 
-            // Esborrada a la pantalla del transport; la següent suma al que queda
-            E("back", "action llistaDescarregues 1 Eliminar");
+            // Esborrada a la pantalla del transport (després d'haver vist els camps sense xarxa): el
+            // mapa nou es mostra i la llista torna a tenir el que hi ha a la BBDD; la següent suma
+            // al que queda
+            p = E("back", "network off", "tap botoLlocDescarrega", "back", "network on", "action llistaDescarregues 1 Eliminar", "tap botoLlocDescarrega");
             Assert.Equal(0, Camp(12).nitrogen);
+            Assert.Contains("KgN per tirar: 779 KgN", p);
+            Assert.Contains("[map]", p);
+            E("back");
             Descarrega("row 3", "5");
             Assert.Equal(17.1, Camp(12).nitrogen);
         }

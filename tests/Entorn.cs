@@ -7,7 +7,6 @@ using System.Net.Sockets;
 using System.Threading;
 using HostAndroid;
 using zaldator;
-using zaldator.Utils;
 using Xamarin.Forms;
 using Xunit;
 
@@ -79,18 +78,7 @@ namespace Tests
             Inicia();
             Host.Executa("type emailUsuari " + Email);
             Host.Executa("type pass " + contrasenya);
-            string pantalla = Host.Executa("tap Entrar");
-            // The shared maps as a new process shows them: the places just downloaded, without the
-            // polygons and SIGPAC parcels of an earlier test (once their first use has painted).
-            var mapa = Host.Fil.Executa(() => MapaZaldator.instancia);
-            Host.Fil.Executa(() =>
-            {
-                foreach (var m in new[] { mapa.mapaLLC, mapa.mapaLLC_General, mapa.mapaLLD, mapa.mapaLLD_General })
-                    m.Polygons.Clear();
-                mapa.token.idsRecintesJaPintatsArr.Clear();
-                mapa.carregaLlocs();
-            });
-            return pantalla;
+            return Host.Executa("tap Entrar");
         }
 
         /// <summary>Runs the commands in order and returns the last screen.</summary>

@@ -281,9 +281,13 @@ namespace Tests
         public void TancarSessioBuidaLesDadesITornaAlLogin()
         {
             Perfil();
-            Assert.StartsWith("[LoginPage]", Entorn.Executa("tap Tancar sessió"));
+            Assert.StartsWith("[LoginPage]", Entorn.Executa("tap Llocs de càrrega", "back", "tap Tancar sessió"));
             Assert.Null(App(() => zaldator.App.BBDD.GetTransportista()));
             Assert.Empty(App(() => zaldator.App.BBDD.GetVehiclesAsync().Result));
+
+            // Un altre transportista, sense llocs, no veu els del primer
+            Entorn.Executa("type emailUsuari altre@agromap.example", "type pass altre2026", "tap Entrar");
+            Assert.DoesNotContain("polygon", Entorn.Executa("tap Perfil", "tap Llocs de càrrega"));
         }
 
         [Fact]

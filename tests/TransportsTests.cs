@@ -284,7 +284,8 @@ namespace Tests
                 Assert.Contains(JArray.Parse(http.GetStringAsync(Entorn.Url + "transportistes/1/vehicles").Result), v => (string)v["matricula"] == "L9999ZZ" && (string)v["alias"] == "7");
 
             // Sense xarxa, el vehicle es desa al telèfon i s'envia més tard.
-            pantalla = Respon(Entorn.Executa("back", "back", "network off", "tap Nou vehicle", "type #1 L 8888 YY", "type entryVolum 10", "pick unitatsVehicle 8", "tap Crear vehicle"));
+            Assert.Contains("Matrícula: L9999ZZ | Capacitat: 14m³", Entorn.Executa("back", "back"));
+            pantalla = Respon(Entorn.Executa("network off", "tap Nou vehicle", "type #1 L 8888 YY", "type entryVolum 10", "pick unitatsVehicle 8", "tap Crear vehicle"));
             pantalla = Respon(Entorn.Executa("answer D'acord"));
             Assert.StartsWith("[LlistatVehiclesPage]", pantalla);
             Assert.Contains("Matrícula: L8888YY", pantalla);

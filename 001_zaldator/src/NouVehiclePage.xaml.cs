@@ -108,8 +108,7 @@ namespace zaldator
                 if (CrossConnectivity.Current.IsConnected)
                 {
                     // A negative id returned by the manager is treated as "unit already exists"; a
-                    // non-negative one is the server id, assigned to the vehicle only if the user
-                    // goes on to set hours.
+                    // non-negative one is the server id.
                     long id = await App.VehicleManager.SaveVehicleAsync(this.vehicle);
 
                     // Si no s'ha inserit a BBDD, anem ara a servidor
@@ -119,6 +118,9 @@ namespace zaldator
                     }
                     else
                     {
+                        // The list page reads the phone's vehicles: the new one is kept there
+                        // under its server id.
+                        await App.BBDD.canviVLocalPerVRemotAsync(this.vehicle, id);
                         // Hem d'inserir a servidor per poder assignar l'horari d'activitat
 
                         var anar1 = await this.DisplayAlert("Vehicle creat", "Vehicle creat correctament, vols indicar l'horari d'activitat ara?", "Sí", "No");

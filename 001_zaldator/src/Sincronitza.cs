@@ -270,6 +270,8 @@ namespace zaldator
                         lldBaixat = true;
                         if (App.updatesLLD > 0) App.updatesLLD--;
                     }
+                    // The next map or place list is built from the places just stored.
+                    Utils.MapaZaldator.netejaInfo();
 
                     var dsLectures = await DataSync.obteUltimaActualitzacio("Lectura");
                     var araLectures = new DataSync("Lectura");

@@ -571,6 +571,7 @@ namespace zaldator {
                 await App.BBDD.SaveLlocAsync(llocModificar);
                 await App.BBDD.DeleteDescarregaAsync(dAEliminar);
             }
+            MapaZaldator.netejaInfo();
             WeakReferenceMessenger.Default.Send(new ActualitzaDescarreguesMessage("descarregaEliminada"));
         }
 

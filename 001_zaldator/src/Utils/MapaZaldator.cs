@@ -93,7 +93,10 @@ namespace zaldator.Utils
             mapaLLD_General.UiSettings.MyLocationButtonEnabled = true;
 
             // Loading happens at the end of the constructor because `carregaLlocs` paints onto the
-            // maps and they must already exist.
+            // maps and they must already exist. Its background token setup and the pages that its
+            // messages reach read `instancia`: after `netejaInfo` they find this instance rather
+            // than building another.
+            _instancia = this;
             carregaLlocs();
 
 
@@ -145,6 +148,9 @@ namespace zaldator.Utils
             if (mapa.Height == -1)
             {
                 mapa.SizeChanged += mostraAmagaMapa;
+                // A hidden map is never laid out, so a new one (after `netejaInfo`) is shown or
+                // hidden now rather than at its first size.
+                mostraAmagaMapa(mapa, EventArgs.Empty);
             }
             return new StackLayout { Children = { mapa, lv } };
         }

@@ -9,8 +9,11 @@ namespace zaldator.Utils
     public class ObtencioRecintesSIGPAC
     {
 
-
-        public string token { get; set; }
+        /// <summary>
+        /// The logged-in haulier's credentials, from the start: a map rebuilt after a download
+        /// asks for parcels at once.
+        /// </summary>
+        public string token { get; set; } = ServeiRest.credencials;
         public Punt puntSW { get; set; }
         public Punt puntNE { get; set; }
         /// <summary>
