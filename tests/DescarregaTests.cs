@@ -162,6 +162,10 @@ namespace Tests
             Assert.Contains("Sucs 2 - 1.8 m³", p);
             Assert.Equal(8.55, Camp(10).nitrogen);
             Assert.Equal(6.16, Camp(11).nitrogen);
+            // La llista de camps té el nitrogen de cada camp del grup
+            p = E("tap botoLlocDescarrega");
+            Assert.Matches("Sucs 1 .*416.45 KgN", p);
+            Assert.Matches("Sucs 2 .*299.84 KgN", p);
         }
 
         [Fact]

@@ -215,6 +215,8 @@ namespace zaldator
                     // For groups, each plot gets its own saved unloading inside this call;
                     // descarregaEnCurs keeps no amounts and is not saved by the steps below.
                     await calculsAgrupacions_GuardaMultiplesDescarregues();
+                    // The maps and place lists are rebuilt from the db, which now holds each plot's nitrogen
+                    MapaZaldator.netejaInfo();
                 }
 
                 descarregaEnCurs.zv = llocDescarregaEscollit.zv != null ? llocDescarregaEscollit.zv.Value : false;
