@@ -205,6 +205,7 @@ namespace Tests
             App(() =>
             {
                 zaldator.App.BBDD.execSQL("DELETE FROM Lloc WHERE nom = 'Raimat Nord'");
+                zaldator.App.BBDD.execSQL("UPDATE Lloc SET superficie = NULL WHERE nom = 'Sucs 1'");
                 Thread.Sleep(200);
                 zaldator.Utils.MapaZaldator.instancia.carregaLlocs();
                 return 0;
@@ -212,6 +213,9 @@ namespace Tests
             pantalla = Entorn.Executa("show").Split("[list llistaGeneral]")[1];
             Assert.Contains("Sucs 1", pantalla);
             Assert.DoesNotContain("Raimat Nord", pantalla);
+            // Un camp sense superfície també mostra la seva info
+            pantalla = Entorn.Executa("row 1");
+            Assert.Contains("Superfície: N.D.", pantalla.Split("***")[1]);
         }
 
         [Fact]

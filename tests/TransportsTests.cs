@@ -267,6 +267,16 @@ namespace Tests
             long id = Principal(() => App.transportActual.id);
             Assert.Equal(2, App.BBDD.GetTransportMontatAsync(id).idVehicle);
             Assert.Equal(2, Principal(() => App.vehicleEscollit.id));
+
+            // Esborrat el vehicle sense xarxa amb el transport ja descarregat en part: en tornar la
+            // xarxa la cua s'envia, i el transport s'obre i en demana un altre.
+            Carrega(id, 1, 12, 3.42);
+            Descarrega(id, 12, 5, 0, 17);
+            Entorn.Executa("back", "tap Perfil", "tap Vehicles", "network off", "action 2 Eliminar", "network on", "sleep", "resume", "back", "back");
+            Assert.Empty(App.BBDD.GetSincronitzacionsAsync().Result);
+            pantalla = ObreTransport("row 1");
+            Assert.StartsWith("[TransportPage]", pantalla);
+            Assert.Contains("[button vehicleNoSeleccionat: Escull el vehicle]", pantalla);
         }
 
         [Fact]
@@ -338,6 +348,8 @@ namespace Tests
             Login();
             long anterior = Transport(DateTime.Today.AddHours(6), DateTime.Today.AddHours(7), 1);
             Carrega(anterior, 1, 12, 3.42);
+            // Un lloc de càrrega sense coordenades no té distància: no impedeix repetir.
+            App.BBDD.execSQL("UPDATE Lloc SET latitud = NULL, longitud = NULL WHERE id = 1");
             ObreTransport("tap Nou transport");
             string pantalla = Entorn.Executa("tap Repeteix l'última càrrega");
             Assert.Contains("[button vehicleSeleccionat: Cisterna 20]", pantalla);

@@ -299,6 +299,8 @@ namespace zaldator
             {
                 vehicleComprovacio = GetVehicleTransport(tEnCurs.idVehicle);
             }
+            // Without its vehicle (deleted) the units are unknown: the transport stays open.
+            if (vehicleComprovacio == null) return;
             float carregat = 0;
 
             foreach (Carrega c in tEnCurs.carregues)
@@ -431,9 +433,7 @@ namespace zaldator
         {
             if (transport.id != 0)
             {
-                // The update is not awaited, so the caller gets the id before the row is written,
-                // and any failure of the update is lost.
-                bbdd.UpdateAsync(transport);
+                await bbdd.UpdateAsync(transport).ConfigureAwait(false);
                 return transport.id;
             }
             else
@@ -490,10 +490,11 @@ namespace zaldator
                 else
                 {
                     // When the remote vehicle has no positive id, a free id is worked out and
-                    // assigned, but nothing is inserted here. With an empty table MAX is NULL and
-                    // the id becomes 1.
+                    // assigned before it is inserted. With an empty table MAX is NULL and the id
+                    // becomes 1.
                     long? idMax = await bbdd.ExecuteScalarAsync<long?>("SELECT MAX(id) FROM Vehicle;").ContinueWith(t =>(t.Result==null? 1 : t.Result + 1)).ConfigureAwait(false);
                     vehicle.id = idMax.Value;
+                    await bbdd.InsertAsync(vehicle);
                     return vehicle.id;
                 }
             }
@@ -819,10 +820,10 @@ namespace zaldator
             }
             // If the transport has no unloadings, this produces "IN()", which SQLite accepts as an
             // empty set.
-            string sqlRecinte = "SELECT * FROM Lloc WHERE esPotDescarregar = 1 AND id IN(" + string.Join(",", llistaDescarrega.Select(x => x.idLloc)) + ")";
-            // The OR is not inside parentheses, so the esPotDescarregar = 1 test binds only to the
-            // id IN part of the condition.
-            sqlRecinte = sqlRecinte + (llistaIdsDescarregatsPerRercenteSIGPACJSON !="" ? " OR idRecinte IN(" + llistaIdsDescarregatsPerRercenteSIGPACJSON + ")" : "");
+            string sqlRecinte = "SELECT * FROM Lloc WHERE esPotDescarregar = 1 AND (id IN(" + string.Join(",", llistaDescarrega.Select(x => x.idLloc)) + ")";
+            // The OR is inside parentheses, so the esPotDescarregar = 1 test holds for both parts
+            // of the condition.
+            sqlRecinte = sqlRecinte + (llistaIdsDescarregatsPerRercenteSIGPACJSON !="" ? " OR idRecinte IN(" + llistaIdsDescarregatsPerRercenteSIGPACJSON + ")" : "") + ")";
 
             List<Lloc> llocsDescarregues = bbdd.QueryAsync<Lloc>(sqlRecinte, idsRecintesSIGPAC.ToArray()).Result;
             foreach (Descarrega descarrega in llistaDescarrega)
@@ -982,9 +983,9 @@ namespace zaldator
                 if (t.idVehicle.HasValue)
                 {
                     Vehicle v = GetVehicleTransport(t.idVehicle);
-                    // The vehicle and readings are attached only when their esLocal is 1. v must
-                    // not be null here, because v.esLocal is read directly.
-                    if (v.esLocal == 1)
+                    // The vehicle and readings are attached only when they exist and their esLocal
+                    // is 1: a deleted vehicle leaves the transport without one.
+                    if (v != null && v.esLocal == 1)
                     {
                         t.vehicle = v;
                     }
@@ -1016,7 +1017,8 @@ namespace zaldator
         public Lectura GetLecturaTransport(long? idTransport)
         {
             Carrega cTrobada = bbdd.Table<Carrega>().Where(c => c.idTransport == idTransport).FirstOrDefaultAsync().Result; ;
-            // This throws when the transport has no loading, because cTrobada is then null.
+            // A transport with no loading has no reading.
+            if (cTrobada == null) return null;
             return bbdd.Table<Lectura>().Where(l => l.id == cTrobada.idLectura).FirstOrDefaultAsync().Result;
         }
 

@@ -180,8 +180,7 @@ namespace zaldator
                 stringInfo.AppendLine("Camp: " + nom);
                 stringInfo.AppendLine("Superfície: " + this.hectareesSTR);
                 stringInfo.AppendLine("Capacitat Total: " + capacitatNTotal + " kg N");
-                // nitrogenPerTirarSTR already ends in " KgN", so this line shows the unit twice.
-                stringInfo.AppendLine("Capacitat Disponible: " + this.nitrogenPerTirarSTR + " kg N");
+                stringInfo.AppendLine("Capacitat Disponible: " + this.nitrogenPerTirarSTR);
                 stringInfo.AppendLine("Ús: " + this.us);
                 stringInfo.AppendLine("Codi SIGPAC: " + this.idRecinte);
                 stringInfo.AppendLine();
@@ -199,7 +198,8 @@ namespace zaldator
         {
             get
             {
-                if (App.localitzacio != null)
+                // A site with no coordinates has no distance, as when the phone has no location.
+                if (App.localitzacio != null && latitud != null && longitud != null)
                 {
                     return (GeolocatorUtils.CalculateDistance(App.localitzacio, new Plugin.Geolocator.Abstractions.Position(latitud.Value, longitud.Value), GeolocatorUtils.DistanceUnits.Kilometers)) * 1000; //Agafa la llatitud i longitud actual de l'última localització
                 }
@@ -335,9 +335,8 @@ namespace zaldator
 
         internal async Task mostraInfoMapaGeneral(bool esLLC)
         {
-            // superficie is cast without a null check on the unloading branch, so a site with no
-            // surface throws there.
-            var info = App.traduirPerClau("Nom_2dots_sp") + nom + App.traduirPerClau("lbreak_Tipus_Lloc_2dots_sp") + tipusLlocEnum + (esLLC ? App.traduirPerClau("lbreak_Tipus_Producte_2dots_sp") + nomTipusProducte : App.traduirPerClau("lbreak_Superfície_2dots_sp") + Math.Round((double)superficie, 2, MidpointRounding.AwayFromZero)) + App.traduirPerClau("lbreak_Ubicació_2dots_sp") + (string.IsNullOrEmpty(nomPare) ? App.traduirPerClau("Desconeguda") : nomPare) + "\n\n";
+            // An unloading site with no surface shows "N.D.", as hectareesSTR does.
+            var info = App.traduirPerClau("Nom_2dots_sp") + nom + App.traduirPerClau("lbreak_Tipus_Lloc_2dots_sp") + tipusLlocEnum + (esLLC ? App.traduirPerClau("lbreak_Tipus_Producte_2dots_sp") + nomTipusProducte : App.traduirPerClau("lbreak_Superfície_2dots_sp") + (superficie == null ? "N.D." : Math.Round((double)superficie, 2, MidpointRounding.AwayFromZero).ToString())) + App.traduirPerClau("lbreak_Ubicació_2dots_sp") + (string.IsNullOrEmpty(nomPare) ? App.traduirPerClau("Desconeguda") : nomPare) + "\n\n";
             if (esLLC)
             {
                 List<Lloc> llocsDescarregaDelPla = await App.BBDD.GetLlocsDescarregaSegonsPDAsync(new List<string> { this.idComposta });

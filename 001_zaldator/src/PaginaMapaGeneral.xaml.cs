@@ -64,7 +64,8 @@ namespace zaldator
                 {
                     lvVisible = true;
                     OnPropertyChanged(nameof(lvVisible));
-                    // Without a connection the map is never added and the view stays as a list.
+                    // Without a connection the view stays as a list; the map is added when the
+                    // view is switched online.
                     if (CrossConnectivity.Current.IsConnected) // 08-09-2021 Conectividad
                     {
                         vistaActual = "Multiple";
@@ -101,6 +102,13 @@ namespace zaldator
                     vistaActual = "Llista";
                     break;
                 case "Llista":
+                    // A page opened offline does not hold the map yet
+                    if (mapa.Parent != layout)
+                    {
+                        mapa.SetBinding(IsVisibleProperty, nameof(mapaVisible));
+                        (mapa.Parent as Layout<View>)?.Children.Remove(mapa);
+                        layout.Children.Insert(0, mapa);
+                    }
                     lvVisible = true;
                     mapaVisible = true;
                     vistaActual = "Multiple";

@@ -72,8 +72,7 @@ namespace zaldator
         {
             get
             {
-                // beaconIdStr always starts with "Beacon: ", so this is always true.
-                return beaconIdStr != "";
+                return !string.IsNullOrWhiteSpace(beaconID);
             }
         }
         public string volumStr
@@ -188,8 +187,8 @@ namespace zaldator
         }
         public async void obteBBDD(string id)
         {
-            // Blocks on the task; dataModificacio, the wheel values and the calibration margins
-            // are not copied.
+            // Blocking cannot deadlock: GetVehicleAsync does not resume on the caller's thread. Every
+            // stored column is copied.
             Vehicle registreRecuperat = App.BBDD.GetVehicleAsync(Int64.Parse(id)).Result;
             this.id = registreRecuperat.id;
             this.matricula = registreRecuperat.matricula;
@@ -201,6 +200,18 @@ namespace zaldator
             this.esLocal = registreRecuperat.esLocal;
             this.ampladaBrac = registreRecuperat.ampladaBrac;
             this.idPLC = registreRecuperat.idPLC;
+            this.dataModificacio = registreRecuperat.dataModificacio;
+            this.dataBaixa = registreRecuperat.dataBaixa;
+            this.radiRoda = registreRecuperat.radiRoda;
+            this.puntsRoda = registreRecuperat.puntsRoda;
+            this.margeMinimCalibracio = registreRecuperat.margeMinimCalibracio;
+            this.margeMaximCalibracio = registreRecuperat.margeMaximCalibracio;
+            this.tipusCarretó = registreRecuperat.tipusCarretó;
+            this.alias = registreRecuperat.alias;
+            this.actiu = registreRecuperat.actiu;
+            this.nivellGasoil = registreRecuperat.nivellGasoil;
+            this.girAutomatic = registreRecuperat.girAutomatic;
+            this.memoMatricula = registreRecuperat.memoMatricula;
         }
     }
 }

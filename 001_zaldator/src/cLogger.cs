@@ -121,7 +121,8 @@ namespace zaldator
             string _motiuError = ex.InnerException == null ? ex.Message : ex.InnerException.Message;
             motiuError = _motiuError;
             string _stackTraceError = ex.InnerException == null ? ex.StackTrace : ex.InnerException.StackTrace;
-            stackTraceErrorList = partirMissatge(_stackTraceError);
+            // An exception that was never thrown has no stack trace.
+            stackTraceErrorList = _stackTraceError == null ? null : partirMissatge(_stackTraceError);
             guardarLog();
         }
 
@@ -134,7 +135,7 @@ namespace zaldator
             objecteRelList = construirObjecteRelList();
             dataCreacio = DateTime.Now;
             nivell = 1;
-            idTransportista = App.transportistaLoguejat.id;
+            idTransportista = App.transportistaLoguejat?.id;
             motiuError = cloudError[0];
             if (cloudError.Count() == 2)
             {

@@ -97,8 +97,8 @@ namespace zaldator.Utils {
 
 				// Per the note below, "-1" is the rest service's default when there is no
 				// internet. The record is then neither changed nor saved, and the method still
-				// returns "OK".
-				if (response != "-1") {
+				// returns "OK". An error reply carries the exception and stack trace split by "-_-".
+				if (response != "-1" && !response.Contains("-_-")) {
 					if (esCarrega) {
 						// A non-numeric response makes long.Parse throw; the catch logs it and
 						// returns "ERROR".

@@ -209,9 +209,8 @@ namespace zaldator.Utils
                     // Nitrogen status is the percentage of total capacity still free after
                     // `nitrogenPerTirarValor` is taken off. For example, with capacity 200 and 60
                     // to spread, (200 - 60) / 200 * 100 = 70, which gives orange. A capacity of 0
-                    // throws `DivideByZeroException`, and the catch below then clears the painted
-                    // flag.
-                    decimal N = (ll.capacitatNTotal - (decimal)ll.nitrogenPerTirarValor) / ll.capacitatNTotal;
+                    // (no surface) can take nothing, so it counts as full.
+                    decimal N = ll.capacitatNTotal == 0 ? 1 : (ll.capacitatNTotal - (decimal)ll.nitrogenPerTirarValor) / ll.capacitatNTotal;
 
                     N = N * 100;
                     // Below 50 is green, 100 or more is red, and anything in between is orange.
