@@ -173,22 +173,19 @@ namespace zaldator
         }
 
         // Operatives amb la bbdd interna
-        private void sincronitza(object sender, EventArgs e)
+        private async void sincronitza(object sender, EventArgs e)
         {
-            Sincronitza.refrescaBBDD(true).Wait();
+            await Sincronitza.refrescaBBDD(true);
         }
 
-        private void eliminaBBDDLocal(object sender, EventArgs e)
+        private async void eliminaBBDDLocal(object sender, EventArgs e)
         {
-            Device.BeginInvokeOnMainThread(() =>
-            {
-                loading.IsRunning = true;
-                loading.IsVisible = true;
-            });
+            loading.IsRunning = true;
+            loading.IsVisible = true;
 
-            // Runs on the calling thread between showing and hiding the spinner. The lists are
+            // Runs off the main thread between showing and hiding the spinner. The lists are
             // emptied only after the database is cleared.
-            App.BBDD.buidarBBDD();
+            await Task.Run(App.BBDD.buidarBBDD);
 
             Device.BeginInvokeOnMainThread(() =>
             {
@@ -665,7 +662,7 @@ namespace zaldator
             }
 
             // Primer a la bbdd interna
-            App.BBDD.UpdateTransportistaAsync(App.transportistaLoguejat);
+            await App.BBDD.UpdateTransportistaAsync(App.transportistaLoguejat);
 
             // I després a la bbdd principal
             App.TransportistaManager.canviaLlenguatge(App.transportistaLoguejat);

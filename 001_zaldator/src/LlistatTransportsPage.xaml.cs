@@ -544,7 +544,7 @@ namespace zaldator
             string dataFormatada = transport.dataHoraInici.Value.ToString("dd/MM/yyyy");
             string duracio = DateTime.Now.Subtract(transport.dataHoraInici.Value).Days >= 1 ? "" : DateTime.Now.Subtract(transport.dataHoraInici.Value).ToString(@"hh\:mm");
 
-            string ruta = transport.carregues.Count == 0 ? App.traduirPerClau("En_curs_int") : transport.carregues[0].nomLloc + "-" + transport.descarregues.Last().nomLloc;
+            string ruta = transport.carregues.Count == 0 ? App.traduirPerClau("En_curs_int") : transport.carregues[0].nomLloc + "-" + transport.descarregues.LastOrDefault()?.nomLloc;
             string idTransportActual = transport.id.ToString();
             bool tancat = false;
 
@@ -761,7 +761,7 @@ namespace zaldator
             });
 
 
-            WeakReferenceMessenger.Default.Register<NoContinuaTransportMessage>(this, (r, m) =>
+            WeakReferenceMessenger.Default.Register<NoContinuaTransportMessage>(this, async (r, m) =>
             {
 
                 if (m.transport == null)
@@ -769,7 +769,7 @@ namespace zaldator
                     return;
                 }
 
-                App.BBDD.DeleteTransportIniciatAsync(m.transport).Wait();
+                await App.BBDD.DeleteTransportIniciatAsync(m.transport);
                 Task.Run(async () =>
                 {
 
@@ -972,7 +972,8 @@ namespace zaldator
 
             t.carregues = App.BBDD.GetCarreguesTransportAsync(t.id);
             t.descarregues = App.BBDD.GetDescarreguesTransportAsync(t.id);
-            t.carregues.ForEach(async x => {
+            foreach (Carrega x in t.carregues)
+            {
                 if (x.idLectura != null)
                 {
                     if (x.idLectura > 0)
@@ -981,7 +982,7 @@ namespace zaldator
                     }
                 }
                 t.carreguesObs.Add(x);
-            });
+            }
             t.descarregues.ForEach(x => t.descarreguesObs.Add(x));
 
 
@@ -1051,7 +1052,7 @@ namespace zaldator
             });
 
 
-            await Task.Run(obtenirTransports).ContinueWith(_ =>
+            await Task.Run(obtenirTransports).ContinueWith(_ => Device.BeginInvokeOnMainThread(() =>
             {
                 try
                 {
@@ -1062,7 +1063,7 @@ namespace zaldator
                 catch (Exception)
                 {
                 }
-            });
+            }));
 
 
 
