@@ -300,6 +300,28 @@ namespace Tests
         }
 
         [Fact]
+        public void UnVehicleNouAmbXarxaTornaALaLlistaIAmbUnaUnitatRepetidaOSenseVolumEsPotTornarAProvar()
+        {
+            Login();
+            Entorn.Executa("tap Perfil", "tap Vehicles", "tap Nou vehicle", "type #1 L 9999 ZZ", "type entryVolum 14", "pick unitatsVehicle 7", "tap Crear vehicle", "answer No");
+            string pantalla = Entorn.Executa("answer D'acord");
+            Assert.StartsWith("[LlistatVehiclesPage]", pantalla);
+            Assert.Contains("Matrícula: L9999ZZ", pantalla);
+
+            // La unitat 7 ja existeix: l'avís, i la pàgina resta oberta amb el botó.
+            pantalla = Entorn.Executa("tap Nou vehicle", "type #1 L 7777 XX", "type entryVolum 11", "pick unitatsVehicle 7", "tap Crear vehicle");
+            Assert.Contains("La unitat indicada ja existeix", pantalla);
+            pantalla = Entorn.Executa("answer D'acord");
+            Assert.StartsWith("[NouVehiclePage]", pantalla);
+            Assert.Contains("[button botoCrearVehicle: Crear vehicle]", pantalla);
+
+            // Sense volum: l'avís d'error, i el botó torna.
+            pantalla = Entorn.Executa("type entryVolum ", "pick unitatsVehicle 6", "tap Crear vehicle");
+            Assert.Contains("*** Error Vehicle", pantalla);
+            Assert.Contains("[button botoCrearVehicle: Crear vehicle]", Entorn.Executa("answer D'acord"));
+        }
+
+        [Fact]
         public void UnVehicleNouSenseXarxaDesDUnTransportSenseVehicleTeLaSevaCapacitatIArribaAlServidor()
         {
             Login();

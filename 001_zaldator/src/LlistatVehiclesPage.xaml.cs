@@ -144,9 +144,9 @@ namespace zaldator
 
         protected override void OnDisappearing()
         {
-            // Unregisters only when the last page on the stack is of this type, so pushing
-            // NouVehiclePage keeps the subscription alive to receive its refresh message.
-            if (this.Navigation.NavigationStack.Count > 0 && this.Navigation.NavigationStack.Last().GetType() == this.GetType())
+            // Unregisters when this page has left the stack or the last page on it is of this type,
+            // so pushing NouVehiclePage keeps the subscription alive to receive its refresh message.
+            if (!this.Navigation.NavigationStack.Contains(this) || this.Navigation.NavigationStack.Last().GetType() == this.GetType())
             {
                 this.desubscripcioMessagingCenter();
             }

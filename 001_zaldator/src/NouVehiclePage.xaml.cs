@@ -54,47 +54,46 @@ namespace zaldator
         private async void crearVehicle(System.Object sender, EventArgs e)
         {
             this.isBusy = true;
-            this.vehicle.matricula = this.vehicle.matricula.Replace(" ", String.Empty);
-
-            // Parsed with the current culture before the culture check below runs; a string that
-            // float.Parse rejects throws here, outside the try, so the alert is never shown and
-            // isBusy stays true with the create button hidden.
-            this.vehicle.volumAmbPunyoAux = float.Parse(this.entryVolum.Text);
-
-            #region Control Volum segons idioma
-            //Recupero los decimales según la cultura, se hace don doble split para quedarse solo con los decimales
-            var culturaInfo = (NumberFormatInfo)NumberFormatInfo.CurrentInfo.Clone();
-            // Probe of the culture's decimal handling: the fixed number is printed in the current
-            // culture, and the part after the decimal separator is kept.
-            var decimals = Double.Parse("11111.11", CultureInfo.InvariantCulture).ToString(culturaInfo).Split(new[] { culturaInfo.NumberDecimalSeparator }, StringSplitOptions.None)[1];
-            // Drops anything after a space in the printed decimal part, so only the fractional
-            // digits are counted.
-            decimals = decimals.Split(' ')[0];
-
-            // More than three digits after the separator means the probe did not round-trip as two
-            // decimals, so the separator is forced to "." or "," below.
-            if (decimals.Length > 3)
-            {
-                //Si la cultura del idioma del dispositivo se corresponde con la cultura del sistema
-                if (CultureInfo.CurrentCulture.NumberFormat == NumberFormatInfo.CurrentInfo)
-                {
-                    culturaInfo.NumberDecimalSeparator = ".";
-                    // Only on this branch is the volume parsed again from the text; otherwise it
-                    // keeps the value parsed above.
-                    this.vehicle.volumAmbPunyo = double.Parse(this.entryVolum.Text.Replace(",", "."));
-                }
-                else //Si la cultura del idioma del dispositivo no se corresponde con la cultura del sistema
-                {
-                    culturaInfo.NumberDecimalSeparator = ",";
-                    this.vehicle.volumAmbPunyo = double.Parse(this.entryVolum.Text.Replace(".", ","));
-                }
-            }
-            else
-                culturaInfo.NumberDecimalSeparator = ".";
-            #endregion
-
             try
             {
+                this.vehicle.matricula = this.vehicle.matricula.Replace(" ", String.Empty);
+
+                // Parsed with the current culture before the culture check below runs; an empty
+                // plate or a string that float.Parse rejects is reported by the catch.
+                this.vehicle.volumAmbPunyoAux = float.Parse(this.entryVolum.Text);
+
+                #region Control Volum segons idioma
+                //Recupero los decimales según la cultura, se hace don doble split para quedarse solo con los decimales
+                var culturaInfo = (NumberFormatInfo)NumberFormatInfo.CurrentInfo.Clone();
+                // Probe of the culture's decimal handling: the fixed number is printed in the current
+                // culture, and the part after the decimal separator is kept.
+                var decimals = Double.Parse("11111.11", CultureInfo.InvariantCulture).ToString(culturaInfo).Split(new[] { culturaInfo.NumberDecimalSeparator }, StringSplitOptions.None)[1];
+                // Drops anything after a space in the printed decimal part, so only the fractional
+                // digits are counted.
+                decimals = decimals.Split(' ')[0];
+
+                // More than three digits after the separator means the probe did not round-trip as two
+                // decimals, so the separator is forced to "." or "," below.
+                if (decimals.Length > 3)
+                {
+                    //Si la cultura del idioma del dispositivo se corresponde con la cultura del sistema
+                    if (CultureInfo.CurrentCulture.NumberFormat == NumberFormatInfo.CurrentInfo)
+                    {
+                        culturaInfo.NumberDecimalSeparator = ".";
+                        // Only on this branch is the volume parsed again from the text; otherwise it
+                        // keeps the value parsed above.
+                        this.vehicle.volumAmbPunyo = double.Parse(this.entryVolum.Text.Replace(",", "."));
+                    }
+                    else //Si la cultura del idioma del dispositivo no se corresponde con la cultura del sistema
+                    {
+                        culturaInfo.NumberDecimalSeparator = ",";
+                        this.vehicle.volumAmbPunyo = double.Parse(this.entryVolum.Text.Replace(".", ","));
+                    }
+                }
+                else
+                    culturaInfo.NumberDecimalSeparator = ".";
+                #endregion
+
                 // The selected unit is both the alias and, negated, a provisional id; a
                 // non-numeric item or no selection throws and is reported by the catch. Example:
                 // unit 7 gives id -7.
@@ -110,11 +109,15 @@ namespace zaldator
                     // A negative id returned by the manager is treated as "unit already exists"; a
                     // non-negative one is the server id.
                     long id = await App.VehicleManager.SaveVehicleAsync(this.vehicle);
+                    bool anar1;
 
                     // Si no s'ha inserit a BBDD, anem ara a servidor
                     if (id < 0)
                     {
                         await this.DisplayAlert("Error Vehicle", "La unitat indicada ja existeix", "D'acord");
+                        // Nothing was created: the page stays open with the button shown again.
+                        this.isBusy = false;
+                        return;
                     }
                     else
                     {
@@ -123,7 +126,7 @@ namespace zaldator
                         await App.BBDD.canviVLocalPerVRemotAsync(this.vehicle, id);
                         // Hem d'inserir a servidor per poder assignar l'horari d'activitat
 
-                        var anar1 = await this.DisplayAlert("Vehicle creat", "Vehicle creat correctament, vols indicar l'horari d'activitat ara?", "Sí", "No");
+                        anar1 = await this.DisplayAlert("Vehicle creat", "Vehicle creat correctament, vols indicar l'horari d'activitat ara?", "Sí", "No");
                         if (anar1)
                         {
                             // Anem a la pantalla d'assignar horaris
@@ -137,16 +140,18 @@ namespace zaldator
                         }
                     }
 
-                    // The list page is refreshed through the messenger only when it is on the
-                    // stack; otherwise this page is popped from the main navigation page.
+                    // The list page is refreshed through the messenger when it is on the stack.
+                    // Unless the hours page has just been opened on top, this page is then closed.
                     var pag = Navigation.NavigationStack.FirstOrDefault(p => p.GetType().Equals(typeof(LlistatVehiclesPage)));
                     if (pag != null)
                     {
                         // "refrescaAmbNou" makes the list page also send VehicleSeleccionatMessage
                         // after reloading.
                         WeakReferenceMessenger.Default.Send(new RefrescaVehiclesMessage("refrescaAmbNou"));
+                        if (!anar1)
+                            await Navigation.PopAsync();
                     }
-                    else
+                    else if (!anar1)
                     {
                         // Anteriorment estavem a VehicleHorarisPerContenidors o AssignarPlantaCompostatge
                         await Application.Current.MainPage.Navigation.PopAsync();
@@ -201,8 +206,7 @@ namespace zaldator
                         if (pag != null)
                         {
                             WeakReferenceMessenger.Default.Send(new RefrescaVehiclesMessage("refrescaAmbNou"));
-                            // Offline, the page is also popped after the refresh; the online path
-                            // leaves this page on the stack.
+                            // Offline, the page is also popped after the refresh.
                             await Navigation.PopAsync();
                         }
                         else

@@ -203,7 +203,7 @@ namespace zaldator {
                 if(quantitatCarregada <= 0.01 && descarreguesFetes.Count() > 0) quantitatCarregada = 0;
 
                 // The fill ratio is a fraction, not a percent: 7.5 loaded in a 10 vehicle gives
-                // 0.75. The progress bar and the ==1 / ==0 branches below rely on this range.
+                // 0.75. The progress bar and the >=1 / ==0 branches below rely on this range.
                 // Unloads can push it below 0 or loads above 1. It is rounded to two decimals so
                 // that exact equality with 0 or 1 can match.
                 percentatgeVehicle = (float) Math.Round((double) (quantitatCarregada / vehicleEscollit.volum), 2);
@@ -218,7 +218,7 @@ namespace zaldator {
                 } else if(carreguesFetes.Count > 0 && percentatgeVehicle == 0 && !visualitzacio) {
                     botoLlocCarrega.IsEnabled = false;
                     botoLlocDescarrega.IsEnabled = false;
-                } else if(carreguesFetes.Count > 0 && percentatgeVehicle == 1 && !visualitzacio) {
+                } else if(carreguesFetes.Count > 0 && percentatgeVehicle >= 1 && !visualitzacio) {
                     botoRepetirCarrega.IsEnabled = false;
                     botoLlocCarrega.IsEnabled = false;
                     botoLlocDescarrega.IsVisible = true;
@@ -480,11 +480,12 @@ namespace zaldator {
             });
         }
         public async void actualitzarCarregues() {
+            int carreguesAbans = carreguesFetes.Count;
             carreguesFetes = App.BBDD.GetCarreguesTransportAsync(App.transportActual.id);
 
-            // A count of exactly one means this is the first load of the trip, which is the
-            // trigger for the first-of-day notice.
-            if(carreguesFetes.Count() == 1) {
+            // A count going from none to exactly one means this is the first load of the trip,
+            // which is the trigger for the first-of-day notice.
+            if(carreguesFetes.Count() == 1 && carreguesAbans == 0) {
                 enviarMailInfoSiEsPrimerTransportDelDia();
             }
 
@@ -660,9 +661,8 @@ namespace zaldator {
 
                 vehicleEscollit = App.vehicleEscollit;
                 App.transportActual.idVehicle = App.vehicleEscollit.id;
-                // The save is not awaited, so the list refresh message can be handled before the
-                // new vehicle is stored.
-                App.BBDD.SaveTransportAsync(App.transportActual).ConfigureAwait(false);
+                // The new vehicle is stored before the list refresh message is sent.
+                await App.BBDD.SaveTransportAsync(App.transportActual);
                 WeakReferenceMessenger.Default.Send(new ActualitzaTransportsMessage("actualitzaTransports"));
 
                 vehicleSeleccionat.Text = vehicleEscollit.nom;
