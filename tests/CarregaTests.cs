@@ -73,6 +73,22 @@ namespace Tests
 
         static Carrega[] Carregues() => Principal(() => App.BBDD.GetCarreguesTransportAsync(App.transportActual.id).ToArray());
 
+        // Dos tocs seguits al botó o a l'element de la barra, sense esperar que el primer acabi: el
+        // segon només arriba si encara es veu i està actiu
+        static void DosTocs(string nom) => Principal(() =>
+        {
+            var pagina = ((NavigationPage)Application.Current.MainPage).CurrentPage;
+            for (int i = 0; i < 2; i++)
+            {
+                var boto = pagina.FindByName<Button>(nom);
+                var eina = pagina.ToolbarItems.FirstOrDefault(t => t.Text == nom);
+                if (boto != null && boto.IsVisible && boto.IsEnabled)
+                    ((IButtonController)boto).SendClicked();
+                else if (eina != null)
+                    ((IMenuItemController)eina).Activate();
+            }
+        });
+
         [Fact]
         public void EsTriaElLlocDeCarregaAlMapaOALaLlista()
         {
@@ -151,7 +167,8 @@ namespace Tests
             string p = E("tap Valor predeterminat: Porcí engreix");
             Assert.Contains("| 20", p);    // carreguem el que cap a la cisterna
             Assert.Contains("| 90", p);    // 20 m³ × 4,5 KgN/m³
-            p = E("tap OK");
+            DosTocs("OK");
+            p = E("show");
             Assert.StartsWith("[TransportPage]", p);
             Assert.Contains("Granja Bellavista | Bellavista | 20m³ | 90 KgN", p);
 
@@ -174,6 +191,10 @@ namespace Tests
             Assert.Contains(buit, E("type entryValorNManual 0", "tap OK"));
             p = E("type entryValorNManual 50", "tap OK");
             Assert.Contains(Text("El_valor_de_sp") + Text("KgN_bar_M_es_massa_gran"), p);
+            // Un separador sol no és cap valor
+            p = E("type entryValorNManual .", "tap OK");
+            Assert.Contains(buit, p);
+            Assert.DoesNotContain("!! ", p);
             Assert.Empty(Carregues());
 
             p = E("type entryValorNManual 3,5", "tap OK");
@@ -185,7 +206,16 @@ namespace Tests
         public void PerAlPuriLesLecturesVenenDelServidor()
         {
             PantallaTransport();
+            // Si només valen les lectures dels últims 0 mesos, la del lloc es veu però no es pot triar
+            Principal(() => App.mesosUltimaLectura = 0);
             string p = E("tap botoLlocCarrega", "row 1", "answer Sí");
+            Assert.Contains(Text("Última_lectura_2dots_sp") + "20/11/2026", p);
+            p = E("tap botoUltimaLectura");
+            Principal(() => App.mesosUltimaLectura = 6);
+            Assert.Contains("?? botoUltimaLectura is disabled", p);
+            Assert.DoesNotContain("!! ", p);
+
+            p = E("tap <", "row 1", "answer Sí");
             Assert.Contains(Text("Última_lectura_2dots_sp") + "20/11/2026", p);
 
             // L'última lectura del lloc
@@ -220,6 +250,13 @@ namespace Tests
             Assert.Contains("Lectura incorrecta. Possiblement s'hagi de calibrar el conductímetre.", p);
             p = E("type entryLectura 45");
             Assert.Contains("Lectura incorrecta. No existeix aquest valor en les taules.", p);
+            // Un signe sol encara no és cap lectura; la coma decimal es llegeix com el punt
+            p = E("type entryLectura -");
+            Assert.Contains("Lectura incorrecta.\n", p);
+            Assert.Contains("[button botoGuardar: Guardar lectura] (disabled)", p);
+            Assert.DoesNotContain("!! ", p);
+            p = E("type entryLectura 12,5");
+            Assert.Contains("Nitrogen total\n" + N(3.42) + "\n", p);
             p = E("type entryLectura 12");
             Assert.Contains("Nitrogen total\n" + N(3.42) + "\n", p);
             Assert.Contains("Nitrogen amoniacal\n" + N(2.39) + "\n", p);
@@ -228,7 +265,8 @@ namespace Tests
             Assert.Contains("Valor fertilitzant\n23\n", p);
 
             int correus = CompteCorreus();
-            p = E("tap botoGuardar");
+            DosTocs("botoGuardar");
+            p = E("show");
             Assert.StartsWith("[SeleccionarSubTipusProductePage]", p);
             Assert.Contains("| " + N(68.4), p);
             var lectures = Principal(() => App.BBDD.GetUltimaLecturaPuntCarregaAsync(1, 1));

@@ -148,6 +148,11 @@ namespace Tests
             TransportCarregat();
             string p = E("tap botoLlocDescarrega", "row 3", "answer Sí");
             Assert.Contains("[entry qtatDescarrega: \"10\"]", p);
+            // Sense quantitat no es desa res: es torna a preguntar
+            p = E("type qtatDescarrega", "tap OK");
+            Assert.Contains("*** " + T("Descàrrega") + "\n    " + T("Quants_m_has_descarregat_int"), p.Replace("\r", ""));
+            Assert.Contains("toolbar: [OK]", E("answer OK"));
+            Assert.Empty(Descarregues());
             p = E("type qtatDescarrega 4");
             Assert.Contains("13.68 KgN", p);
             p = E("tap OK");
@@ -166,6 +171,18 @@ namespace Tests
             p = E("tap botoLlocDescarrega");
             Assert.Matches("Sucs 1 .*416.45 KgN", p);
             Assert.Matches("Sucs 2 .*299.84 KgN", p);
+        }
+
+        [Fact]
+        public void UnCampDelGrupSenseSuperficieNoEnRepRes()
+        {
+            TransportCarregat();
+            // Sucs 2 sense superfície: tot el que es descarrega a l'agrupació va a Sucs 1
+            App.BBDD.execSQL("UPDATE Lloc SET superficie = NULL WHERE id = 11");
+            string p = Descarrega("row 1", "4.3");
+            Assert.StartsWith("[TransportPage]", p);
+            Assert.Contains("Sucs 1 - 4.3 m³", p);
+            Assert.DoesNotContain("Sucs 2 -", p);
         }
 
         [Fact]

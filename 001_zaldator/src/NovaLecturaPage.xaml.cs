@@ -80,6 +80,9 @@ namespace zaldator
 
         private async void guardarLectura(object sender, EventArgs e)
         {
+            // The button is hidden from the first tap, so a second one while the check below is
+            // awaited cannot insert and mail the same reading again.
+            isBusy = true;
             long verificaconnexioWebService = await App.servei.GetVerificaConnexioWebService();
 
             // The web service check returns negative codes for registration problems; any other
@@ -101,7 +104,6 @@ namespace zaldator
                     lectura.esLocal = 1;
                     await App.BBDD.SaveLecturaAsync(lectura);
                     Mailer.enviarCorreuLecturaNova(lectura, llocCarrega.tipusPuri);
-                    isBusy = true;
                     // The page below (the product page) shows the new reading.
                     WeakReferenceMessenger.Default.Send(new NovaLecturaMessage("novaLectura", lectura));
                     if (Navigation.NavigationStack.Any(x => x.GetType() == typeof(PaginaMapaGeneral)))
@@ -119,14 +121,14 @@ namespace zaldator
                                 }
                             }
                         }
-                        // A fresh map page is placed before the existing one so that popping returns
+                        // A fresh map page is placed just below this one so that popping returns
                         // to a rebuilt map rather than the stale instance.
-                        Navigation.InsertPageBefore(new PaginaMapaGeneral(false), Navigation.NavigationStack.FirstOrDefault(x => x.GetType() == typeof(PaginaMapaGeneral)));
+                        Navigation.InsertPageBefore(new PaginaMapaGeneral(false), this);
                     }
                     await Navigation.PopAsync();
                     break;
             }
-            
+            isBusy = false;
             
         }
 
@@ -158,9 +160,21 @@ namespace zaldator
 
         private void pintaTaulaCalculs()
         {
-            // Invariant culture is used so a reading like "12.5" parses the same on any device
-            // locale; a comma decimal or non-numeric text throws here.
-            lectura.lectura1 = float.Parse(lectura1Text, CultureInfo.InvariantCulture);
+            // A comma decimal reads like a point ("12,5" or "12.5") on any device locale. Text that
+            // is no number yet, such as a lone "-", is an incorrect reading and cannot be saved.
+            float valorLectura;
+            if (!float.TryParse(lectura1Text.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out valorLectura))
+            {
+                labelError.Text = "Lectura incorrecta.";
+                nitrogenTotal.Text = "Error";
+                nitrogenAmoniacal.Text = "Error";
+                fosfor.Text = "Error";
+                potassi.Text = "Error";
+                fertilitzant.Text = "Error";
+                botoGuardar.IsEnabled = false;
+                return;
+            }
+            lectura.lectura1 = valorLectura;
             lectura.dataHora = DateTime.Now;
             lectura.idLloc = llocCarrega.id;
             lectura.idTipusLloc = llocCarrega.idTipusLloc;

@@ -165,6 +165,15 @@ namespace zaldator
             }
             accioBotoEnCurs = true;
 
+            // An empty or non-numeric amount saves nothing: the page asks for it again.
+            float qtatEscrita;
+            if (!float.TryParse(qtatDescarrega.Text?.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out qtatEscrita))
+            {
+                await DisplayAlert(Title, lm3.IsVisible ? lm3.Text : lTones.Text, "OK");
+                accioBotoEnCurs = false;
+                isBusy = false;
+                return;
+            }
 
             await Task.Run(async () =>
             {
@@ -172,7 +181,7 @@ namespace zaldator
                 new cLogger("Inici Crear Descàrrega", DateTime.Now, 1, App.transportistaLoguejat.id);
 
                 //Establim la quantitat real descarregada
-                qtat = float.Parse(qtatDescarrega.Text.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
+                qtat = qtatEscrita;
 
                 // Si el lloc de descarrega escollit no és d'agrupació, fem la descàrrega normal
                 if (llocDescarregaEscollit.idAgrupacio == null)
@@ -403,13 +412,14 @@ namespace zaldator
             // unloading, so they can be recognised as one operation.
             string idDescarregaAgrupada = Guid.NewGuid().ToString();
             foreach (Lloc llocActual in llocsDescarrega) {
-                // A null area counts as 0 here, but the split below reads superficie.Value, so
-                // every plot in the group needs an area. A group whose total is 0 makes every
-                // share a division by zero.
+                // A null area counts as 0 here, and the split below gives such a plot no share.
                 totalHectarees = totalHectarees + ((llocActual.superficie != null) ? llocActual.superficie.Value : 0);
             }
 
             foreach (Lloc llocActual in llocsDescarrega) {
+                // A plot without an area takes no part of the amount (and no unload), which also
+                // keeps the shares and the per-hectare values from dividing by zero.
+                if (!(llocActual.superficie > 0)) continue;
 
                 float supActual = llocActual.superficie.Value;
                 float resTotActual = qtat.Value;

@@ -244,7 +244,8 @@ namespace zaldator
 
         /// <summary>
         /// While the save runs, the first toolbar item shows a busy label. The OK item is put back
-        /// afterwards, so ToolbarItems must already have an item at index 0.
+        /// only when a check fails, since a save leaves the page; ToolbarItems must already have
+        /// an item at index 0.
         /// </summary>
         public void executaGuardat()
         {
@@ -274,8 +275,10 @@ namespace zaldator
                     escollirPuntCarrega();
                 }
             }
-
-            ToolbarItems[0] = new ToolbarItem("OK", "", executaGuardat);
+            else
+            {
+                ToolbarItems[0] = new ToolbarItem("OK", "", executaGuardat);
+            }
         }
 
         private async void obtenirLectura()
@@ -517,8 +520,9 @@ namespace zaldator
             unitatsACarregar = obteUnitatsACarregarInicials();
 
             // The quantity is recomputed from remaining capacity, so any value typed earlier is
-            // replaced.
+            // replaced. The price is the reading's own, not that of a subtype chosen before.
             double? kgNCarrega = float.Parse(unitatsACarregar) * lecturaEscollida.valorNitrogenTotal;
+            _tipusEscollit = null;
             calculsTaulaInfo(kgNCarrega);
 
 
@@ -557,7 +561,7 @@ namespace zaldator
 
             if (CrossConnectivity.Current.IsConnected)
             {
-                ultimaLectura = App.LecturaManager.GetUltimaLecturaAsync(idLloc, idTipusLloc, dataUltimaLectura).Result;
+                ultimaLectura = await App.LecturaManager.GetUltimaLecturaAsync(idLloc, idTipusLloc, dataUltimaLectura);
                 // The server has none (null) for a place with no reading yet.
                 if (ultimaLectura != null)
                 {
@@ -576,7 +580,9 @@ namespace zaldator
                 // Reading times are shown in Europe/Madrid time.
                 var dataEnClaultima = TimeZoneInfo.ConvertTime(ultimaLectura.dataHora.Value, TimeZoneInfo.FindSystemTimeZoneById("Europe/Madrid"));
                 textUltimaLectura = App.traduirPerClau("Última_lectura_2dots_sp") + dataEnClaultima.ToString();
-                botoUltimaLectura.IsEnabled = true;
+                // The button fetches only a reading of the last mesosUltimaLectura months, so an
+                // older one is shown but cannot be chosen.
+                botoUltimaLectura.IsEnabled = ultimaLectura.dataHora >= DateTime.Now.AddMonths(-App.mesosUltimaLectura);
             }
             else
             {
@@ -703,9 +709,9 @@ namespace zaldator
 
                 falla = true;
             } else { 
-                // The manual value is parsed only when it is not blank, which the short-circuit
-                // guarantees.
-                if (esManual && (string.IsNullOrWhiteSpace(valorNManual) || float.Parse(valorNManual.Replace(",", "."), CultureInfo.InvariantCulture) <= 0))
+                // A blank value or one that is no number (a lone separator) gets the same message
+                // as a value of 0 or less; the checks below parse only a value that passed here.
+                if (esManual && (string.IsNullOrWhiteSpace(valorNManual) || !float.TryParse(valorNManual.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out float valorN) || valorN <= 0))
                 {
                     textError = App.traduirPerClau("Entra_el_valor_de_sp");
 
