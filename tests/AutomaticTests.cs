@@ -84,9 +84,13 @@ namespace Tests
 
             p = Entorn.Executa("plc litres 4.5");
             Assert.Contains("Cuba: 15,5", p);
+            // The shown list of unloads changes on the main thread only.
+            bool foraDelFil = false;
+            AlFil(() => { App.transportActual.descarreguesObs.CollectionChanged += (s, e) => foraDelFil |= !Host.Fil.EsAquest; return 0; });
             p = Entorn.Executa("plc litres 19", "plc posterior closed", "wait 1", "show");
             Assert.Contains("Pendent de càrrega", p);
             Assert.False(Host.PLC.enMarxa);
+            Assert.False(foraDelFil);
 
             // Closed, booked on the field, sent to the server, and a new one open.
             Assert.Empty(AlFil(() => App.transportActual.carregues));
@@ -220,6 +224,11 @@ namespace Tests
             p = Entorn.Executa("plc lateral closed");
             Assert.Contains("La lectura és errònea", p);
             Assert.Contains("Pendent de càrrega", p);
+            // The load is to be redone: it is not kept, and one elsewhere gives the unload its KgN.
+            Assert.DoesNotContain("Granja Cal Ros", p);
+            Entorn.Executa("answer OK", "gps 41.619 0.6185", "plc lateral open", "plc lateral closed", "plc carrega closed");
+            p = Entorn.Executa("gps 41.6135 0.616", "plc descarrega open", "plc posterior open", "plc posterior closed");
+            Assert.Contains("Raimat Nord - Finca Raimat | 20m³ | 162 KgN", p);
         }
 
         [Fact]

@@ -557,13 +557,14 @@ namespace zaldator.ViewModels
         /// <summary>
         /// Handles the driver picking a place. A tap in the list (clicPoligon false) asks for
         /// confirmation here, while a polygon tap was already confirmed. Distance is checked
-        /// against distanciaMinimaLlocCarrega for both loading and unloading. In debug mode the
-        /// distance rule is skipped.
+        /// against distanciaMinimaLlocCarrega for loading and distanciaMinimaLlocDescarrega for
+        /// unloading. In debug mode the distance rule is skipped.
         /// </summary>
         private async Task seleccioLloc(Lloc ll, bool clicPoligon)
         {
             bool esCarrega = estat == EstatTransport.CarregaEnCurs;
-            if (ll.distanciaActual > App.distanciaMinimaLlocCarrega && !App.modeDebug)
+            int distanciaMaxima = esCarrega ? App.distanciaMinimaLlocCarrega : App.distanciaMinimaLlocDescarrega;
+            if (ll.distanciaActual > distanciaMaxima && !App.modeDebug)
             {
                 App.localitzacio = await App.locator.GetPositionAsync();
             }
@@ -573,7 +574,7 @@ namespace zaldator.ViewModels
                 // "Sí".
                 if (!(await App.Current.MainPage.DisplayAlert(ll.mostraInfo(null), esCarrega ? "Carregar aquí?" : "Descarregar aquí?", "No", "Sí")))
                 {
-                    if (ll.distanciaActual > App.distanciaMinimaLlocCarrega && !App.modeDebug)
+                    if (ll.distanciaActual > distanciaMaxima && !App.modeDebug)
                     {
                         if (esCarrega)
                         {
@@ -581,7 +582,7 @@ namespace zaldator.ViewModels
                         }
                         else
                         {
-                            await App.Current.MainPage.DisplayAlert("No pots descarregar", "Has d'estar a menys de " + App.distanciaMinimaLlocCarrega.ToString() + " m del lloc per descarregar", "OK");
+                            await App.Current.MainPage.DisplayAlert("No pots descarregar", "Has d'estar a menys de " + distanciaMaxima.ToString() + " m del lloc per descarregar", "OK");
                         }
                     }
                     else
@@ -673,7 +674,7 @@ namespace zaldator.ViewModels
             }
             else
             {
-                if (ll.distanciaActual > App.distanciaMinimaLlocCarrega && !App.modeDebug)
+                if (ll.distanciaActual > distanciaMaxima && !App.modeDebug)
                 {
                     if (esCarrega)
                     {
@@ -681,7 +682,7 @@ namespace zaldator.ViewModels
                     }
                     else
                     {
-                        await App.Current.MainPage.DisplayAlert("No pots descarregar", "Has d'estar a menys de " + App.distanciaMinimaLlocCarrega.ToString() + " m del lloc per descarregar", "OK");
+                        await App.Current.MainPage.DisplayAlert("No pots descarregar", "Has d'estar a menys de " + distanciaMaxima.ToString() + " m del lloc per descarregar", "OK");
                     }
                 }
                 else
@@ -782,7 +783,7 @@ namespace zaldator.ViewModels
         }
         /// <summary>
         /// Registers an unload against the last load of the transport, using the same offline queue
-        /// and online sync rules as loads. An online response that cannot be parsed as a number
+        /// and online sync rules as loads. An online response other than a number or an empty id
         /// throws from long.Parse.
         /// </summary>
         private async Task registreDescarregaDARP(Descarrega descarregaActual)
@@ -803,6 +804,7 @@ namespace zaldator.ViewModels
             else
             {
                 var idDescarregaDARP = await App.DescarregaManager.SaveDescarregaDARP(dd);
+                if (string.IsNullOrEmpty(idDescarregaDARP)) { idDescarregaDARP = "-1"; }
                 descarregaActual.idDestiDARP = long.Parse(idDescarregaDARP);
                 if (descarregaActual.idDestiDARP > -1)
                 {
@@ -815,8 +817,8 @@ namespace zaldator.ViewModels
         }
         /// <summary>
         /// Builds the reading from the conductivity meter. A value under 8 is replaced by 15, and a
-        /// second reading of 333 is added. Any exception is swallowed, so a failure leaves the
-        /// reading unsaved without notice.
+        /// second reading of 333 is added. A failure is told to the driver and, like a reading with
+        /// no match, puts the transport back to PendentCarrega.
         /// </summary>
         private async Task registraLectura()
         {
@@ -853,7 +855,17 @@ namespace zaldator.ViewModels
                 carregaActual.lectura.id = (await App.BBDD.SaveLecturaAsync(carregaActual.lectura));
                 new cLogger("Fi Crear Lectura", "Salt a Detall PC amb lectura creada escollida", carregaActual.lectura, DateTime.Now, 1, App.transportistaLoguejat.id);
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                Device.BeginInvokeOnMainThread(async () =>
+                {
+                    await App.Current.MainPage.DisplayAlert("Error", "No s'ha pogut guardar la lectura, torna a fer la càrrega.", "OK");
+                });
+                estat = EstatTransport.PendentCarrega;
+                vistaEscollida = transportEnCursView;
+                titolPagina = "Transport Automàtic";
+                OnPropertyChanged(nameof(vistaEscollida));
+            }
         }
         /// <summary>
         /// Completes the current load. The loaded quantity is taken as the full vehicle volume, not
@@ -1466,8 +1478,21 @@ namespace zaldator.ViewModels
             {
                 estat = EstatTransport.CarregaFeta;
                 await registraLectura();
-                await registraCarrega();
-                formatejaMapa(false);
+                // A failed reading has put the transport back to PendentCarrega: the load is not
+                // completed but taken out of the transport, and the driver loads again.
+                if (estat == EstatTransport.CarregaFeta)
+                {
+                    await registraCarrega();
+                    formatejaMapa(false);
+                }
+                else
+                {
+                    await App.BBDD.DeleteCarregaAsync(carregaActual);
+                    transportEnCurs.carregues.Remove(carregaActual);
+                    transportEnCurs.carreguesObs.Remove(carregaActual);
+                    carregaActual = null;
+                    OnPropertyChanged(nameof(hiHaCarregues));
+                }
                 titolPagina = "Transport Automàtic";
             }
             else if ((estat == EstatTransport.CarregaFeta   || estat == EstatTransport.DescarregaAturada) && tramaPLC.estatSensorDescarrega == "Obert" && tramaPLC.estatDescarregaPosterior == "Obert")
@@ -1493,13 +1518,14 @@ namespace zaldator.ViewModels
             {
                 estat = EstatTransport.DescarregaAturada;
                 // The observable list is rebuilt only after the calculation, because the
-                // calculation replaces entries in the plain list.
-                await registraDescarrega().ContinueWith(x => {
+                // calculation replaces entries in the plain list, and on the main thread, as the
+                // page's list is bound to it.
+                await registraDescarrega().ContinueWith(x => Device.BeginInvokeOnMainThread(() => {
                     transportEnCurs.descarreguesObs.Clear();
                     transportEnCurs.descarregues.ForEach(transportEnCurs.descarreguesObs.Add);
                     OnPropertyChanged(nameof(transportEnCurs));
                     OnPropertyChanged(nameof(hiHaDescarregues));
-                });
+                }));
                 titolPagina = "Transport Automàtic";
                 if (litresCubaActuals < 2)
                 {
