@@ -632,9 +632,9 @@ namespace zaldator
             return await bbdd.ExecuteScalarAsync<string>("SELECT name FROM sqlite_master where type = 'table' AND name = 'valor'") == "valor"; ;
         }
 
-        public void DeleteVehicleAsync(Vehicle vehicle)
+        public Task<int> DeleteVehicleAsync(Vehicle vehicle)
         {
-            bbdd.ExecuteAsync("DELETE FROM Vehicle WHERE id = " + vehicle.id.ToString());
+            return bbdd.ExecuteAsync("DELETE FROM Vehicle WHERE id = " + vehicle.id.ToString());
         }
 
         /// <summary>

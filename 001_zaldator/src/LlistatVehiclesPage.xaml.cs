@@ -87,9 +87,7 @@ namespace zaldator
             var menuItem = (MenuItem)sender;
             var vehicle = (Vehicle)menuItem.CommandParameter;
 
-            // Not awaited: the remote delete or queue entry below can run before the local delete
-            // finishes, and a local failure is not observed.
-            App.BBDD.DeleteVehicleAsync(vehicle);
+            await App.BBDD.DeleteVehicleAsync(vehicle);
 
             if (CrossConnectivity.Current.IsConnected)
             {

@@ -382,8 +382,9 @@ namespace zaldator
             {
                 string strIdOrigenDarp = await App.DescarregaManager.SaveDescarregaDARP(ddActual);
 
-                // The returned id is parsed as a number; the unloading counts as registered only
-                // when the id is 0 or greater.
+                // The returned id is parsed as a number (an empty one as -1); the unloading counts
+                // as registered only when the id is 0 or greater.
+                if (string.IsNullOrEmpty(strIdOrigenDarp)) { strIdOrigenDarp = "-1"; }
                 descarregaActual.idDestiDARP = long.Parse(strIdOrigenDarp);
                 if ((descarregaActual.idDestiDARP ?? -1) > -1)
                 {

@@ -395,8 +395,9 @@ namespace zaldator
             else
             {
                 string origenDARP = await App.CarregaManager.SaveCarregaDARP(enviaris);
-                // The service reply must be numeric, because long.Parse throws otherwise. Only a
-                // value of −1 or above marks the load as synced.
+                // The service reply must be numeric (an empty one counts as -1), because
+                // long.Parse throws otherwise. Only a value above −1 marks the load as synced.
+                if (string.IsNullOrEmpty(origenDARP)) { origenDARP = "-1"; }
                 carregaActual.idOrigenDARP = long.Parse(origenDARP);
 
                 if (carregaActual.idOrigenDARP > -1)

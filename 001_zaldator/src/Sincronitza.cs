@@ -215,7 +215,7 @@ namespace zaldator
                     {
                         if (v.dataBaixa != null)
                         {
-                            App.BBDD.DeleteVehicleAsync(v);
+                            await App.BBDD.DeleteVehicleAsync(v);
                         }
                         else
                         {

@@ -1084,6 +1084,9 @@ namespace zaldator.ViewModels
             }
             foreach (var llocDescarrega in llocsDescarregaAgrupats)
             {
+                // A place without an area takes no share (and no unload), which also keeps the
+                // shares and the per-hectare values from dividing by zero.
+                if (!(llocDescarrega.superficie > 0)) continue;
                 float supDescarrega = llocDescarrega.superficie.Value;
                 float quantitatTones = transportEnCurs.vehicle.volum - (tramaPLC.litres / 10f);
                 float quantitatTonesSegonDescarrega = (float)Math.Round(quantitatTones * ((float)llocDescarrega.superficie / totalHectarees), 2, MidpointRounding.ToEven);
