@@ -215,6 +215,17 @@ namespace Tests
         }
 
         [Fact]
+        public void UnTransportCarregatQueEsRepren()
+        {
+            CarregaABellavista();
+            // Automatic mode stopped and started again: the loaded transport goes on to the fields.
+            string p = Entorn.Executa("back", "tap botoAturaAutomatic", "tap botoInciaAutomatic", "gps 41.6176 0.6200", "plc descarrega open", "plc posterior open");
+            Assert.Contains("On estàs descarregant?", p);
+            Assert.Contains("Lloc descàrrega: Sucs 1", p);
+            Assert.DoesNotContain("Lloc descàrrega: Granja", p);
+        }
+
+        [Fact]
         public void NomesUnLlocAlAbastEsTriaSolIUnaLecturaSenseValorTornaEnrere()
         {
             Entra("AutoSensorsCD");

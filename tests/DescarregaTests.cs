@@ -140,6 +140,11 @@ namespace Tests
             Assert.Contains("Camp: Raimat Nord", p);
             p = E("answer Sí");
             Assert.StartsWith("[SeleccionarQtatDescarregaPage]", p);
+
+            // Un toc al mapa de camps, ara que la seva pàgina no es veu, no fa res
+            Principal(() => { MapaZaldator.instancia.mapaLLD.Polygons[0].SendTap(); return 0; });
+            p = E("show");
+            Assert.DoesNotContain(T("Descarregar a:"), p);
         }
 
         [Fact]

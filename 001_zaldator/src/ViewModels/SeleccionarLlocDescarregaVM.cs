@@ -86,7 +86,11 @@ namespace zaldator.ViewModels
             // springat per si s'ha clicat un pin
             WeakReferenceMessenger.Default.Register<clicPoligonLLDMessage>(this, async (r, m) =>
             {
-                await seleccioLlocDescarrega((Lloc)m.poligon.Tag);
+                // Only while its page is shown: the automatic transport shows the same map too.
+                if (App.Current.MainPage.Navigation.NavigationStack.Last() == pagina)
+                {
+                    await seleccioLlocDescarrega((Lloc)m.poligon.Tag);
+                }
             });
         }
         /// <summary>

@@ -1399,6 +1399,11 @@ namespace zaldator.ViewModels
             {
                 estat = EstatTransport.DescarregaAturada;
             }
+            // A transport resumed past its load picks among the unload places, as after a load.
+            if (estat == EstatTransport.CarregaFeta || estat == EstatTransport.DescarregaEnCurs || estat == EstatTransport.DescarregaAturada)
+            {
+                formatejaMapa(false);
+            }
         }
         /// <summary>
         /// Catches a sensor closing before the driver named a place. A load falls back to
