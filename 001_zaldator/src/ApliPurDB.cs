@@ -650,14 +650,14 @@ namespace zaldator
             List<Descarrega> descarregues = GetDescarreguesTransportAsync(transport.id);
             foreach (Descarrega d in descarregues)
             {
-                Lloc llocDecarrega = obtenirLloc(d);
-                if (llocDecarrega != null)
+                Lloc llocDescarrega = obtenirLloc(d);
+                if (llocDescarrega != null)
                 {
                     // If aplicacioKgN is null, the result is null and the .Value on the next line
                     // throws.
-                    llocDecarrega.nitrogen = llocDecarrega.nitrogen - d.aplicacioKgN;
-                    llocDecarrega.nitrogen = Math.Round(llocDecarrega.nitrogen.Value, 2);
-                    await SaveLlocAsync(llocDecarrega);
+                    llocDescarrega.nitrogen = llocDescarrega.nitrogen - d.aplicacioKgN;
+                    llocDescarrega.nitrogen = Math.Round(llocDescarrega.nitrogen.Value, 2);
+                    await SaveLlocAsync(llocDescarrega);
 
                 }
             }
@@ -804,18 +804,18 @@ namespace zaldator
         public List<Descarrega> GetDescarreguesTransportAsync(long idTransport)
         {
             List<Descarrega> llistaDescarrega = bbdd.QueryAsync<Descarrega>("SELECT * FROM Descarrega WHERE idTransport = " + idTransport.ToString()).Result;
-            string llistaIdsDescarregatsPerRercenteSIGPACJSON = "";
+            string placeholdersRecintesSIGPAC = "";
             List<object> idsRecintesSIGPAC = new List<object>();
             for (int i = 0; i < llistaDescarrega.Count; i++)
             {
                 // This builds one "?" placeholder for each unloading that has a SIGPAC enclosure
                 // id, joined by commas. Unloadings without one add nothing. For ids (null, 7, 9)
                 // it gives "?,?", with the values 7 and 9.
-                if (llistaIdsDescarregatsPerRercenteSIGPACJSON != "" && llistaDescarrega[i].idRecinteSIGPAC != null)
+                if (placeholdersRecintesSIGPAC != "" && llistaDescarrega[i].idRecinteSIGPAC != null)
                 {
-                    llistaIdsDescarregatsPerRercenteSIGPACJSON = llistaIdsDescarregatsPerRercenteSIGPACJSON + ",";
+                    placeholdersRecintesSIGPAC = placeholdersRecintesSIGPAC + ",";
                 }
-                llistaIdsDescarregatsPerRercenteSIGPACJSON = llistaIdsDescarregatsPerRercenteSIGPACJSON + (llistaDescarrega[i].idRecinteSIGPAC == null ? "" : "?");
+                placeholdersRecintesSIGPAC = placeholdersRecintesSIGPAC + (llistaDescarrega[i].idRecinteSIGPAC == null ? "" : "?");
                 if (llistaDescarrega[i].idRecinteSIGPAC != null) idsRecintesSIGPAC.Add(llistaDescarrega[i].idRecinteSIGPAC);
             }
             // If the transport has no unloadings, this produces "IN()", which SQLite accepts as an
@@ -823,7 +823,7 @@ namespace zaldator
             string sqlRecinte = "SELECT * FROM Lloc WHERE esPotDescarregar = 1 AND (id IN(" + string.Join(",", llistaDescarrega.Select(x => x.idLloc)) + ")";
             // The OR is inside parentheses, so the esPotDescarregar = 1 test holds for both parts
             // of the condition.
-            sqlRecinte = sqlRecinte + (llistaIdsDescarregatsPerRercenteSIGPACJSON !="" ? " OR idRecinte IN(" + llistaIdsDescarregatsPerRercenteSIGPACJSON + ")" : "") + ")";
+            sqlRecinte = sqlRecinte + (placeholdersRecintesSIGPAC !="" ? " OR idRecinte IN(" + placeholdersRecintesSIGPAC + ")" : "") + ")";
 
             List<Lloc> llocsDescarregues = bbdd.QueryAsync<Lloc>(sqlRecinte, idsRecintesSIGPAC.ToArray()).Result;
             foreach (Descarrega descarrega in llistaDescarrega)
@@ -871,9 +871,9 @@ namespace zaldator
 
             foreach (Carrega carrega in llistaCarrega)
             {
-                Lloc lld = llocsCarregues.Find(llc => llc.id == carrega.idLloc && llc.idTipusLloc == carrega.idTipusLloc);
+                Lloc llc = llocsCarregues.Find(llc => llc.id == carrega.idLloc && llc.idTipusLloc == carrega.idTipusLloc);
 
-                if (lld == null)
+                if (llc == null)
                 {
                     carrega.nomLloc = "Desconegut";
                     carrega.nomPareLloc = "Desconegut";
@@ -881,12 +881,12 @@ namespace zaldator
                     continue;
                 }
 
-                carrega.llocCarrega = lld;
-                carrega.nomLloc = lld.nom;
+                carrega.llocCarrega = llc;
+                carrega.nomLloc = llc.nom;
                 //Posem nomPare, si el lloc es filla ho posarem, sino posem el pare
-                carrega.nomPareLloc = string.IsNullOrWhiteSpace(lld.nomPare) ? "Desconegut" : lld.nomPare;
+                carrega.nomPareLloc = string.IsNullOrWhiteSpace(llc.nomPare) ? "Desconegut" : llc.nomPare;
 
-                carrega.nomTipusProducte = TipusProducte.obteNomProducteSegonsCodi(lld.tipusProducte);
+                carrega.nomTipusProducte = TipusProducte.obteNomProducteSegonsCodi(llc.tipusProducte);
             }
 
             return llistaCarrega;
@@ -902,8 +902,8 @@ namespace zaldator
 
             foreach (Carrega carrega in llistaCarrega)
             {
-                Lloc lld = llocs.Find(llc => llc.id == carrega.idLloc && llc.idTipusLloc == carrega.idTipusLloc);
-                if (lld == null)
+                Lloc llc = llocs.Find(llc => llc.id == carrega.idLloc && llc.idTipusLloc == carrega.idTipusLloc);
+                if (llc == null)
                 {
                     carrega.nomLloc = "Desconegut";
                     carrega.nomPareLloc = "Desconegut";
@@ -911,12 +911,12 @@ namespace zaldator
                     continue;
                 }
 
-                carrega.llocCarrega = lld;
-                carrega.nomLloc = lld.nom;
+                carrega.llocCarrega = llc;
+                carrega.nomLloc = llc.nom;
                 //Posem nomPare, si el lloc es filla ho posarem, sino posem el pare
-                carrega.nomPareLloc = string.IsNullOrWhiteSpace(lld.nomPare) ? "Desconegut" : lld.nomPare;
+                carrega.nomPareLloc = string.IsNullOrWhiteSpace(llc.nomPare) ? "Desconegut" : llc.nomPare;
 
-                carrega.nomTipusProducte = TipusProducte.obteNomProducteSegonsCodi(lld.tipusProducte);
+                carrega.nomTipusProducte = TipusProducte.obteNomProducteSegonsCodi(llc.tipusProducte);
             }
 
             return llistaCarrega[0];
@@ -1149,14 +1149,14 @@ namespace zaldator
         {
             if (esPotCarregar)
             {
-                PlaDejeccions_LlocCarrega sql_llicarregar = new PlaDejeccions_LlocCarrega(idComposta, idLloc, idTipusLloc, idPlaDejeccions);
-                await bbdd.InsertAsync(sql_llicarregar);
+                PlaDejeccions_LlocCarrega pdLlocCarrega = new PlaDejeccions_LlocCarrega(idComposta, idLloc, idTipusLloc, idPlaDejeccions);
+                await bbdd.InsertAsync(pdLlocCarrega);
             }
 
             if (esPotDescarregar)
             {
-                PlaDejeccions_LlocDescarrega sql_lldescarregar = new PlaDejeccions_LlocDescarrega(idComposta, idLloc, idTipusLloc, idPlaDejeccions);
-                await bbdd.InsertAsync(sql_lldescarregar);
+                PlaDejeccions_LlocDescarrega pdLlocDescarrega = new PlaDejeccions_LlocDescarrega(idComposta, idLloc, idTipusLloc, idPlaDejeccions);
+                await bbdd.InsertAsync(pdLlocDescarrega);
             }
 
         }

@@ -161,7 +161,7 @@ namespace zaldator
             Color verdZaldator = new Color(.06666667014, .6470588446, .2117647082);
             Color vermellZaldator = new Color(.8980392218, .1450980455, .1450980455);
 
-            var style1 = new Style(typeof(Button))
+            var butonsStyle = new Style(typeof(Button))
             {
                 Setters =
                 {
@@ -178,7 +178,7 @@ namespace zaldator
                 }
             };
 
-            var style2 = new Style(typeof(ActivityIndicator))
+            var activityIndicatorStyle = new Style(typeof(ActivityIndicator))
             {
                 Setters =
                 {
@@ -319,7 +319,7 @@ namespace zaldator
                 }
             };
 
-            var labelNegretaBlancaCentrada = new Style(typeof(Label))
+            var labelNegretaCentradaStyle = new Style(typeof(Label))
             {
                 Setters = {
                     new Setter {
@@ -432,7 +432,7 @@ namespace zaldator
 
             var butonEscollirStyle = new Style(typeof(Button))
             {
-                BasedOn = style1,
+                BasedOn = butonsStyle,
                 Setters = {
                     new Setter {
                         Property = View.HorizontalOptionsProperty,
@@ -443,7 +443,7 @@ namespace zaldator
 
             var butonAmbIconaStyle = new Style(typeof(Button))
             {
-                BasedOn = style1,
+                BasedOn = butonsStyle,
                 Setters = {
                     new Setter {
                         Property = Button.ContentLayoutProperty,
@@ -454,7 +454,7 @@ namespace zaldator
 
             var titolLabelStyle = new Style(typeof(Label))
             {
-                BasedOn = labelNegretaBlancaCentrada,
+                BasedOn = labelNegretaCentradaStyle,
                 Setters = {
                     new Setter {
                         Property = Label.FontSizeProperty,
@@ -484,7 +484,7 @@ namespace zaldator
                 }
             };
 
-            DataTemplate plantillaInfoLLCTemplate = AppResources;
+            DataTemplate plantillaInfoLLCTemplate = PlantillaLlocsCarrega;
 
             DataTemplate plantillaInfoLLDTemplate = CrearPlantillaLlocsDescarrega();
 
@@ -520,14 +520,14 @@ namespace zaldator
                 { "keyValueLabelPeticioServeiInsercio", Constants.VALOR_TEXT_PETIT },
                 { "keyValueLabelConfig", Constants.VALOR_TEXT_PETIT },
 
-                { "Butons1", style1 },
+                { "Butons1", butonsStyle },
                 { "ButonEscollir", butonEscollirStyle },
                 { "ButonAmbIcona", butonAmbIconaStyle },
                 { "TitolLabel", titolLabelStyle },
                 { "LabelConformat", labelConformatStyle },
                 { "EntryAcceptaDecimals", entryAcceptaDecimalsStyle },
 
-                { "ActivityIndicator1", style2 },
+                { "ActivityIndicator1", activityIndicatorStyle },
 
                 { "estilGridLlistats", gridStyle},
 
@@ -545,7 +545,7 @@ namespace zaldator
 
                 { "ErrorLabel", mensajeLabelErrorStyle },
 
-                { "labelNegretaCentrada", labelNegretaBlancaCentrada },
+                { "labelNegretaCentrada", labelNegretaCentradaStyle },
 
                 { "GreyBtn", buttonGreyStyle },
 
@@ -572,7 +572,7 @@ namespace zaldator
         /// bindings. Application.Current must already hold the style resources by then, or the
         /// casts below throw.
         /// </summary>
-        public static readonly DataTemplate AppResources = new DataTemplate(() =>
+        public static readonly DataTemplate PlantillaLlocsCarrega = new DataTemplate(() =>
         {
             // The star widths split the row 1:7, so the icon column takes an eighth of the width
             // and the text column the rest.
@@ -870,7 +870,7 @@ namespace zaldator
         /// </summary>
         public static void inicialitzaPeticionsRecintesSIGPAC()
         {
-            MapaZaldator.instancia.token.token = ServeiRest.credencials;
+            MapaZaldator.instancia.peticioRecintes.token = ServeiRest.credencials;
             hiHaConnexio_recintesSIGPAC = true;
         }
 

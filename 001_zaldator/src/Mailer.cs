@@ -64,32 +64,32 @@ namespace zaldator
             {
                     text.Text += "<tr>" +
                                     "<td style='text-align:center;'>" + transport.id.ToString() + "</td>";
-                    List<string> cucar = new List<string>();
-                    List<string> cdcar = new List<string>();
-                    List<string> cudes = new List<string>();
-                    List<string> cddes = new List<string>();
-                    List<string> clloc = new List<string>();
-                    List<string> cqty = new List<string>();
+                    List<string> datesCarrega = new List<string>();
+                    List<string> llocsCarrega = new List<string>();
+                    List<string> datesDescarrega = new List<string>();
+                    List<string> llocsDescarrega = new List<string>();
+                    List<string> recintesSIGPAC = new List<string>();
+                    List<string> quantitats = new List<string>();
                     foreach (Carrega car in transport.carregues)
                     {
                         if (car.dataHora.HasValue)
                         {
-                            cucar.Add(car.dataHora.Value.ToString("dd/MM/yyyy HH:mm"));
+                            datesCarrega.Add(car.dataHora.Value.ToString("dd/MM/yyyy HH:mm"));
                         }
-                        cdcar.Add(car.llocCarrega.nom);
+                        llocsCarrega.Add(car.llocCarrega.nom);
                     }
                     foreach (Descarrega des in transport.descarregues)
                     {
                         if (des.data.HasValue)
                         {
-                            cudes.Add(des.data.Value.ToString("dd/MM/yyyy HH:mm"));
+                            datesDescarrega.Add(des.data.Value.ToString("dd/MM/yyyy HH:mm"));
                         }
-                        cddes.Add(des.llocDescarrega != null ? des.llocDescarrega.nom : des.nomLloc);
+                        llocsDescarrega.Add(des.llocDescarrega != null ? des.llocDescarrega.nom : des.nomLloc);
                         // A free-text unload with no place record shows its name in the place-id
                         // column too.
-                        clloc.Add(des.llocDescarrega != null ? des.llocDescarrega.idRecinte : des.nomLloc);
+                        recintesSIGPAC.Add(des.llocDescarrega != null ? des.llocDescarrega.idRecinte : des.nomLloc);
                         // Cubic metres are used when positive, otherwise tonnes.
-                        cqty.Add(des.aplicacioM3.HasValue && des.aplicacioM3 > 0? des.aplicacioM3.ToString(): des.aplicacioTones.ToString());
+                        quantitats.Add(des.aplicacioM3.HasValue && des.aplicacioM3 > 0? des.aplicacioM3.ToString(): des.aplicacioTones.ToString());
                     }
                     if (transport.dataHoraInici.HasValue)
                     {
@@ -110,12 +110,12 @@ namespace zaldator
                     }
 
 
-                    text.Text += "<td style='text-align:center;'>" + string.Join(",",cucar) + "</td>" +
-                                    "<td style='text-align:center;'>" + string.Join(",",cdcar) + "</td>" +
-                                    "<td style='text-align:center;'>" + string.Join(",",cudes) + "</td>" +
-                                    "<td style='text-align:center;'>" + string.Join(",",cddes) + "</td>" +
-                                    "<td style='text-align:center;'>" + string.Join(",",clloc) + "</td>" +
-                                    "<td style='text-align:center;'>" + string.Join(",",cqty) + "</td>" +
+                    text.Text += "<td style='text-align:center;'>" + string.Join(",",datesCarrega) + "</td>" +
+                                    "<td style='text-align:center;'>" + string.Join(",",llocsCarrega) + "</td>" +
+                                    "<td style='text-align:center;'>" + string.Join(",",datesDescarrega) + "</td>" +
+                                    "<td style='text-align:center;'>" + string.Join(",",llocsDescarrega) + "</td>" +
+                                    "<td style='text-align:center;'>" + string.Join(",",recintesSIGPAC) + "</td>" +
+                                    "<td style='text-align:center;'>" + string.Join(",",quantitats) + "</td>" +
                                     "<td style='text-align:center;'>" + transport.duracio + "</td>" +
                                     "</tr>";
                

@@ -310,7 +310,7 @@ namespace zaldator
             isBusyUltimaLectura = false;
             isBusyNovaLectura = true;
 
-            var novaLectura = await App.LecturaManager.GetUltimadaLecturaTransportistaAsync(
+            var novaLectura = await App.LecturaManager.GetUltimaLecturaTransportistaAsync(
                         App.transportistaLoguejat.id);
             
             await App.BBDD.SaveLecturaAsync(novaLectura);

@@ -64,7 +64,7 @@ namespace zaldator
                 }
         }
 
-        public cLogger(string _accio, string _descripcio, object _objecteRel, DateTime _dataCreacio, int _nivell, long? _idTranpsortista, string _motiuError = null, string _stackTrace = null)
+        public cLogger(string _accio, string _descripcio, object _objecteRel, DateTime _dataCreacio, int _nivell, long? _idTransportista, string _motiuError = null, string _stackTrace = null)
         {
             // "COMPROVACIO" entries skip the level filter and never carry an error reason or stack
             // trace.
@@ -77,7 +77,7 @@ namespace zaldator
                 objecteRel = JsonConvert.SerializeObject(_objecteRel).Replace(@"\", "");
                 dataCreacio = _dataCreacio;
                 nivell = _nivell;
-                idTransportista = _idTranpsortista;
+                idTransportista = _idTransportista;
                 guardarLog();
             }
 
@@ -90,7 +90,7 @@ namespace zaldator
                 objecteRel = JsonConvert.SerializeObject(_objecteRel).Replace(@"\", "");
                 dataCreacio = _dataCreacio;
                 nivell = _nivell;
-                idTransportista = _idTranpsortista;
+                idTransportista = _idTransportista;
                 motiuError = _motiuError;
                 stackTraceError = _stackTrace;
                 guardarLog();

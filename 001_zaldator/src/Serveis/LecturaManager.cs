@@ -13,7 +13,7 @@ namespace zaldator
         }
 
         /// <summary>The haulier's newest reading.</summary>
-        public Task<Lectura> GetUltimadaLecturaTransportistaAsync(long idTransportista)
+        public Task<Lectura> GetUltimaLecturaTransportistaAsync(long idTransportista)
         {
             return obte<Lectura>("transportistes/" + idTransportista + "/ultimaLectura");
         }

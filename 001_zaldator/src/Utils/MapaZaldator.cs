@@ -38,7 +38,7 @@ namespace zaldator.Utils
         public ObservableCollection<GroupingListLL> llocsDescarregaAmbPareTitol { get; set; } = new ObservableCollection<GroupingListLL>();
         public ObservableCollection<GroupingListLL> llocsDescarregaGeneralAmbPareTitol { get; set; } = new ObservableCollection<GroupingListLL>();
         public ObservableCollection<GroupingListLL> llocsCarregaGeneralAmbPareTitol { get; set; } = new ObservableCollection<GroupingListLL>();
-        public ObtencioRecintesSIGPAC token { get; set; } = new ObtencioRecintesSIGPAC();
+        public ObtencioRecintesSIGPAC peticioRecintes { get; set; } = new ObtencioRecintesSIGPAC();
         //------   FUNCIONS    --------------------------------------
         private MapaZaldator()
         {
@@ -432,7 +432,7 @@ namespace zaldator.Utils
 
             // Database spreading parcels are recorded as already shown, so the server request
             // leaves them out.
-            token.idsRecintesJaPintatsArr.AddRange(llocsDescarrega.Select(x => x.idRecinte));
+            peticioRecintes.idsRecintesJaPintatsArr.AddRange(llocsDescarrega.Select(x => x.idRecinte));
 
 
             // The registry-request setup is started on a background task only when there is a
@@ -705,15 +705,15 @@ namespace zaldator.Utils
 
             // Builds a region whose radius is the working distance. Half of its span in each
             // direction gives the box edges.
-            var ds = MapSpan.FromCenterAndRadius(new Position(App.localitzacio.Latitude, App.localitzacio.Longitude), (esCarrega) ? Distance.FromMeters(App.distanciaMinimaLlocCarrega) : Distance.FromMeters(App.distanciaMinimaLlocDescarrega));
+            var regio = MapSpan.FromCenterAndRadius(new Position(App.localitzacio.Latitude, App.localitzacio.Longitude), (esCarrega) ? Distance.FromMeters(App.distanciaMinimaLlocCarrega) : Distance.FromMeters(App.distanciaMinimaLlocDescarrega));
 
             //Obtenim llargaria i amplaria de l'area que ens interessa. Més tard només mostrarem els llocs situats dins d'aquesta area
-            double LatitudeDegreesHalfRegion = ds.LatitudeDegrees / 2;
-            double LongitudeDegreesHalfRegion = ds.LongitudeDegrees / 2;
-            double west = ds.Center.Longitude - LongitudeDegreesHalfRegion;
-            double east = ds.Center.Longitude + LongitudeDegreesHalfRegion;
-            double north = ds.Center.Latitude + LatitudeDegreesHalfRegion;
-            double south = ds.Center.Latitude - LatitudeDegreesHalfRegion;
+            double LatitudeDegreesHalfRegion = regio.LatitudeDegrees / 2;
+            double LongitudeDegreesHalfRegion = regio.LongitudeDegrees / 2;
+            double west = regio.Center.Longitude - LongitudeDegreesHalfRegion;
+            double east = regio.Center.Longitude + LongitudeDegreesHalfRegion;
+            double north = regio.Center.Latitude + LatitudeDegreesHalfRegion;
+            double south = regio.Center.Latitude - LatitudeDegreesHalfRegion;
 
             // A longitude past ±180 is wrapped to the other side. For example, west = -181 becomes
             // 179, and east = 182 becomes -178.
@@ -777,13 +777,13 @@ namespace zaldator.Utils
             var llocsPropersSIGPAC = new List<Lloc>();
             try
             {
-                token.puntNE = new Punt(limit.NorthEast);
-                token.puntSW = new Punt(limit.SouthWest);
+                peticioRecintes.puntNE = new Punt(limit.NorthEast);
+                peticioRecintes.puntSW = new Punt(limit.SouthWest);
                 // The IDs already shown are sent as a comma-separated list so the server can leave
                 // those parcels out.
-                token.idsRecintesJaPintats = string.Join(",", token.idsRecintesJaPintatsArr);
+                peticioRecintes.idsRecintesJaPintats = string.Join(",", peticioRecintes.idsRecintesJaPintatsArr);
                 
-                var t = new StringContent(JsonConvert.SerializeObject(token, Formatting.None), Encoding.UTF8, "application/json");
+                var contingut = new StringContent(JsonConvert.SerializeObject(peticioRecintes, Formatting.None), Encoding.UTF8, "application/json");
                 // A new client is created on every call. The 5-minute timeout and the response
                 // buffer of about 30 MB allow large polygon payloads.
                 HttpClient http = new HttpClient();
@@ -794,8 +794,7 @@ namespace zaldator.Utils
                 //PETICIÓ POST - enviem dades
                 http.Timeout = new TimeSpan(0, 5, 0);
 
-                HttpResponseMessage response = null;
-                response = await http.PostAsync(uri, t);
+                HttpResponseMessage response = await http.PostAsync(uri, contingut);
                 
 
                 if (response.IsSuccessStatusCode)
@@ -830,7 +829,7 @@ namespace zaldator.Utils
                             llocsDescarrega.Add(ll);
                             llocsPropersSIGPAC.Add(ll);
                         }
-                        token.idsRecintesJaPintatsArr.Add(ll.idRecinte);
+                        peticioRecintes.idsRecintesJaPintatsArr.Add(ll.idRecinte);
                         
                     }
 

@@ -99,7 +99,7 @@ namespace zaldator.ViewModels
         public void inicialitza(SeleccionarLlocCarregaPage _pagina)
         {
             pagina = _pagina;
-            lv = new ListView { ItemTemplate = App.AppResources };
+            lv = new ListView { ItemTemplate = App.PlantillaLlocsCarrega };
             lv.ItemSelected += detallLlocCarrega;
             layout = MapaZaldator.creaVistaMapaLlista(mapa, lv, nameof(llocsCarregaPareTitol), mostraAmagaMapa);
             OnPropertyChanged(nameof(layout));
