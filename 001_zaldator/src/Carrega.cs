@@ -76,7 +76,7 @@ namespace zaldator
         {
             get
             {
-                string res = "³";
+                string exp = "³";
 
                 // unitats must parse as an integer or this throws; any non-zero value means
                 // tonnes, zero means cubic metres.
@@ -84,7 +84,7 @@ namespace zaldator
                 {
                     return "Tn: ";
                 }
-                else return "m" + res + ": ";
+                else return "m" + exp + ": ";
             }
             }
 

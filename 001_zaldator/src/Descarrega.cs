@@ -130,13 +130,13 @@ namespace zaldator
         {
             get
             {
-                string res = "³";
+                string exp = "³";
 
                 if (int.Parse(App.vehicleEscollit.unitats) != 0)
                 {
                     return "Tn: ";
                 }
-                else return "m" + res + ": ";
+                else return "m" + exp + ": ";
             }
         }
 

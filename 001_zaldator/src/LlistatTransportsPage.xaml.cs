@@ -235,17 +235,17 @@ namespace zaldator
             t.quantitat = 0;
             t.mitjanaN = 0;
             t.unitats = (t.vehicle != null && t.vehicle.unitats == "0") ? "m" + unitatPosarTransport : "Tn";
-            List<string> cargues = new List<string>();
-            List<string> descarregues = new List<string>();
+            List<string> idsLlocsCarrega = new List<string>();
+            List<string> idsLlocsDescarrega = new List<string>();
             foreach (Carrega c in t.carregues)
             {
                 t.quantitat += (c.quantitatCarregada != null ? (float)c.quantitatCarregada : 0);
                 t.mitjanaN += (float)((c.quantitatCarregada != null ? (float)c.quantitatCarregada : 0) * (c.valorNTotal != null ? (double)c.valorNTotal : 0));
 
-                if (!cargues.Contains(c.idCompostaLloc))
+                if (!idsLlocsCarrega.Contains(c.idCompostaLloc))
                 {
                     t.origens += c.nomLloc.TrimEnd() + ", ";
-                    cargues.Add(c.idCompostaLloc);
+                    idsLlocsCarrega.Add(c.idCompostaLloc);
                 }
             }
             if (t.origens.Length > 0)
@@ -257,16 +257,16 @@ namespace zaldator
                 t.origens = noCarregues;
             }
 
-            foreach (Descarrega c in t.descarregues)
+            foreach (Descarrega d in t.descarregues)
             {
-                if (!descarregues.Contains(c.idCompostaLloc))
+                if (!idsLlocsDescarrega.Contains(d.idCompostaLloc))
                 {
-                    if (c.nomLloc != null)
+                    if (d.nomLloc != null)
                     {
-                        t.destins += c.nomLloc.TrimEnd() + ", ";
+                        t.destins += d.nomLloc.TrimEnd() + ", ";
                     }
 
-                    descarregues.Add(c.idCompostaLloc);
+                    idsLlocsDescarrega.Add(d.idCompostaLloc);
                 }
             }
             if (t.destins.Length > 0)
@@ -279,7 +279,7 @@ namespace zaldator
             }
             if (t.mitjanaN > 0 && t.quantitat > 0)
             {
-                t.mitjanaN = (float)Math.Round((float)(t.mitjanaN / t.quantitat), 2);
+                t.mitjanaN = (float)Math.Round(t.mitjanaN / t.quantitat, 2);
             }
 
 
@@ -545,22 +545,19 @@ namespace zaldator
             string duracio = DateTime.Now.Subtract(transport.dataHoraInici.Value).Days >= 1 ? "" : DateTime.Now.Subtract(transport.dataHoraInici.Value).ToString(@"hh\:mm");
 
             string ruta = transport.carregues.Count == 0 ? App.traduirPerClau("En_curs_int") : transport.carregues[0].nomLloc + "-" + transport.descarregues.LastOrDefault()?.nomLloc;
-            string idTransportActual = transport.id.ToString();
-            bool tancat = false;
+            bool continuar = false;
 
             //Busquem el vehicle associat al transport i actualitzem les dades (sense vehicle, un de buit com a TransportPage)
             transport.vehicle = await App.BBDD.GetVehicleAsync(transport.idVehicle) ?? new Vehicle();
 
-            tancat = await DisplayAlert(App.traduirPerClau("Tens_un_transport_iniciat"), String.Format(App.traduirPerClau("S_en_ha_detectat_un_transport_no_integrat_del_dia_dataFormatada_iniciat_a_les_transport_horaInici_fins_ara_esperant_la_seva_integracio_Vols_integrar_noTableta_Ruta_ruta_cognomConductor_vehicle_compost_idVehicle_noTableta_est___de___duracio_hh_mm_"), dataFormatada, transport.horaInici, ruta, transport.conductor, transport.idVehicle, App.nomTablet, transport.estatTransport, duracio, transport.codiReferencia), App.traduirPerClau("Sí"), App.traduirPerClau("No"));
+            continuar = await DisplayAlert(App.traduirPerClau("Tens_un_transport_iniciat"), String.Format(App.traduirPerClau("S_en_ha_detectat_un_transport_no_integrat_del_dia_dataFormatada_iniciat_a_les_transport_horaInici_fins_ara_esperant_la_seva_integracio_Vols_integrar_noTableta_Ruta_ruta_cognomConductor_vehicle_compost_idVehicle_noTableta_est___de___duracio_hh_mm_"), dataFormatada, transport.horaInici, ruta, transport.conductor, transport.idVehicle, App.nomTablet, transport.estatTransport, duracio, transport.codiReferencia), App.traduirPerClau("Sí"), App.traduirPerClau("No"));
 
 
-            if (tancat)
+            if (continuar)
             {
 
-                Transport t = transport;
                 //assignem el transport actual i el transport a edició
-                App.transportActual = t;
-                App.transportActual.id = long.Parse(idTransportActual);
+                App.transportActual = transport;
                 App.transportActual.tipusTransport = App.transportActual.vehicle.tipusCarretó == 0 ? TipusTransport.Manual : App.transportActual.vehicle.tipusCarretó == 2 ? TipusTransport.Autonom : TipusTransport.AutoConductimetre;
                 App.transportActual.finalitzatTransportManual = true;
 

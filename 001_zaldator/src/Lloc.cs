@@ -111,8 +111,8 @@ namespace zaldator
                 }
                 // Rounds, then swaps a comma for a dot so that a comma-decimal culture still shows
                 // "1.5 ha" rather than "1,5 ha".
-                var superficieLlocal = (float)Math.Round((double)superficie, 2, MidpointRounding.AwayFromZero);
-                var toStringfinal = superficieLlocal.ToString().Replace(',', '.');
+                var superficieLocal = (float)Math.Round((double)superficie, 2, MidpointRounding.AwayFromZero);
+                var toStringfinal = superficieLocal.ToString().Replace(',', '.');
                 return toStringfinal + " ha";
             }
         }

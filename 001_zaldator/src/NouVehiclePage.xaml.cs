@@ -109,7 +109,7 @@ namespace zaldator
                     // A negative id returned by the manager is treated as "unit already exists"; a
                     // non-negative one is the server id.
                     long id = await App.VehicleManager.SaveVehicleAsync(this.vehicle);
-                    bool anar1;
+                    bool anarAHoraris;
 
                     // Si no s'ha inserit a BBDD, anem ara a servidor
                     if (id < 0)
@@ -126,8 +126,8 @@ namespace zaldator
                         await App.BBDD.canviVLocalPerVRemotAsync(this.vehicle, id);
                         // Hem d'inserir a servidor per poder assignar l'horari d'activitat
 
-                        anar1 = await this.DisplayAlert("Vehicle creat", "Vehicle creat correctament, vols indicar l'horari d'activitat ara?", "Sí", "No");
-                        if (anar1)
+                        anarAHoraris = await this.DisplayAlert("Vehicle creat", "Vehicle creat correctament, vols indicar l'horari d'activitat ara?", "Sí", "No");
+                        if (anarAHoraris)
                         {
                             // Anem a la pantalla d'assignar horaris
                             this.vehicle.id = id;
@@ -148,10 +148,10 @@ namespace zaldator
                         // "refrescaAmbNou" makes the list page also send VehicleSeleccionatMessage
                         // after reloading.
                         WeakReferenceMessenger.Default.Send(new RefrescaVehiclesMessage("refrescaAmbNou"));
-                        if (!anar1)
+                        if (!anarAHoraris)
                             await Navigation.PopAsync();
                     }
-                    else if (!anar1)
+                    else if (!anarAHoraris)
                     {
                         // Anteriorment estavem a VehicleHorarisPerContenidors o AssignarPlantaCompostatge
                         await Application.Current.MainPage.Navigation.PopAsync();

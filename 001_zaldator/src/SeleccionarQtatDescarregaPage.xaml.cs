@@ -234,7 +234,7 @@ namespace zaldator
                 if(llocDescarregaEscollit.idAgrupacio == null) {
 
                     // Calculem nitrogen
-                    restaKgNLloc(descarregaEnCurs.aplicacioKgN);
+                    sumaKgNLloc(descarregaEnCurs.aplicacioKgN);
 
                     // Es registra la descàrrega a la BBDD i s'indica que el lloc és local
                     descarregaEnCurs.data = App.obtenirDataHoraInici();
@@ -319,10 +319,10 @@ namespace zaldator
         /// Suma al lloc de descàrrega el nitrogen aplicat amb la descàrrega.
         /// </summary>
         /// <param name="aplicacioKgN"></param>
-        private void restaKgNLloc(float? aplicacioKgN) {
+        private void sumaKgNLloc(float? aplicacioKgN) {
             bool haDeBuscarElLlocAlPare = false;
-            // Despite the method name, the applied nitrogen is added to the plot's running total,
-            // as the database holds it (an unload deleted or replaced has been taken off there).
+            // The applied nitrogen is added to the plot's running total, as the database holds it
+            // (an unload deleted or replaced has been taken off there).
             Lloc llocBBDD = App.BBDD.obtenirLloc(descarregaEnCurs);
             llocDescarregaEscollit.nitrogen = (llocBBDD ?? llocDescarregaEscollit).nitrogen + (double?)aplicacioKgN;
             llocDescarregaEscollit.nitrogen = Math.Round(llocDescarregaEscollit.nitrogen.Value, 2);
@@ -380,12 +380,12 @@ namespace zaldator
             }
             else
             {
-                string strIdOrigenDarp = await App.DescarregaManager.SaveDescarregaDARP(ddActual);
+                string strIdDestiDarp = await App.DescarregaManager.SaveDescarregaDARP(ddActual);
 
                 // The returned id is parsed as a number (an empty one as -1); the unloading counts
                 // as registered only when the id is 0 or greater.
-                if (string.IsNullOrEmpty(strIdOrigenDarp)) { strIdOrigenDarp = "-1"; }
-                descarregaActual.idDestiDARP = long.Parse(strIdOrigenDarp);
+                if (string.IsNullOrEmpty(strIdDestiDarp)) { strIdDestiDarp = "-1"; }
+                descarregaActual.idDestiDARP = long.Parse(strIdDestiDarp);
                 if ((descarregaActual.idDestiDARP ?? -1) > -1)
                 {
                     descarregaActual.sincronitzadaDARP = true;
@@ -424,7 +424,6 @@ namespace zaldator
 
                 float supActual = llocActual.superficie.Value;
                 float resTotActual = qtat.Value;
-                float proportActual = llocActual.superficie.Value;
 
 
                 // Depenent de les unitats del vehicle, calculem en m3 o en tones
@@ -435,7 +434,7 @@ namespace zaldator
                     // rounded to 2 decimals. Example: 10 m3 over plots of 2 ha and 3 ha gives 4
                     // and 6. Because each share is rounded separately, the shares can differ from
                     // qtat by a few hundredths.
-                    descarregaTemp.aplicacioM3 = (float)Math.Round((resTotActual * (proportActual / totalHectarees)),2);
+                    descarregaTemp.aplicacioM3 = (float)Math.Round((resTotActual * (supActual / totalHectarees)),2);
                     descarregaTemp.concentracioKgN_M3 = (float)lecturaEnCurs.valorNitrogenTotal; //kgnem3
                     descarregaTemp.concentracioKgP_M3 = (float)lecturaEnCurs.valorFosfor; //kgpem3
                     descarregaTemp.concentracioKgK_M3 = (float)(lecturaEnCurs.valorPotassi == null ? 0 : lecturaEnCurs.valorPotassi); //kgkem3
@@ -449,16 +448,16 @@ namespace zaldator
                 else
                 {
                     descarregaTemp = new Descarrega(llocActual.id, llocActual.idTipusLloc, supActual, App.transportActual.id, (llocActual.esDeSIGPAC ? llocActual.idRecinte : null), idDescarregaAgrupada);
-                    descarregaTemp.aplicacioTones = (float)Math.Round((resTotActual * (proportActual / totalHectarees)),2);
+                    descarregaTemp.aplicacioTones = (float)Math.Round((resTotActual * (supActual / totalHectarees)),2);
                     descarregaTemp.concentracioKgN_T = (float)lecturaEnCurs.valorNitrogenTotal; //kgntones
                     descarregaTemp.concentracioKgP_T = (float)lecturaEnCurs.valorFosfor;  //kgptones
                     descarregaTemp.concentracioKgK_T = (float)(lecturaEnCurs.valorPotassi == null ? 0 : lecturaEnCurs.valorPotassi); //kgktones
                     descarregaTemp.aplicacioKgN = descarregaTemp.aplicacioTones * descarregaTemp.concentracioKgN_T;
                     descarregaTemp.aplicacioKgP = descarregaTemp.aplicacioTones * descarregaTemp.concentracioKgP_T;
                     descarregaTemp.aplicacioKgK = descarregaTemp.aplicacioTones * descarregaTemp.concentracioKgK_T;
-                    descarregaTemp.aplicacioKgN_ha = descarregaTemp.aplicacioKgN / (float)supActual;
-                    descarregaTemp.aplicacioKgP_ha = descarregaTemp.aplicacioKgP / (float)supActual;
-                    descarregaTemp.aplicacioKgK_ha = descarregaTemp.aplicacioKgK / (float)supActual;
+                    descarregaTemp.aplicacioKgN_ha = descarregaTemp.aplicacioKgN / supActual;
+                    descarregaTemp.aplicacioKgP_ha = descarregaTemp.aplicacioKgP / supActual;
+                    descarregaTemp.aplicacioKgK_ha = descarregaTemp.aplicacioKgK / supActual;
                 }
 
 

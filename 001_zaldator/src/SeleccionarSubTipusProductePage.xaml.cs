@@ -173,7 +173,7 @@ namespace zaldator
                 }
             }
 
-            subcripcioMessageCenter();
+            subscripcioMessageCenter();
         }
 
         #region  Seleccionar subtipus i crear càrrega
@@ -230,14 +230,14 @@ namespace zaldator
         /// </summary>
         private string obteUnitatsACarregarInicials()
         {
-            float? unitatuCarregar = App.vehicleEscollit.volum;
+            float? unitatsRestants = App.vehicleEscollit.volum;
 
             foreach(var c in carreguesFetes)
             {
-                unitatuCarregar -= c.quantitatCarregada;
+                unitatsRestants -= c.quantitatCarregada;
             }
 
-            return unitatuCarregar.ToString();
+            return unitatsRestants.ToString();
         }
 
 
@@ -375,15 +375,15 @@ namespace zaldator
         /// </summary>
         private async Task registreCarregaDARP(Carrega carregaActual)
         {
-            var enviaris = new Utils.DadesDARP(carregaActual, App.transportistaLoguejat, App.vehicleEscollit, carregaActual.lectura ?? lecturaEscollida);
+            var dadesDARP = new Utils.DadesDARP(carregaActual, App.transportistaLoguejat, App.vehicleEscollit, carregaActual.lectura ?? lecturaEscollida);
 
             if (!CrossConnectivity.Current.IsConnected)
             {
-                await App.BBDD.SaveDadesDARPAsync(enviaris);
+                await App.BBDD.SaveDadesDARPAsync(dadesDARP);
 
                 new cLogger("Inici Crear Origen DARP", DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
 
-                var ddNoInet = new Sincronitza(enviaris.GetType().ToString(), enviaris.id.ToString(), Sincronitza.UPLOAD, servei: "INSERT");
+                var ddNoInet = new Sincronitza(dadesDARP.GetType().ToString(), dadesDARP.id.ToString(), Sincronitza.UPLOAD, servei: "INSERT");
 
                 // The sync entry is added only once, so a repeated save does not queue the same
                 // upload twice.
@@ -394,7 +394,7 @@ namespace zaldator
             }
             else
             {
-                string origenDARP = await App.CarregaManager.SaveCarregaDARP(enviaris);
+                string origenDARP = await App.CarregaManager.SaveCarregaDARP(dadesDARP);
                 // The service reply must be numeric (an empty one counts as -1), because
                 // long.Parse throws otherwise. Only a value above −1 marks the load as synced.
                 if (string.IsNullOrEmpty(origenDARP)) { origenDARP = "-1"; }
@@ -579,8 +579,8 @@ namespace zaldator
             if ((ultimaLectura != null) && (ultimaLectura.dataHora != null))
             {
                 // Reading times are shown in Europe/Madrid time.
-                var dataEnClaultima = TimeZoneInfo.ConvertTime(ultimaLectura.dataHora.Value, TimeZoneInfo.FindSystemTimeZoneById("Europe/Madrid"));
-                textUltimaLectura = App.traduirPerClau("Última_lectura_2dots_sp") + dataEnClaultima.ToString();
+                var dataHoraMadrid = TimeZoneInfo.ConvertTime(ultimaLectura.dataHora.Value, TimeZoneInfo.FindSystemTimeZoneById("Europe/Madrid"));
+                textUltimaLectura = App.traduirPerClau("Última_lectura_2dots_sp") + dataHoraMadrid.ToString();
                 // The button fetches only a reading of the last mesosUltimaLectura months, so an
                 // older one is shown but cannot be chosen.
                 botoUltimaLectura.IsEnabled = ultimaLectura.dataHora >= DateTime.Now.AddMonths(-App.mesosUltimaLectura);
@@ -781,7 +781,7 @@ namespace zaldator
         }
 
         #region  Funcions que gestionen el MessageCenter
-        private void subcripcioMessageCenter()
+        private void subscripcioMessageCenter()
         {
             // On a new reading, the last reading is reloaded and the new one is shown. Showing it
             // on the main thread lets it update bound properties and toolbar items.

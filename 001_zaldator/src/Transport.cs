@@ -241,11 +241,11 @@ namespace zaldator
                         }
                     }
                 }
-                var logger1 = new cLogger("Inici Crear Sincronització Transport", DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
+                new cLogger("Inici Crear Sincronització Transport", DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
                 respostaSTR = await App.TransportManager.SaveTransportAsync(this);
                 if (respostaSTR == "OK")
                 {
-                    var logger2 = new cLogger("Fi Sincronització Transport", "El transport tancat ja està sincronitzat", this, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
+                    new cLogger("Fi Sincronització Transport", "El transport tancat ja està sincronitzat", this, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
                     resposta = respostaSTR; //El transport ja s'ha sincronitzat i no és necessari el posteriorment s'ha de fer Put amb la resposta del servidor per si hi ha hagut usuaris nous o es necessita omplir camp id de transport
                 }
                 else
@@ -259,13 +259,13 @@ namespace zaldator
                         motiuError = caractersSeparatsLlista[0];
                         stackTrace = caractersSeparatsLlista[1];
                     }
-                    var logger3 = new cLogger("Error a Fi Crear Sincronització Transport - APP", "El transport tancat, al tornar Internet s'ha de sincronitzar", this, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id, motiuError, stackTrace);
+                    new cLogger("Error a Fi Crear Sincronització Transport - APP", "El transport tancat, al tornar Internet s'ha de sincronitzar", this, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id, motiuError, stackTrace);
                     resposta = "ERROR";
                 }
             }
             catch (Exception e)
             {
-                var logger4 = new cLogger("Error a Fi Crear Sincronització Transport - APP", "El transport tancat, al tornar Internet s'ha de sincronitzar", this, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id, e.Message, e.StackTrace);
+                new cLogger("Error a Fi Crear Sincronització Transport - APP", "El transport tancat, al tornar Internet s'ha de sincronitzar", this, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id, e.Message, e.StackTrace);
                 resposta = "ERROR";
             }
             return resposta;

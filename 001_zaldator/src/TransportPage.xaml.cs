@@ -239,11 +239,11 @@ namespace zaldator {
                 progresCarregaVehicle.Progress = percentatgeVehicle;
 
                 // Label segons el volum descarregat
-                string sep = "³";
+                string exp = "³";
                 // int.Parse throws if unitats is not numeric. The comparison above uses the string
                 // "0", so both checks agree only for that exact text.
                 if(int.Parse(vehicleEscollit.unitats) == 0) {
-                    unitatsVehicle = "m" + sep;
+                    unitatsVehicle = "m" + exp;
                 } else {
                     unitatsVehicle = "Tn";
                 }
@@ -274,18 +274,18 @@ namespace zaldator {
             }
 
             // Definims els valors que activaran o no el patró de colors dels botons
-            bool vm = carreguesFetes.Count == 0;
-            bool c = vehicleEscollit != null && percentatgeVehicle < 1 && descarreguesFetes.Count == 0;
-            bool d = descarreguesFetes.Count > 0 || (vehicleEscollit != null && percentatgeVehicle > 0 && descarreguesFetes.Count == 0);
+            bool destacaRepetirCarrega = carreguesFetes.Count == 0;
+            bool destacaLlocCarrega = vehicleEscollit != null && percentatgeVehicle < 1 && descarreguesFetes.Count == 0;
+            bool destacaLlocDescarrega = descarreguesFetes.Count > 0 || (vehicleEscollit != null && percentatgeVehicle > 0 && descarreguesFetes.Count == 0);
 
             // Activem o desactivem segons els valors els colors dels botons
-            if(vm) {
+            if(destacaRepetirCarrega) {
                 botoRepetirCarrega.Style = (Style)Application.Current.Resources["Butons1"];
             }
-            if(c) {
+            if(destacaLlocCarrega) {
                 botoLlocCarrega.Style = (Style)Application.Current.Resources["Butons1"];
             }
-            if(d) {
+            if(destacaLlocDescarrega) {
                 botoLlocDescarrega.Style = (Style)Application.Current.Resources["Butons1"];
             }
         }
@@ -553,12 +553,12 @@ namespace zaldator {
             //Comprovem si pertany a l'agrupació,
             if(dAEliminar.idDescarregaAgrupada != null) {
                 //Si pertany, lios demanem si està segur que s'han d'esborrar totes.
-                var toDelete = await DisplayAlert(App.traduirPerClau("Eliminació_Múltiple"), App.traduirPerClau("Aquesta_descàrrega_s_apos_ha_fet_a_una_agrupació_com_si_s_apos_elimina_com_s_apos_eliminaràn_les_altres_també_dot_Vols_continuar_int"), App.traduirPerClau("No"), App.traduirPerClau("Sí"));
+                var noEliminar = await DisplayAlert(App.traduirPerClau("Eliminació_Múltiple"), App.traduirPerClau("Aquesta_descàrrega_s_apos_ha_fet_a_una_agrupació_com_si_s_apos_elimina_com_s_apos_eliminaràn_les_altres_també_dot_Vols_continuar_int"), App.traduirPerClau("No"), App.traduirPerClau("Sí"));
                 // The alert's accept button says "No" and its cancel button says "Sí", so
                 // DisplayAlert returns false when the user picks "Sí". That is why the grouped
-                // deletion runs on !toDelete. Swapping the button texts without flipping this test
+                // deletion runs on !noEliminar. Swapping the button texts without flipping this test
                 // would delete on "No".
-                if(!toDelete) {
+                if(!noEliminar) {
                     await eliminarDescarreguesAgrupades(dAEliminar);
                 }
             } else {

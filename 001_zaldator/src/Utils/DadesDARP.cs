@@ -82,8 +82,8 @@ namespace zaldator.Utils {
 		public async Task<string> publica() {
 			string tipus = esCarrega ? "Càrrega" : "Descàrrega";
 			string response = "";
-			string ex = "";
-			string st = "";
+			string motiuError = "";
+			string stackTrace = "";
 			try {
 				// App.transportistaLoguejat must be set before calling, including for the logging
 				// in the catch.
@@ -119,15 +119,15 @@ namespace zaldator.Utils {
 					response = "OK";
 				} else if (response.Contains("-_-")) {
 					List<string> tempList = new List<string>(response.Split(new[] { "-_-" }, StringSplitOptions.None));
-					ex = tempList[0];
-					st = tempList[1];
-					new cLogger("Error a Fi Crear Sincronització " + tipus + " DARP", "La sincronització " + tipus + " DARP, al tornar Internet s'ha de sincronitzar", this, DateTime.Now, 1, App.transportistaLoguejat.id, ex, st);
+					motiuError = tempList[0];
+					stackTrace = tempList[1];
+					new cLogger("Error a Fi Crear Sincronització " + tipus + " DARP", "La sincronització " + tipus + " DARP, al tornar Internet s'ha de sincronitzar", this, DateTime.Now, 1, App.transportistaLoguejat.id, motiuError, stackTrace);
 					return "ERROR";
 				}
 				//Atenció perquè si no hi ha internet el restServei retorna el número per defecte que és el -1, és una manera de funcionar sense internentet
 
-			} catch (Exception ex2) {
-				new cLogger("Error a Fi Crear Sincronització " + tipus + " DARP", "La sincronització " + tipus + " DARP, al tornar Internet s'ha de sincronitzar", this, DateTime.Now, 1, App.transportistaLoguejat.id, ex2.Message, ex2.StackTrace);
+			} catch (Exception e) {
+				new cLogger("Error a Fi Crear Sincronització " + tipus + " DARP", "La sincronització " + tipus + " DARP, al tornar Internet s'ha de sincronitzar", this, DateTime.Now, 1, App.transportistaLoguejat.id, e.Message, e.StackTrace);
 				return "ERROR";
 			}
 			// Callers get "OK" both after a real sync and after the offline "-1" case.
@@ -136,14 +136,14 @@ namespace zaldator.Utils {
 
 		public void obteBBDD(string id) {
 			// id must parse as a long, otherwise long.Parse throws.
-			DadesDARP temp = App.BBDD.GetDadesDARP(long.Parse(id));
-			this.id = temp.id;
-			this.carrega = temp.carrega;
-			this.descarrega = temp.descarrega;
-			this.transportista = temp.transportista;
-			this.vehicle = temp.vehicle;
-			this.lectura = temp.lectura;
-			this.esCarrega = temp.esCarrega;
+			DadesDARP registreRecuperat = App.BBDD.GetDadesDARP(long.Parse(id));
+			this.id = registreRecuperat.id;
+			this.carrega = registreRecuperat.carrega;
+			this.descarrega = registreRecuperat.descarrega;
+			this.transportista = registreRecuperat.transportista;
+			this.vehicle = registreRecuperat.vehicle;
+			this.lectura = registreRecuperat.lectura;
+			this.esCarrega = registreRecuperat.esCarrega;
 
 		}
 

@@ -15,8 +15,8 @@ namespace zaldator.Utils
             object color_tancat_alt = null, color_obert_baix = null;
             // Throws if the bound value is null or not a bool.
             bool p = (bool)value;
-            var imp = parameter as string;
-            switch (imp)
+            var propietat = parameter as string;
+            switch (propietat)
             {
                 case "BackgroundColor":
                     color_tancat_alt = Color.FromHex("#E52525");

@@ -124,8 +124,8 @@ namespace zaldator.ViewModels
             OnPropertyChanged("unevenRows");
             OnPropertyChanged("groupingEnabled");
             // carrego el mapa i busco ubicació usuari al mapa
-            List<Lloc> llocsLlDProp = await MapaZaldator.instancia.filtraLlocsPropers(true);
-            MapaZaldator.instancia.pintaLlocs(llocsLlDProp, true);
+            List<Lloc> llocsLlCProp = await MapaZaldator.instancia.filtraLlocsPropers(true);
+            MapaZaldator.instancia.pintaLlocs(llocsLlCProp, true);
             MapaZaldator.instancia.ordenaLlocs(true);
             MapaZaldator.instancia.centraMapa();
             lvVisible = true;

@@ -354,7 +354,7 @@ namespace zaldator.ViewModels
             clicItemLlocCMD = new Command(clicItemLlocLV);
             canviEstatMarxaCMD = new Command(canviEstatMarxa);
             resetTransportCMD = new Command(resetTransport);
-            modificaKgNHaCMD = new Command(ble);
+            modificaKgNHaCMD = new Command(modificaKgNHa);
             ampladaBrac = App.vehicleEscollit.ampladaBrac;
             radiRoda = App.vehicleEscollit.radiRoda;
             puntsRoda = App.vehicleEscollit.puntsRoda;
@@ -408,8 +408,7 @@ namespace zaldator.ViewModels
         /// </summary>
         private async void resetTransport(object obj)
         {
-            bool a = await App.Current.MainPage.DisplayAlert("Estàs segur que vols resetejar?", "Això farà que el transport torni a estar pendent de càrrega, i es perdran totes les accions fetes en aquest.", "D'acord", "Cancel·lar");
-            if (a)
+            if (await App.Current.MainPage.DisplayAlert("Estàs segur que vols resetejar?", "Això farà que el transport torni a estar pendent de càrrega, i es perdran totes les accions fetes en aquest.", "D'acord", "Cancel·lar"))
             {
                 long id = App.transportActual.id;
                 await App.BBDD.DeleteCarreguesTransportAsync(id);
@@ -627,10 +626,10 @@ namespace zaldator.ViewModels
                             {
                                 // Choosing the same place again reuses its unload, so one
                                 // transport never holds two unloads for the same place and parcel.
-                                var existeixDescarregaAmbAquesLocalitzacio = comprovarDescarregaFetaLlocDescarrega(ll.id, ll.idTipusLloc, ll.esDeSIGPAC ? ll.idRecinte : null);
-                                if (existeixDescarregaAmbAquesLocalitzacio > -1)
+                                var indexDescarregaExistent = comprovarDescarregaFetaLlocDescarrega(ll.id, ll.idTipusLloc, ll.esDeSIGPAC ? ll.idRecinte : null);
+                                if (indexDescarregaExistent > -1)
                                 {
-                                    descarregaActual = transportEnCurs.descarregues[existeixDescarregaAmbAquesLocalitzacio];
+                                    descarregaActual = transportEnCurs.descarregues[indexDescarregaExistent];
                                 }
                                 else
                                 {
@@ -710,10 +709,10 @@ namespace zaldator.ViewModels
                     {
                         if (ll.esPotDescarregar)
                         {
-                            var existeixDescarregaAmbAquesLocalitzacio = comprovarDescarregaFetaLlocDescarrega(ll.id, ll.idTipusLloc, ll.esDeSIGPAC ? ll.idRecinte : null);
-                            if (existeixDescarregaAmbAquesLocalitzacio > -1)
+                            var indexDescarregaExistent = comprovarDescarregaFetaLlocDescarrega(ll.id, ll.idTipusLloc, ll.esDeSIGPAC ? ll.idRecinte : null);
+                            if (indexDescarregaExistent > -1)
                             {
-                                descarregaActual = transportEnCurs.descarregues[existeixDescarregaAmbAquesLocalitzacio];
+                                descarregaActual = transportEnCurs.descarregues[indexDescarregaExistent];
                             }
                             else
                             {
@@ -786,9 +785,9 @@ namespace zaldator.ViewModels
         /// and online sync rules as loads. An online response other than a number or an empty id
         /// throws from long.Parse.
         /// </summary>
-        private async Task registreDescarregaDARP(Descarrega descarregaActual)
+        private async Task registreDescarregaDARP(Descarrega dDARP)
         {
-            var dd = new DadesDARP((Carrega)transportEnCurs.carregues.Last().Clone(), App.transportistaLoguejat, App.vehicleEscollit, (Descarrega)descarregaActual.Clone(), App.lecturaEscollida);
+            var dd = new DadesDARP((Carrega)transportEnCurs.carregues.Last().Clone(), App.transportistaLoguejat, App.vehicleEscollit, (Descarrega)dDARP.Clone(), App.lecturaEscollida);
 
             if (!Plugin.Connectivity.CrossConnectivity.Current.IsConnected)
             {
@@ -805,13 +804,13 @@ namespace zaldator.ViewModels
             {
                 var idDescarregaDARP = await App.DescarregaManager.SaveDescarregaDARP(dd);
                 if (string.IsNullOrEmpty(idDescarregaDARP)) { idDescarregaDARP = "-1"; }
-                descarregaActual.idDestiDARP = long.Parse(idDescarregaDARP);
-                if (descarregaActual.idDestiDARP > -1)
+                dDARP.idDestiDARP = long.Parse(idDescarregaDARP);
+                if (dDARP.idDestiDARP > -1)
                 {
-                    descarregaActual.sincronitzadaDARP = true;
+                    dDARP.sincronitzadaDARP = true;
                 }
 
-                await App.BBDD.SaveDescarregaAsync(descarregaActual);
+                await App.BBDD.SaveDescarregaAsync(dDARP);
             }
             WeakReferenceMessenger.Default.Send(new ActualitzaTransportsMessage("actualitzaTransports"));
         }
@@ -1244,10 +1243,10 @@ namespace zaldator.ViewModels
             {
                 if (ll.esPotDescarregar)
                 {
-                    var existeixDescarregaAmbAquesLocalitzacio = comprovarDescarregaFetaLlocDescarrega(ll.id, ll.idTipusLloc, ll.esDeSIGPAC ? ll.idRecinte : null);
-                    if (existeixDescarregaAmbAquesLocalitzacio > -1)
+                    var indexDescarregaExistent = comprovarDescarregaFetaLlocDescarrega(ll.id, ll.idTipusLloc, ll.esDeSIGPAC ? ll.idRecinte : null);
+                    if (indexDescarregaExistent > -1)
                     {
-                        descarregaActual = transportEnCurs.descarregues[existeixDescarregaAmbAquesLocalitzacio];
+                        descarregaActual = transportEnCurs.descarregues[indexDescarregaExistent];
                     }
                     else
                     {
@@ -1318,7 +1317,7 @@ namespace zaldator.ViewModels
         }
         /// <summary>
         /// Takes the latest frame from the service but keeps the target value (consigna), which is
-        /// set locally by ble and would otherwise be lost to the controller's value. The first
+        /// set locally by modificaKgNHa and would otherwise be lost to the controller's value. The first
         /// frame also runs screen selection.
         /// </summary>
         private async Task processaTramaRebudaPLC()
@@ -1646,7 +1645,7 @@ namespace zaldator.ViewModels
         /// the last load's nitrogen, rounded half away from zero. For example, 50 kg/ha at 4.2
         /// kg/m3 gives 12. It is 0 when there is no reading.
         /// </summary>
-        private void ble(object param)
+        private void modificaKgNHa(object param)
         {
             if (tramaPLC == null)
                 return;
@@ -1660,8 +1659,8 @@ namespace zaldator.ViewModels
             }
             if (transportEnCurs.carregues.Count > 0)
             {
-                var temp1 = transportEnCurs.carregues.Last().lectura != null ? Convert.ToDecimal(transportEnCurs.carregues.Last().lectura.valorNitrogenTotal) : 0;
-                tramaPLC.consigna = temp1 > 0 ? (int)Math.Round(tramaPLC.kgNHa / temp1, 0, MidpointRounding.AwayFromZero) : 0;
+                var nitrogenUltimaCarrega = transportEnCurs.carregues.Last().lectura != null ? Convert.ToDecimal(transportEnCurs.carregues.Last().lectura.valorNitrogenTotal) : 0;
+                tramaPLC.consigna = nitrogenUltimaCarrega > 0 ? (int)Math.Round(tramaPLC.kgNHa / nitrogenUltimaCarrega, 0, MidpointRounding.AwayFromZero) : 0;
             }
 
             textKgNHa = tramaPLC.kgNHa.ToString();
