@@ -380,7 +380,7 @@ namespace zaldator
                 if (App.modeFuncionamentApp == TipusTransport.Manual)
                 {
 
-                    new cLogger("Inici Crear Transport", DateTime.Now, 1, App.transportistaLoguejat.id);
+                    new cLogger("Inici Crear Transport", DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
 
                     Transport novaTransport = new Transport()
                     {
@@ -392,7 +392,7 @@ namespace zaldator
                     App.transportActual = novaTransport;
                     App.transportActual.id = await App.BBDD.SaveTransportAsync(novaTransport);
 
-                    new cLogger("Fi Crear Transport", "Ara es salta a omplir dades transport", novaTransport, DateTime.Now, 1, App.transportistaLoguejat.id);
+                    new cLogger("Fi Crear Transport", "Ara es salta a omplir dades transport", novaTransport, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
                     await Navigation.PushAsync(new TransportPage(false, false));
                     updatesTransports++;
                     await Task.Run(obtenirTransports);
@@ -999,7 +999,7 @@ namespace zaldator
 
 
 
-            new cLogger("Inici Crear Transport Automàtic", DateTime.Now, 1, App.transportistaLoguejat.id);
+            new cLogger("Inici Crear Transport Automàtic", DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
           
             var transportNotClosed = await App.BBDD.ThereIsTransportStarted();
             Transport novaTransport;
@@ -1024,7 +1024,7 @@ namespace zaldator
            
             App.transportActual = novaTransport;
             App.transportActual.id = await App.BBDD.SaveTransportAsync(novaTransport);
-            new cLogger("Fi Crear Transport Automàtic", "Ara es salta a omplir dades transport", novaTransport, DateTime.Now, 1, App.transportistaLoguejat.id);
+            new cLogger("Fi Crear Transport Automàtic", "Ara es salta a omplir dades transport", novaTransport, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
 
             Device.BeginInvokeOnMainThread(async () =>
             {

@@ -124,7 +124,7 @@ namespace zaldator
 
 
 
-            new cLogger("Inici Tancar Transport", DateTime.Now, 1, App.transportistaLoguejat.id);
+            new cLogger("Inici Tancar Transport", DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
 
             DateTime? dataFi = App.obtenirDataHoraInici();
             // Closes the transport in the local database with the start time from
@@ -134,9 +134,9 @@ namespace zaldator
             
             await Task.Run(() =>
             {
-                new cLogger("Fi Tancar Transport", "Salt a Llista Transports amb transport tancat", App.transportActual, DateTime.Now, 1, App.transportistaLoguejat.id);
+                new cLogger("Fi Tancar Transport", "Salt a Llista Transports amb transport tancat", App.transportActual, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
 
-                new cLogger("Inici Sync Transport", DateTime.Now, 1, App.transportistaLoguejat.id);
+                new cLogger("Inici Sync Transport", DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
                 // Blocks a worker thread until the closed transport has synced; only then is the
                 // PLC connection closed and the transport list refreshed.
                 Sincronitza.guardarTransport(App.transportActual.id).Wait();
@@ -178,7 +178,7 @@ namespace zaldator
             await Task.Run(async () =>
             {
                 // Iniciem descàrrega nova a BBDD
-                new cLogger("Inici Crear Descàrrega", DateTime.Now, 1, App.transportistaLoguejat.id);
+                new cLogger("Inici Crear Descàrrega", DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
 
                 //Establim la quantitat real descarregada
                 qtat = qtatEscrita;
@@ -264,7 +264,7 @@ namespace zaldator
                 }
 
 
-                new cLogger("Fi Crear Descàrrega", "Salt a Transport amb descàrrega feta", descarregaEnCurs, DateTime.Now, 1, App.transportistaLoguejat.id);
+                new cLogger("Fi Crear Descàrrega", "Salt a Transport amb descàrrega feta", descarregaEnCurs, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
             });
 
             
@@ -369,14 +369,14 @@ namespace zaldator
             {
                 await App.BBDD.SaveDadesDARPAsync(ddActual);
 
-                new cLogger("Inici Crear Desti DARP", DateTime.Now, 1, App.transportistaLoguejat.id);
+                new cLogger("Inici Crear Desti DARP", DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
                 Sincronitza ddNoInet = new Sincronitza(ddActual.GetType().ToString(), ddActual.id.ToString(), Sincronitza.UPLOAD, "INSERT");
                 // Offline: the data is stored and queued for upload once; an existing queue entry
                 // for the same record is not duplicated.
                 if (!App.BBDD.checkIfSincronitzaExists(ddNoInet)) {
                     await App.BBDD.SaveSincronitzaAsync(ddNoInet);
                 }
-                new cLogger("Fi Crear Desti DARP", "Origen Creat a DARP correctament", ddNoInet, DateTime.Now, 1, App.transportistaLoguejat.id);
+                new cLogger("Fi Crear Desti DARP", "Origen Creat a DARP correctament", ddNoInet, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
             }
             else
             {
@@ -471,7 +471,7 @@ namespace zaldator
                 descarregaTemp.nomAgrupacio = !string.IsNullOrWhiteSpace(llocActual.nomAgrupacio) ? llocActual.nomAgrupacio : null;
                 // Unlike the single-plot path, grouped unloadings are registered with the
                 // authority only when the app mode is 0.
-                descarregaTemp.haDeSincronitzarDARP = (int)App.modeFuncionamentApp == 0 && InfoApp.instancia.enviaDARP;
+                descarregaTemp.haDeSincronitzarDARP = App.modeFuncionamentApp == TipusTransport.Manual && InfoApp.instancia.enviaDARP;
                 descarregaTemp.zv = llocActual.zv != null ? llocActual.zv.Value : false;
 
 

@@ -22,7 +22,7 @@ namespace zaldator
         /// Shows the reading panel only for product code 1 while no subtype is chosen. Picking a
         /// subtype or showing a reading sets tipusEscollit and hides the panel again.
         /// </summary>
-        public bool esPuriPorci => llocCarrega is { tipusProducte: 1 } && senseSubtipusEscollit; 
+        public bool esPuriPorci => llocCarrega is { tipusProducte: (int)TipusProducte.EnumTipusProducte.Puri } && senseSubtipusEscollit; 
         
         /// <summary>
         /// Manual mode is the synthetic "Manual" entry that the constructor appends to the subtype
@@ -137,9 +137,9 @@ namespace zaldator
 
             escullSubTipusCMD = new Command<TipusProducte>(escullSubTipus);
 
-            // For product code 4 the manual entry is selected straight away, so the list is
-            // skipped.
-            if (ll.tipusProducte == 4)
+            // For mineral fertiliser (AdobMineral) the manual entry is selected straight away, so
+            // the list is skipped.
+            if (ll.tipusProducte == (int)TipusProducte.EnumTipusProducte.AdobMineral)
             {
                 escullSubTipus(tipusProductes.Last());
             }
@@ -642,7 +642,7 @@ namespace zaldator
                     idTipusLloc = llocCarrega.idTipusLloc,
                     idTransportista = App.transportistaLoguejat.id,
                     kgnCarregats = kgNCarrega,
-                    tipusPuri = llocCarrega.tipusProducte == 4 && tipusEscollit == null ? "Adob Mineral" : tipusEscollit.tipus,
+                    tipusPuri = llocCarrega.tipusProducte == (int)TipusProducte.EnumTipusProducte.AdobMineral && tipusEscollit == null ? "Adob Mineral" : tipusEscollit.tipus,
                     valorNitrogenAmoniacal = esManual ? double.Parse(valorNManual.Replace(",", "."), CultureInfo.InvariantCulture) : tipusEscollit.valorNxTn,
                     valorNitrogenTotal = esManual ? double.Parse(valorNManual.Replace(",", "."), CultureInfo.InvariantCulture) : tipusEscollit.valorNxTn,
                     valorFosfor = esManual ? double.Parse(valorPManual.Replace(",", "."), CultureInfo.InvariantCulture): tipusEscollit.valorPxTn

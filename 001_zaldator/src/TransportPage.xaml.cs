@@ -340,12 +340,12 @@ namespace zaldator {
             if(!CrossConnectivity.Current.IsConnected) {
                 //Sense connexió guardem les dades per sincronitzar-les més tard
                 await App.BBDD.SaveDadesDARPAsync(dadesDARP);
-                new cLogger("Inici Crear Origen DARP", DateTime.Now, 1, App.transportistaLoguejat.id);
+                new cLogger("Inici Crear Origen DARP", DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
                 Sincronitza syncDARP = new Sincronitza(dadesDARP.GetType().ToString(), dadesDARP.id.ToString(), Sincronitza.UPLOAD, "INSERT", null);
                 if(!App.BBDD.checkIfSincronitzaExists(syncDARP)) {
                     await App.BBDD.SaveSincronitzaAsync(syncDARP);
                 }
-                new cLogger("Fi Crear Origen DARP", "Origen Creat a DARP correctament", syncDARP, DateTime.Now, 1, App.transportistaLoguejat.id);
+                new cLogger("Fi Crear Origen DARP", "Origen Creat a DARP correctament", syncDARP, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
             } else {
                 string idOrigen = await App.CarregaManager.SaveCarregaDARP(dadesDARP);
                 // long.Parse throws on a non-numeric reply. Only a value of -1 or higher marks the
@@ -501,16 +501,16 @@ namespace zaldator {
             // record with the current time is queued instead of sending.
             if(ultimTransportDelDia == null) {
                 if(CrossConnectivity.Current.IsConnected) {
-                    new cLogger("Inici Enviament Email Primer transport del dia", System.DateTime.Now, 1, App.transportistaLoguejat.id);
+                    new cLogger("Inici Enviament Email Primer transport del dia", System.DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
                     await App.TransportistaManager.enviaMailInfoPrimerTransportDia(App.transportistaLoguejat, DateTime.Now, App.versioActual);
-                    new cLogger("Fi Enviament Email Primer transport del dia", "Email enviat correctament", App.transportistaLoguejat, DateTime.Now, 1, App.transportistaLoguejat.id);
+                    new cLogger("Fi Enviament Email Primer transport del dia", "Email enviat correctament", App.transportistaLoguejat, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
                 } else {
-                    new cLogger("Inici Crear Sincronització Email Primer transport del dia", System.DateTime.Now, 1, App.transportistaLoguejat.id);
+                    new cLogger("Inici Crear Sincronització Email Primer transport del dia", System.DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
                     Sincronitza syncTransport = new Sincronitza(App.transportistaLoguejat.GetType().ToString(), "0", Sincronitza.UPLOAD, "MailPrimerTransport", DateTime.Now);
                     // .Wait blocks until the record is saved, so it exists before the finishing
                     // log entry is written.
                     App.BBDD.SaveSincronitzaAsync(syncTransport).Wait();
-                    new cLogger("Fi Crear Sincronització Email Primer transport del dia", "L'email s'enviarà quan torni l'Internet", syncTransport, DateTime.Now, 1, App.transportistaLoguejat.id);
+                    new cLogger("Fi Crear Sincronització Email Primer transport del dia", "L'email s'enviarà quan torni l'Internet", syncTransport, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
                 }
             }
         }
@@ -522,13 +522,13 @@ namespace zaldator {
 
             App.carregaEscollida = (Carrega) e.SelectedItem;
 
-            // Manual loads have no reading to show. Only sites with product type 1 open the
+            // Manual loads have no reading to show. Only slurry (Puri) sites open the
             // subtype screen.
             if(App.carregaEscollida.subtipusProducte != "Manual") {
                 Lloc pcActual = await App.BBDD.GetLlocCarregaAsync(App.carregaEscollida.idLloc, App.carregaEscollida.idTipusLloc);
 
                 if(pcActual != null) {
-                    if(pcActual.tipusProducte.GetValueOrDefault() == 1) {
+                    if(pcActual.tipusProducte.GetValueOrDefault() == (int)TipusProducte.EnumTipusProducte.Puri) {
                         App.lecturaEscollida = await App.BBDD.GetLecturaCarrega(App.carregaEscollida.idLectura);
                         await Navigation.PushAsync(new SeleccionarSubTipusProductePage(pcActual, true));
                     }
@@ -605,7 +605,7 @@ namespace zaldator {
         }
 
         async Task tancarTransport(bool tancaAra = true) {
-            new cLogger("Inici Tancar Transport", DateTime.Now, 1, App.transportistaLoguejat.id);
+            new cLogger("Inici Tancar Transport", DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
             // A nullable result is used with .Value. The stored end time must be set when tancaAra
             // is false.
             DateTime? dataHoraTancarTransport = tancaAra ? App.obtenirDataHoraInici() : App.transportActual.dataHoraFi;
@@ -614,8 +614,8 @@ namespace zaldator {
             // uploads.
             await Task.Run(() =>
             {
-                new cLogger("Fi Tancar Transport", "Salt a Llista Transports amb transport tancat", App.transportActual, DateTime.Now, 1, App.transportistaLoguejat.id);
-                new cLogger("Inici Sync Transport", DateTime.Now, 1, App.transportistaLoguejat.id);
+                new cLogger("Fi Tancar Transport", "Salt a Llista Transports amb transport tancat", App.transportActual, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
+                new cLogger("Inici Sync Transport", DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
                 Sincronitza.guardarTransport(App.transportActual.id).Wait();
 
                 WeakReferenceMessenger.Default.Send(new ActualitzaTransportsMessage("actualitzaTransports"));

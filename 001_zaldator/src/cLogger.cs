@@ -107,7 +107,7 @@ namespace zaldator
             descripcio = "Alguna cosa ha anat malament";
             objecteRelList = construirObjecteRelList();
             dataCreacio = DateTime.Now;
-            nivell = 1;
+            nivell = (int)TipusEntrada.Estandar;
             if(App.transportistaLoguejat != null)
             {
                 idTransportista = App.transportistaLoguejat.id;
@@ -134,7 +134,7 @@ namespace zaldator
             descripcio = "Alguna cosa ha anat malament";
             objecteRelList = construirObjecteRelList();
             dataCreacio = DateTime.Now;
-            nivell = 1;
+            nivell = (int)TipusEntrada.Estandar;
             idTransportista = App.transportistaLoguejat?.id;
             motiuError = cloudError[0];
             if (cloudError.Count() == 2)

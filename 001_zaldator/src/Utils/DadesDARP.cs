@@ -87,7 +87,7 @@ namespace zaldator.Utils {
 			try {
 				// App.transportistaLoguejat must be set before calling, including for the logging
 				// in the catch.
-				new cLogger("Inici Crear Sincronització " + tipus + " DARP", DateTime.Now, 1, App.transportistaLoguejat.id);
+				new cLogger("Inici Crear Sincronització " + tipus + " DARP", DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
 
 				if (esCarrega) {
 					response = await App.CarregaManager.SaveCarregaDARP(this);
@@ -115,19 +115,19 @@ namespace zaldator.Utils {
 						}
 						await App.BBDD.SaveDescarregaAsync(descarrega);
 					}
-					new cLogger("Fi Sincronització " + tipus + " DARP", "La Sincronització de " + tipus + " DARP s'ha fet", this, DateTime.Now, 1, App.transportistaLoguejat.id);
+					new cLogger("Fi Sincronització " + tipus + " DARP", "La Sincronització de " + tipus + " DARP s'ha fet", this, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
 					response = "OK";
 				} else if (response.Contains("-_-")) {
 					List<string> tempList = new List<string>(response.Split(new[] { "-_-" }, StringSplitOptions.None));
 					motiuError = tempList[0];
 					stackTrace = tempList[1];
-					new cLogger("Error a Fi Crear Sincronització " + tipus + " DARP", "La sincronització " + tipus + " DARP, al tornar Internet s'ha de sincronitzar", this, DateTime.Now, 1, App.transportistaLoguejat.id, motiuError, stackTrace);
+					new cLogger("Error a Fi Crear Sincronització " + tipus + " DARP", "La sincronització " + tipus + " DARP, al tornar Internet s'ha de sincronitzar", this, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id, motiuError, stackTrace);
 					return "ERROR";
 				}
 				//Atenció perquè si no hi ha internet el restServei retorna el número per defecte que és el -1, és una manera de funcionar sense internentet
 
 			} catch (Exception e) {
-				new cLogger("Error a Fi Crear Sincronització " + tipus + " DARP", "La sincronització " + tipus + " DARP, al tornar Internet s'ha de sincronitzar", this, DateTime.Now, 1, App.transportistaLoguejat.id, e.Message, e.StackTrace);
+				new cLogger("Error a Fi Crear Sincronització " + tipus + " DARP", "La sincronització " + tipus + " DARP, al tornar Internet s'ha de sincronitzar", this, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id, e.Message, e.StackTrace);
 				return "ERROR";
 			}
 			// Callers get "OK" both after a real sync and after the offline "-1" case.

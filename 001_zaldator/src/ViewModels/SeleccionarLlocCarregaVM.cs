@@ -218,7 +218,7 @@ namespace zaldator.ViewModels
                 await App.Current.MainPage.Navigation.PushAsync(paginaDesti);
                 // A liquid product (type 1) also opens the reading page straight away, but not in
                 // Client mode.
-                if (ll.tipusProducte == 1) // si el tipus de producte és líquid anire a la pàgina d'introduir lectura de dorada, la mostraré directament
+                if (ll.tipusProducte == (int)TipusProducte.EnumTipusProducte.Puri) // si el tipus de producte és líquid anire a la pàgina d'introduir lectura de dorada, la mostraré directament
                 {
 
                     if (App.modeFuncionamentApp != TipusTransport.Manual)

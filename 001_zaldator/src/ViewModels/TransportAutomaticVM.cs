@@ -759,13 +759,13 @@ namespace zaldator.ViewModels
             if (!Plugin.Connectivity.CrossConnectivity.Current.IsConnected)
             {
                 await App.BBDD.SaveDadesDARPAsync(dd);
-                new cLogger("Inici Crear Origen DARP", DateTime.Now, 1, App.transportistaLoguejat.id);
+                new cLogger("Inici Crear Origen DARP", DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
                 var ddNoInet = new Sincronitza(dd.GetType().ToString(), dd.id.ToString(), Sincronitza.UPLOAD, "INSERT");
                 if (!App.BBDD.checkIfSincronitzaExists(ddNoInet))
                 {
                     await App.BBDD.SaveSincronitzaAsync(ddNoInet);
                 }
-                new cLogger("Fi Crear Origen DARP", "Origen Creat a DARP correctament", ddNoInet, DateTime.Now, 1, App.transportistaLoguejat.id);
+                new cLogger("Fi Crear Origen DARP", "Origen Creat a DARP correctament", ddNoInet, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
             }
             else
             {
@@ -792,13 +792,13 @@ namespace zaldator.ViewModels
             if (!Plugin.Connectivity.CrossConnectivity.Current.IsConnected)
             {
                 await App.BBDD.SaveDadesDARPAsync(dd);
-                new cLogger("Inici Crear Desti DARP", DateTime.Now, 1, App.transportistaLoguejat.id);
+                new cLogger("Inici Crear Desti DARP", DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
                 var ddNoInet = new Sincronitza(dd.GetType().ToString(), dd.id.ToString(), Sincronitza.UPLOAD, "INSERT");
                 if (!App.BBDD.checkIfSincronitzaExists(ddNoInet))
                 {
                     await App.BBDD.SaveSincronitzaAsync(ddNoInet);
                 }
-                new cLogger("Fi Crear Desti DARP", "Origen Creat a DARP correctament", ddNoInet, DateTime.Now, 1, App.transportistaLoguejat.id);
+                new cLogger("Fi Crear Desti DARP", "Origen Creat a DARP correctament", ddNoInet, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
             }
             else
             {
@@ -852,7 +852,7 @@ namespace zaldator.ViewModels
                 carregaActual.lectura.esLocal = 1;
                 carregaActual.lectura.dataHora = App.obtenirDataHoraInici();
                 carregaActual.lectura.id = (await App.BBDD.SaveLecturaAsync(carregaActual.lectura));
-                new cLogger("Fi Crear Lectura", "Salt a Detall PC amb lectura creada escollida", carregaActual.lectura, DateTime.Now, 1, App.transportistaLoguejat.id);
+                new cLogger("Fi Crear Lectura", "Salt a Detall PC amb lectura creada escollida", carregaActual.lectura, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
             }
             catch (Exception)
             {
@@ -874,7 +874,7 @@ namespace zaldator.ViewModels
         {
             if (carregaActual == null)
                 return;
-            new cLogger("Inici Crear Càrrega", DateTime.Now, 1, App.transportistaLoguejat.id);
+            new cLogger("Inici Crear Càrrega", DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
             App.lecturaEscollida = carregaActual.lectura;
             carregaActual.quantitatCarregada = transportEnCurs.vehicle.volum;
             carregaActual.valorNTotal = carregaActual.lectura.valorNitrogenTotal;
@@ -888,7 +888,7 @@ namespace zaldator.ViewModels
 
             if (carregaActual.haDeSincronitzarDARP)
                 await registreCarregaDARP(transportEnCurs.carregues.Last()).ConfigureAwait(false);
-            new cLogger("Fi Crear Càrrega", "Salt a Transport amb càrrega feta", carregaActual, DateTime.Now, 1, App.transportistaLoguejat.id);
+            new cLogger("Fi Crear Càrrega", "Salt a Transport amb càrrega feta", carregaActual, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
 
             // Writes the completed load back over the entry with the same place and type. If no
             // entry matches, FindIndex returns -1 and the indexer throws.
@@ -1003,7 +1003,7 @@ namespace zaldator.ViewModels
                 }
                 
 
-                new cLogger("Inici Crear Descàrrega", DateTime.Now, 1, App.transportistaLoguejat.id);
+                new cLogger("Inici Crear Descàrrega", DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
                 var avui = DateTime.Now;
                 avui = avui.AddMonths(App.mesosUltimaLectura);
 
@@ -1053,7 +1053,7 @@ namespace zaldator.ViewModels
                     descarregaActual.zv = descarregaActual.llocDescarrega.zv != null ? descarregaActual.llocDescarrega.zv.Value : false;
                     await App.BBDD.SaveDescarregaAsync(descarregaActual);
                 }
-                new cLogger("Fi Crear Descàrrega", "Salt a Transport amb descàrrega feta", descarregaActual, DateTime.Now, 1, App.transportistaLoguejat.id);
+                new cLogger("Fi Crear Descàrrega", "Salt a Transport amb descàrrega feta", descarregaActual, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
 
                 // Replaces the list entry by place, type and parcel with the calculated object (a
                 // group's entries already hold its calculated unloads). The caller then rebuilds
@@ -1150,7 +1150,7 @@ namespace zaldator.ViewModels
         /// </summary>
         private async void tancarTransport()
         {
-            new cLogger("Inici Tancar Transport", DateTime.Now, 1, App.transportistaLoguejat.id);
+            new cLogger("Inici Tancar Transport", DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
             var data = (DateTime)App.obtenirDataHoraInici();
             await App.BBDD.tancarTransportAsync(App.transportActual.id, App.vehicleEscollit.id, data.Ticks);
             await Task.Run(async () =>
@@ -1161,9 +1161,9 @@ namespace zaldator.ViewModels
                     d.llocDescarrega.nitrogen = Math.Round(d.llocDescarrega.nitrogen.Value, 2);
                     await App.BBDD.SaveLlocAsync(d.llocDescarrega);
                 }
-                new cLogger("Fi Tancar Transport", "Salt a Llista Transports amb transport tancat", App.transportActual, DateTime.Now, 1, App.transportistaLoguejat.id);
+                new cLogger("Fi Tancar Transport", "Salt a Llista Transports amb transport tancat", App.transportActual, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
 
-                new cLogger("Inici Sync Transport", DateTime.Now, 1, App.transportistaLoguejat.id);
+                new cLogger("Inici Sync Transport", DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
                 Sincronitza.guardarTransport(App.transportActual.id).Wait();
 
                 creaNouTransportEnCurs();
