@@ -58,11 +58,8 @@ namespace zaldator
 
         internal List<Transport> obtenirTransportsIntervalDeTemps(DateTime inici, DateTime fi)
         {
-            string sSQL;
-
-            List<Transport> cTs;
-            sSQL = "SELECT * FROM Transport ORDER BY dataHoraInici DESC";
-            cTs = bbdd.QueryAsync<Transport>(sSQL).Result;
+            string sSQL = "SELECT * FROM Transport ORDER BY dataHoraInici DESC";
+            List<Transport> cTs = bbdd.QueryAsync<Transport>(sSQL).Result;
             // Only closed transports whose start time falls inside the interval are returned, with
             // both ends included. Any that fail while loading their details are kept, but with
             // those details missing.
@@ -169,7 +166,7 @@ namespace zaldator
             for (int i = 0; i < valorConcentracions.Count(); i++)
             {
                 // The reading must have dataHora set here, because .Value throws when it is null.
-                long? diferenciaEnTicks = (long?)(lectura.dataHora.Value.Ticks - valorConcentracions[i].dataCreacio.Ticks);
+                long? diferenciaEnTicks = lectura.dataHora.Value.Ticks - valorConcentracions[i].dataCreacio.Ticks;
                 if (diferenciaEnTicks > 0 && ((mesProperDataTrobada != null && diferenciaEnTicks < mesProperDataTrobada) || mesProperDataTrobada == null))
                 {
                     mesProperDataTrobada = diferenciaEnTicks;
@@ -200,7 +197,6 @@ namespace zaldator
                     log.objecteRel += log.objecteRelList[i];
                 }
             }
-            log.objecteRel = log.objecteRel;
             if (log.stackTraceErrorList != null && log.stackTraceErrorList.Count() > 0)
             {
                 log.stackTraceError = "";
@@ -209,12 +205,11 @@ namespace zaldator
                     log.stackTraceError += log.stackTraceErrorList[i];
                 }
             }
-            log.stackTraceError = log.stackTraceError;
             try
             {
                 await bbdd.InsertAsync(log);
             }
-            catch (Exception ex) { };
+            catch (Exception ex) { }
             // Returns the id set by the insert, or 0 if the insert failed and the exception was
             // swallowed.
             return log.id;
@@ -447,7 +442,7 @@ namespace zaldator
                 {
                     await bbdd.InsertAsync(transport);
                 }
-                catch (Exception ex) {; }
+                catch (Exception ex) { }
                 return transport.id;
             }
         }
@@ -629,7 +624,7 @@ namespace zaldator
         {
             // The check is true only when a table literally named 'valor' exists. It does not
             // check for the ValorConcentracio table.
-            return await bbdd.ExecuteScalarAsync<string>("SELECT name FROM sqlite_master where type = 'table' AND name = 'valor'") == "valor"; ;
+            return await bbdd.ExecuteScalarAsync<string>("SELECT name FROM sqlite_master where type = 'table' AND name = 'valor'") == "valor";
         }
 
         public Task<int> DeleteVehicleAsync(Vehicle vehicle)
@@ -716,7 +711,7 @@ namespace zaldator
                     transport.descarregues = this.GetDescarreguesTransportAsync(transport.id);
                 }
                 catch (Exception ex)
-                    {; }
+                    { }
             }
             return transports;
         }
@@ -951,8 +946,7 @@ namespace zaldator
 
         public Transport obtenirUltimTransportDelDia()
         {
-            Transport ultimT = null;
-            ultimT = GetTransportsTancatsDelDiaAsync().Result.OrderByDescending(t => t.dataHoraInici).FirstOrDefault();
+            Transport ultimT = GetTransportsTancatsDelDiaAsync().Result.OrderByDescending(t => t.dataHoraInici).FirstOrDefault();
 
             if (ultimT != null)
             {
@@ -1016,7 +1010,7 @@ namespace zaldator
 
         public Lectura GetLecturaTransport(long? idTransport)
         {
-            Carrega cTrobada = bbdd.Table<Carrega>().Where(c => c.idTransport == idTransport).FirstOrDefaultAsync().Result; ;
+            Carrega cTrobada = bbdd.Table<Carrega>().Where(c => c.idTransport == idTransport).FirstOrDefaultAsync().Result;
             // A transport with no loading has no reading.
             if (cTrobada == null) return null;
             return bbdd.Table<Lectura>().Where(l => l.id == cTrobada.idLectura).FirstOrDefaultAsync().Result;

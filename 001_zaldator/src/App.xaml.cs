@@ -79,13 +79,13 @@ namespace zaldator
         {
             InitializeComponent();
 
-            System.Globalization.CultureInfo culture = new System.Globalization.CultureInfo("es-ES");
+            CultureInfo culture = new CultureInfo("es-ES");
             
             // Without a saved language file the app starts in es-ES. The file must hold a culture
             // name that CultureInfo accepts; any other text makes the constructor throw here.
             if (File.Exists(Path.Combine(localPath, idiomaFile)))
             {
-                culture = new System.Globalization.CultureInfo(File.ReadAllText(Path.Combine(localPath, idiomaFile)));
+                culture = new CultureInfo(File.ReadAllText(Path.Combine(localPath, idiomaFile)));
             }
                 
             // The saved culture must be applied before ResourcesController is built, so every text

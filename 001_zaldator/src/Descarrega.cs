@@ -110,7 +110,7 @@ namespace zaldator
                 string u = int.Parse(App.vehicleEscollit.unitats) == 0 ? "m" + exp : "Tn";
                 if (int.Parse(App.vehicleEscollit.unitats) == 0)
                 {
-                    res = nomLloc + " - " + aplicacioM3.ToString() + " " + u; ;
+                    res = nomLloc + " - " + aplicacioM3.ToString() + " " + u;
                 }
                 else res = nomLloc + " - " + aplicacioTones.ToString() + " " + u;
 

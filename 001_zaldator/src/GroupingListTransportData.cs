@@ -19,8 +19,7 @@ namespace zaldator
         {
             get
             {
-                string titolFormatejat = App.traduirPerClau("Transport_del_dia_2dots_sp") + titol;
-                return titolFormatejat;
+                return App.traduirPerClau("Transport_del_dia_2dots_sp") + titol;
             }
         }
         

@@ -601,7 +601,6 @@ namespace zaldator
                     if (InfoApp.instancia.enviaDARP && await ((App)Application.Current).comprovaPermisBTAlways())
                     {
                         App.iniciaMonitoritzacioVehicleAProp();
-                        seleccio = TipusTransport.Manual;
                     }
                     break;
                 case 1:

@@ -114,12 +114,10 @@ namespace zaldator
                 valorFosfor = Math.Round(P205, 2);
                 valorPotassi = Math.Round(valor.K20, 2);
                 calculaValorEconomicFertilitzant(this.tipusPuri, "Purí");
-                double numerador = 170;
                 // Allowed dose is the N cap divided by N per unit: 170 in ZV, 190 otherwise; with
                 // 5 KgN that gives 34 and 38. A null N value leaves both doses null.
-                aplicacioZV = numerador / this.valorNitrogenTotal;
-                double numerador2 = 190;
-                aplicacioZNV = numerador2 / this.valorNitrogenTotal;
+                aplicacioZV = 170 / this.valorNitrogenTotal;
+                aplicacioZNV = 190 / this.valorNitrogenTotal;
             }
             else
             {   if(tipusPuri == "No Definit")
@@ -127,10 +125,8 @@ namespace zaldator
                     // With no defined type the earlier nutrient values are kept and only the
                     // economic value and doses are recomputed.
                     calculaValorEconomicFertilitzant(tipusPuri, "Purí");
-                    double numerador = 170;
-                    aplicacioZV = numerador / this.valorNitrogenTotal;
-                    double numerador2 = 190;
-                    aplicacioZNV = numerador2 / this.valorNitrogenTotal;
+                    aplicacioZV = 170 / this.valorNitrogenTotal;
+                    aplicacioZNV = 190 / this.valorNitrogenTotal;
                 }
                 else
                 {
@@ -226,10 +222,9 @@ namespace zaldator
 
         private string convertIndexToTipusPuri(List<string> llista)
         {
-            int res = -1;
             // "0" is index 0; any other text that parses to a positive number is an index, and 0
             // or unparsable text is looked up as a name.
-            res = tipusPuri == "0" ? 0 : -1;
+            int res = tipusPuri == "0" ? 0 : -1;
             if (res == -1)
             {
                 int.TryParse(tipusPuri, out res);

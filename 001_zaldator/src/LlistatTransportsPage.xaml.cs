@@ -416,23 +416,22 @@ namespace zaldator
 
         async void comprovaPermisos(object sender, EventArgs e)
         {
-            App currentApp = (App)Xamarin.Forms.Application.Current;
+            App currentApp = (App)Application.Current;
 
             currentApp.bucleComprovaPermisos();
 
             if (totsPermisosNoOk)
             {
-                PermissionStatus statusLocation = await Xamarin.Essentials.Permissions.CheckStatusAsync<Xamarin.Essentials.Permissions.LocationAlways>();
+                PermissionStatus statusLocation = await Permissions.CheckStatusAsync<Permissions.LocationAlways>();
                 if (statusLocation != PermissionStatus.Granted)
                 {
-                    await Xamarin.Essentials.Permissions.RequestAsync<Xamarin.Essentials.Permissions.LocationAlways>();
+                    await Permissions.RequestAsync<Permissions.LocationAlways>();
                 }
 
                 currentApp.bucleComprovaPermisos();
                 if (totsPermisosNoOk)
                 {
-                    IFuncions deviceSpecificCode;
-                    deviceSpecificCode = DependencyService.Get<IFuncions>();
+                    IFuncions deviceSpecificCode = DependencyService.Get<IFuncions>();
 
                     deviceSpecificCode.obreAppSettings();
                 }
@@ -1089,7 +1088,7 @@ namespace zaldator
                 });
                 if (InfoApp.instancia.enviaDARP)
                 {
-                    var paginaActual = (Xamarin.Forms.NavigationPage)Xamarin.Forms.Application.Current.MainPage; ;
+                    var paginaActual = (NavigationPage)Application.Current.MainPage;
                     Device.BeginInvokeOnMainThread(() =>
                     {
                         paginaActual.BarBackgroundColor = Color.Green;

@@ -36,7 +36,7 @@ namespace zaldator
         /// One HTML table row per transport. Several loads or unloads in a cell are joined with
         /// commas.
         /// </summary>
-        internal static void enviarMailInformeTransports(System.Collections.Generic.List<Transport> transports, Transportista transportistaLoguejat, string assumpte)
+        internal static void enviarMailInformeTransports(List<Transport> transports, Transportista transportistaLoguejat, string assumpte)
         {
             MimeMessage missatge = new MimeMessage();
             missatge.From.Add(new MailboxAddress(App.traduirPerClau("Informació_Zaldator"), "info@support-service.example"));

@@ -115,7 +115,6 @@ namespace zaldator {
             }
             if(App.transportActual.tipusTransport == TipusTransport.AutoConductimetre) {
                 Title = App.traduirPerClau("Nou_Transport") + " - " + App.traduirPerClau("Conductimetre_Connectat");
-                var navPage = (NavigationPage) App.Current.MainPage;
             }
 
         }
@@ -334,7 +333,7 @@ namespace zaldator {
         }
 
         private async Task registreCarregaDARP(Carrega carregaActual) {
-            zaldator.Utils.DadesDARP dadesDARP = new zaldator.Utils.DadesDARP(carregaActual, App.transportistaLoguejat, App.vehicleEscollit, carregaActual.lectura);
+            DadesDARP dadesDARP = new DadesDARP(carregaActual, App.transportistaLoguejat, App.vehicleEscollit, carregaActual.lectura);
             // When offline, the DARP data is stored with a pending upload record, so it is sent
             // later. The existence check keeps the same record from being queued twice.
             if(!CrossConnectivity.Current.IsConnected) {
@@ -501,11 +500,11 @@ namespace zaldator {
             // record with the current time is queued instead of sending.
             if(ultimTransportDelDia == null) {
                 if(CrossConnectivity.Current.IsConnected) {
-                    new cLogger("Inici Enviament Email Primer transport del dia", System.DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
+                    new cLogger("Inici Enviament Email Primer transport del dia", DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
                     await App.TransportistaManager.enviaMailInfoPrimerTransportDia(App.transportistaLoguejat, DateTime.Now, App.versioActual);
                     new cLogger("Fi Enviament Email Primer transport del dia", "Email enviat correctament", App.transportistaLoguejat, DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
                 } else {
-                    new cLogger("Inici Crear Sincronització Email Primer transport del dia", System.DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
+                    new cLogger("Inici Crear Sincronització Email Primer transport del dia", DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
                     Sincronitza syncTransport = new Sincronitza(App.transportistaLoguejat.GetType().ToString(), "0", Sincronitza.UPLOAD, "MailPrimerTransport", DateTime.Now);
                     // .Wait blocks until the record is saved, so it exists before the finishing
                     // log entry is written.
@@ -585,14 +584,11 @@ namespace zaldator {
             List<Descarrega> dAEliminarList = App.BBDD.getDescarreguesAgrupadesTransport(dAEliminar.idDescarregaAgrupada, App.transportActual.id);
             foreach (Descarrega item in dAEliminarList) {
                 //Fem el mateix codi que abans.
-                {
-
-                    Lloc llocModificar = App.BBDD.obtenirLloc(item);
-                    llocModificar.nitrogen = llocModificar.nitrogen - (double?) item.aplicacioKgN;
-                    llocModificar.nitrogen = Math.Round((double) llocModificar.nitrogen, 2);
-                    await App.BBDD.SaveLlocAsync(llocModificar);
-                    await App.BBDD.DeleteDescarregaAsync(item);
-                }
+                Lloc llocModificar = App.BBDD.obtenirLloc(item);
+                llocModificar.nitrogen = llocModificar.nitrogen - item.aplicacioKgN;
+                llocModificar.nitrogen = Math.Round((double) llocModificar.nitrogen, 2);
+                await App.BBDD.SaveLlocAsync(llocModificar);
+                await App.BBDD.DeleteDescarregaAsync(item);
             }
         }
 

@@ -118,8 +118,7 @@ namespace zaldator
             }
             // The inner exception, when there is one, wins over the outer one for both message and
             // stack trace.
-            string _motiuError = ex.InnerException == null ? ex.Message : ex.InnerException.Message;
-            motiuError = _motiuError;
+            motiuError = ex.InnerException == null ? ex.Message : ex.InnerException.Message;
             string _stackTraceError = ex.InnerException == null ? ex.StackTrace : ex.InnerException.StackTrace;
             // An exception that was never thrown has no stack trace.
             stackTraceErrorList = _stackTraceError == null ? null : partirMissatge(_stackTraceError);

@@ -293,7 +293,7 @@ namespace zaldator.ViewModels
                         // from the in-memory list. Then a message is sent so other views refresh
                         // before the new unload starts.
                         Lloc llocModificar = App.BBDD.obtenirLloc(descarregaTrobada);
-                        llocModificar.nitrogen = Math.Round((double)(llocModificar.nitrogen - (double?)descarregaTrobada.aplicacioKgN), 2);
+                        llocModificar.nitrogen = Math.Round((double)(llocModificar.nitrogen - descarregaTrobada.aplicacioKgN), 2);
                         await App.BBDD.SaveLlocAsync(llocModificar);
                         await App.BBDD.DeleteDescarregaAsync(descarregaTrobada);
                         descarreguesFetes.Remove(descarregaTrobada);
@@ -316,10 +316,8 @@ namespace zaldator.ViewModels
         /// </summary>
         private bool comprovarDescarregaFetaLlocDescarrega(Lloc lld)
         {
-            bool comprovacioLloc;
-            comprovacioLloc = (descarreguesFetes.FindIndex(d => d.idLloc == lld.id && d.idTipusLloc == lld.idTipusLloc && (d.llocDescarrega == null ||
-                (d.llocDescarrega != null && (d.llocDescarrega.idRecinte == lld.idRecinte))))> -1);
-            return comprovacioLloc;
+            return descarreguesFetes.FindIndex(d => d.idLloc == lld.id && d.idTipusLloc == lld.idTipusLloc && (d.llocDescarrega == null ||
+                (d.llocDescarrega != null && (d.llocDescarrega.idRecinte == lld.idRecinte)))) > -1;
         }
         /// <summary>
         /// This runs once: it unhooks itself from SizeChanged after setting the view. An empty view

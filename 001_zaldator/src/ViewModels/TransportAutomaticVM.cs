@@ -74,7 +74,7 @@ namespace zaldator.ViewModels
             {
                 if (tramaPLC != null && App.vehicleEscollit.margeMaximCalibracio != 0)
                 {
-                    return Convert.ToInt32(Math.Round((0 + (decimal)(tramaPLC.sensorLinealObertura - App.vehicleEscollit.margeMinimCalibracio) / (decimal)(App.vehicleEscollit.margeMaximCalibracio - App.vehicleEscollit.margeMinimCalibracio) * 100), 0, MidpointRounding.AwayFromZero));
+                    return Convert.ToInt32(Math.Round((decimal)(tramaPLC.sensorLinealObertura - App.vehicleEscollit.margeMinimCalibracio) / (decimal)(App.vehicleEscollit.margeMaximCalibracio - App.vehicleEscollit.margeMinimCalibracio) * 100, 0, MidpointRounding.AwayFromZero));
                 }
                 else if(tramaPLC == null)
                 {
@@ -459,14 +459,7 @@ namespace zaldator.ViewModels
         }
         private void mostraAmagaMapa(object sender, EventArgs e)
         {
-            if (Plugin.Connectivity.CrossConnectivity.Current.IsConnected)
-            {
-                mapaVisible = true;
-            }
-            else
-            {
-                mapaVisible = true;
-            }
+            mapaVisible = true;
             OnPropertyChanged(nameof(mapaVisible));
         }
         /// <summary>
@@ -503,14 +496,7 @@ namespace zaldator.ViewModels
             // SizeChanged handler from configuraVistaMapa sets it.
             if (mapa.Height != -1)
             {
-                if (Plugin.Connectivity.CrossConnectivity.Current.IsConnected)
-                {
-                    mapaVisible = true;
-                }
-                else
-                {
-                    mapaVisible = true;
-                }
+                mapaVisible = true;
                 OnPropertyChanged(nameof(mapaVisible));
             }
         }
@@ -520,7 +506,7 @@ namespace zaldator.ViewModels
         /// </summary>
         private async void Polygon_Clicked(object sender, EventArgs e)
         {
-            if ((string)App.Current.MainPage.Navigation.NavigationStack.Last().GetType().ToString() == "zaldator.PaginaMapaGeneral")
+            if (App.Current.MainPage.Navigation.NavigationStack.Last().GetType().ToString() == "zaldator.PaginaMapaGeneral")
                 return;
             var polygon = (Polygon)sender;
             if (!(await App.Current.MainPage.DisplayAlert(((Lloc)polygon.Tag).mostraInfo(null), estat == EstatTransport.CarregaEnCurs ? "Carregar aquí?" : "Descarregar aquí?", "No", "Sí")))
@@ -530,11 +516,7 @@ namespace zaldator.ViewModels
         }
         private void assignaNousValorsUIMapa(bool esCarrega)
         {
-            if (Plugin.Connectivity.CrossConnectivity.Current.IsConnected && mapa.Height != -1)
-            {
-                mapaVisible = true;
-            }
-            else if (mapa.Height != -1)
+            if (mapa.Height != -1)
             {
                 mapaVisible = true;
             }
@@ -824,10 +806,10 @@ namespace zaldator.ViewModels
             try
             {
                 carregaActual.lectura.tipusPuri = carregaActual.llocCarrega.tipusPuri;
-                carregaActual.lectura.lectura1 = (float?)(tramaPLC.conductimetre < 8 ? 15 : tramaPLC.conductimetre);
+                carregaActual.lectura.lectura1 = tramaPLC.conductimetre < 8 ? 15 : tramaPLC.conductimetre;
                 if (tramaPLC.conductimetre < 8)
                 {
-                    carregaActual.lectura.lectura2 = (float?)333;
+                    carregaActual.lectura.lectura2 = 333;
                 }
                 carregaActual.lectura.dataHora = DateTime.Now;
                 carregaActual.lectura.idLloc = carregaActual.idLloc;
@@ -923,7 +905,7 @@ namespace zaldator.ViewModels
                     // formula fills whichever field applies.
                     if (App.vehicleEscollit.unitats == "0")
                     {
-                        d.aplicacioM3 = (float)Math.Round(((float)(transportEnCurs.vehicle.volum / supTotal)) * d.llocDescarrega.superficie.Value, 2, MidpointRounding.ToEven);
+                        d.aplicacioM3 = (float)Math.Round((transportEnCurs.vehicle.volum / supTotal) * d.llocDescarrega.superficie.Value, 2, MidpointRounding.ToEven);
                         d.concentracioKgN_M3 = (float)transportEnCurs.carregues.First().lectura.valorNitrogenTotal.Value;
                         d.concentracioKgP_M3 = (float)transportEnCurs.carregues.First().lectura.valorFosfor.Value;
                         d.concentracioKgK_M3 = (float)(transportEnCurs.carregues.First().lectura.valorPotassi.HasValue ? transportEnCurs.carregues[0].lectura.valorPotassi.Value : 0);
@@ -937,7 +919,7 @@ namespace zaldator.ViewModels
                     else
                     {
 
-                        d.aplicacioTones = (float)Math.Round(((float)(transportEnCurs.vehicle.volum / supTotal)) * d.llocDescarrega.superficie.Value, 2, MidpointRounding.ToEven);
+                        d.aplicacioTones = (float)Math.Round((transportEnCurs.vehicle.volum / supTotal) * d.llocDescarrega.superficie.Value, 2, MidpointRounding.ToEven);
                         d.concentracioKgN_T = (float)transportEnCurs.carregues.First().lectura.valorNitrogenTotal.Value;
                         d.concentracioKgP_T = (float)transportEnCurs.carregues.First().lectura.valorFosfor.Value;
                         d.concentracioKgK_T = (float)(transportEnCurs.carregues.First().lectura.valorPotassi.HasValue ? transportEnCurs.carregues.First().lectura.valorPotassi.Value : 0);
@@ -964,7 +946,7 @@ namespace zaldator.ViewModels
                 }
                 else
                 {
-                    aplicacioActual = (float)Math.Round(((float)(transportEnCurs.vehicle.volum / supTotal)) * d.llocDescarrega.superficie.Value, 2, MidpointRounding.ToEven);
+                    aplicacioActual = (float)Math.Round((transportEnCurs.vehicle.volum / supTotal) * d.llocDescarrega.superficie.Value, 2, MidpointRounding.ToEven);
                 }
             }
 
@@ -1004,8 +986,6 @@ namespace zaldator.ViewModels
                 
 
                 new cLogger("Inici Crear Descàrrega", DateTime.Now, (int)cLogger.TipusEntrada.Estandar, App.transportistaLoguejat.id);
-                var avui = DateTime.Now;
-                avui = avui.AddMonths(App.mesosUltimaLectura);
 
                 // A place that belongs to a group is split into one unload per member. The
                 // single-unload fields are then left uncalculated, and the unload is not saved
