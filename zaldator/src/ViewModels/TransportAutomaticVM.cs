@@ -1297,8 +1297,8 @@ namespace zaldator.ViewModels
         }
         /// <summary>
         /// Takes the latest frame from the service but keeps the target value (consigna), which is
-        /// set locally by modificaKgNHa and would otherwise be lost to the controller's value. The first
-        /// frame also runs screen selection.
+        /// set locally by modificaKgNHa and would otherwise be lost to the controller's value. The
+        /// first frame also runs screen selection.
         /// </summary>
         private async Task processaTramaRebudaPLC()
         {
